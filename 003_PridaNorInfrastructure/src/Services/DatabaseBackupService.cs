@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using PridaNor.Application.Common.Interfaces;
+using PridaNor.Infrastructure.Persistence;
+using Quaverix.UpdateClient;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace PridaNor.Infrastructure.Services;
+
+public class DatabaseBackupService : IDatabaseBackupService
+{
+    private static readonly string BackupDir = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "PridaNor", "backups");
+
+    private readonly PridaNorDbContext _context;
+
+    public DatabaseBackupService(PridaNorDbContext context)
+    {
+        _context = context;
+    }
+
+    /// <summary>
+    /// Without a target path the backup goes to the per-user backups folder, named by local time to
+    /// the second, so two backups in the same second share a name.
+    /// </summary>
+    public async Task<string> BackupAsync(string? targetPath = null, CancellationToken ct = default)
+    {
+        targetPath ??= Path.Combine(BackupDir, $"pridanor_backup_{DateTime.Now:yyyyMMdd_HHmmss}.db");
+
+        var dir = Path.GetDirectoryName(targetPath)!;
+        Directory.CreateDirectory(dir);
+
+        var sourceConn = (SqliteConnection)_context.Database.GetDbConnection();
+        await sourceConn.OpenAsync(ct);
+
+        // The copy is opened with encryption off, so it is written as an unencrypted database.
+        var destConnStr = DatabaseEncryption.BuildConnectionString(targetPath, enableEncryption: false);
+        using var destConn = new SqliteConnection(destConnStr);
+        await destConn.OpenAsync(ct);
+
+        // Use SQLite Online Backup API via SqliteConnection.BackupDatabase
+        sourceConn.BackupDatabase(destConn);
+
+        return targetPath;
+    }
+
+    public async Task RestoreAsync(string backupFilePath, CancellationToken ct = default)
+    {
+        if (!File.Exists(backupFilePath))
+            throw new FileNotFoundException("Backup file not found.", backupFilePath);
+
+        var dbPath = GetDatabasePath();
+
+        // The connection is closed before the file is overwritten so SQLite holds no handle on the
+        // live database during the copy.
+        await _context.Database.CloseConnectionAsync();
+
+        File.Copy(backupFilePath, dbPath, overwrite: true);
+
+        await _context.Database.OpenConnectionAsync(ct);
+        // The result of the integrity check is not read here, so a damaged backup is not rejected
+        // by this step.
+        await _context.Database.ExecuteSqlRawAsync("PRAGMA integrity_check", ct);
+    }
+
+    public string GetBackupDirectory() => BackupDir;
+
+    /// <summary>
+    /// Returns an empty list when the folder does not exist; newest backups first, by file creation
+    /// time.
+    /// </summary>
+    public async Task<IReadOnlyList<BackupInfo>> GetAvailableBackupsAsync(CancellationToken ct = default)
+    {
+        if (!Directory.Exists(BackupDir))
+            return Array.Empty<BackupInfo>();
+
+        return await Task.Run(() =>
+            new DirectoryInfo(BackupDir)
+                .GetFiles("*.db")
+                .Select(f => new BackupInfo(f.FullName, f.Name, f.CreationTime, f.Length))
+                .OrderByDescending(b => b.CreatedAt)
+                .ToList()
+        , ct);
+    }
+
+    /// <summary>
+    /// Takes the text after the first "Data Source=" up to the next semicolon, e.g. "Data
+    /// Source=app.db;Mode=X" gives "app.db".
+    /// </summary>
+    private string GetDatabasePath()
+    {
+        var connectionString = _context.Database.GetConnectionString()
+            ?? throw new InvalidOperationException("Database connection string not available.");
+
+        // Parse "Data Source=<path>" from connection string
+        const string prefix = "Data Source=";
+        var start = connectionString.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
+        if (start < 0)
+            throw new InvalidOperationException("Could not parse database path from connection string.");
+
+        var path = connectionString[(start + prefix.Length)..];
+        var end = path.IndexOf(';');
+        if (end >= 0) path = path[..end];
+
+        return path.Trim();
+    }
+}

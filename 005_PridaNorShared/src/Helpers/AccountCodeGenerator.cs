@@ -1,0 +1,28 @@
+using PridaNor.Domain.Enums;
+
+namespace PridaNor.Shared.Helpers;
+
+/// <summary>
+/// Account codes are a one-digit type prefix plus a zero-padded sequence, e.g. Expense with 7 gives
+/// "5007".
+/// </summary>
+public static class AccountCodeGenerator
+{
+    public static string GetPrefixForType(AccountType type) => type switch
+    {
+        AccountType.Asset => "1",
+        AccountType.Liability => "2",
+        AccountType.Equity => "3",
+        AccountType.Income => "4",
+        AccountType.Expense => "5",
+        _ => "9"
+    };
+
+    public static string GenerateCode(AccountType type, int sequence)
+    {
+        var prefix = GetPrefixForType(type);
+        // D3 pads only; sequence 1234 gives "11234", and a negative sequence yields a minus sign
+        // after the prefix.
+        return $"{prefix}{sequence:D3}";
+    }
+}
