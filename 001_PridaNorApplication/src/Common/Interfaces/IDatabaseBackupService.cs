@@ -1,10 +1,5 @@
 namespace PridaNor.Application.Common.Interfaces;
 
-/// <summary>
-/// SizeBytes is a long, so sizes above the int limit still fit.
-/// </summary>
-public record BackupInfo(string FileName, string FilePath, long SizeBytes, DateTime CreatedAt);
-
 public interface IDatabaseBackupService
 {
     Task<string> BackupAsync(string? targetPath = null, CancellationToken ct = default);

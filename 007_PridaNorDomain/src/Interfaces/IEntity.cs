@@ -1,0 +1,6 @@
+namespace PridaNor.Domain.Interfaces;
+
+public interface IEntity
+{
+    int Id { get; set; }
+}
