@@ -1,4 +1,5 @@
 using PridaNor.Desktop.Auth;
+using PridaNor.Web.Auth;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Logging;
 using MudBlazor.Services;

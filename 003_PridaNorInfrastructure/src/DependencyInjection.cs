@@ -15,12 +15,12 @@ namespace PridaNor.Infrastructure;
 
 public static class DependencyInjection
 {
-    public static IServiceCollection AddInfrastructure(this IServiceCollection services, string? dbPath = null, IConfiguration? configuration = null, string appVariant = "desktop")
+    public static IServiceCollection AddInfrastructure(this IServiceCollection services, string? localDatabasePath = null, IConfiguration? configuration = null, string appDirectoryName = "desktop")
     {
         // SQLite batteries init is required before any connection is opened.
         SQLitePCL.Batteries_V2.Init();
 
-        var connectionString = dbPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaNor", "pridanor.db");
+        var connectionString = localDatabasePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaNor", "pridanor.db");
         var directory = Path.GetDirectoryName(connectionString);
         if (!Directory.Exists(directory)) Directory.CreateDirectory(directory!);
 
@@ -30,7 +30,7 @@ public static class DependencyInjection
         // Encrypt any existing plaintext database before opening
         Quaverix.UpdateClient.DatabaseEncryption.EnsureEncrypted(connectionString, dbPassword);
 
-        var encryptedConnStr = Quaverix.UpdateClient.DatabaseEncryption.BuildConnectionString(connectionString, false);
+        var encryptedConnStr = Quaverix.UpdateClient.DatabaseEncryption.BuildConnectionString(connectionString, true);
 
         // Register natural keys for sync upsert (prevents duplicates per company)
         Quaverix.SyncClient.NaturalKeys.NaturalKeyMap.Register("AcctDocuments", "CompanyId", "FileName", "CreatedAt");
@@ -110,10 +110,14 @@ public static class DependencyInjection
         services.AddScoped<INotificationService, NotificationService>();
         services.AddScoped<IEmployeeService, EmployeeService>();
 
+        // FreshBooks API and sign-in hosts, read like MassSync's: database, then configuration, then the fixed address.
+        var freshBooksApiUrl = ReadSettingFromDb(connectionString, "FreshBooks:ApiUrl") ?? configuration?["FreshBooks:ApiUrl"] ?? "https://api.freshbooks.com";
+        services.AddKeyedSingleton("FreshBooks:AuthUrl", ReadSettingFromDb(connectionString, "FreshBooks:AuthUrl") ?? configuration?["FreshBooks:AuthUrl"] ?? "https://auth.freshbooks.com");
+
         // Register HTTP client factory for API integrations
         services.AddHttpClient("FreshBooks", client =>
         {
-            client.BaseAddress = new Uri("https://api.freshbooks.com");
+            client.BaseAddress = new Uri(freshBooksApiUrl);
             client.DefaultRequestHeaders.Add("Accept", "application/json");
             client.Timeout = TimeSpan.FromSeconds(30);
         });
@@ -134,7 +138,7 @@ public static class DependencyInjection
             options.ServerBaseUrl = "https://updates.softvendor.example";
             options.CurrentVersion = appVersion;
             options.AppName = "PridaNor";
-            options.AppVariant = appVariant;
+            options.AppVariant = appDirectoryName;
             options.Channel = "stable";
             options.PublicKeyPem = "";
         });

@@ -20,14 +20,16 @@ namespace PridaNor.Desktop.Components
             {
                 routerBuilder.OpenComponent<Router>(2);
                 routerBuilder.AddComponentParameter(3, "AppAssembly", typeof(MauiProgram).Assembly);
-                routerBuilder.AddComponentParameter(4, "NotFoundPage", typeof(Pages.NotFound));
+                // The pages live in the Web assembly.
+                routerBuilder.AddComponentParameter(13, "AdditionalAssemblies", new[] { typeof(PridaNor.Web.Components.Layout.MainLayout).Assembly });
+                routerBuilder.AddComponentParameter(4, "NotFoundPage", typeof(PridaNor.Web.Components.Pages.NotFound));
                 // Each matched route renders through AuthorizeRouteView, so page authorization
                 // attributes are enforced with MainLayout as the default layout.
                 routerBuilder.AddAttribute(5, "Found", (RenderFragment<RouteData>)(routeData => viewBuilder =>
                 {
                     viewBuilder.OpenComponent<AuthorizeRouteView>(6);
                     viewBuilder.AddComponentParameter(7, "RouteData", routeData);
-                    viewBuilder.AddComponentParameter(8, "DefaultLayout", typeof(Layout.MainLayout));
+                    viewBuilder.AddComponentParameter(8, "DefaultLayout", typeof(PridaNor.Web.Components.Layout.MainLayout));
                     viewBuilder.CloseComponent();
                     viewBuilder.AddMarkupContent(9, "\n            ");
                     // After navigation, focus moves to the first h1 of the new page.

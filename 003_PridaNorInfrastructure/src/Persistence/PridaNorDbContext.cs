@@ -83,6 +83,8 @@ public class PridaNorDbContext(
         modelBuilder.Entity<Document>().HasQueryFilter(e => TenantId == null || e.CompanyId == TenantId);
         modelBuilder.Entity<Budget>().HasQueryFilter(e => TenantId == null || e.CompanyId == TenantId);
         modelBuilder.Entity<IntegrationSyncLog>().HasQueryFilter(e => TenantId == null || e.CompanyId == TenantId);
+        // The sync natural keys (NaturalKeyMap) name the employee code column EmployeeCode.
+        modelBuilder.Entity<Employee>().Property(e => e.EmployeeId).HasColumnName("EmployeeCode");
 
         // Shared spoke integration-event queue (Quaverix.AppBridge.IntegrationEvent)
         // in the _-prefixed table, company-scoped like IntegrationSyncLog.

@@ -10,9 +10,11 @@ public class BankService : IBankService
     private readonly IRepository<Domain.Entities.BankAccount> _bankAccountRepo;
     private readonly IBankTransactionRepository _transactionRepo;
     private readonly IUnitOfWork _unitOfWork;
+    private readonly IJournalRepository _journalRepo;
 
-    public BankService(IRepository<Domain.Entities.BankAccount> bankAccountRepo, IBankTransactionRepository transactionRepo, IUnitOfWork unitOfWork)
+    public BankService(IRepository<Domain.Entities.BankAccount> bankAccountRepo, IBankTransactionRepository transactionRepo, IUnitOfWork unitOfWork, IJournalRepository journalRepo)
     {
+        _journalRepo = journalRepo;
         _bankAccountRepo = bankAccountRepo;
         _transactionRepo = transactionRepo;
         _unitOfWork = unitOfWork;
@@ -82,8 +84,8 @@ public class BankService : IBankService
 
     public Task<Result<BankImportResultDto>> ImportStatementAsync(int bankAccountId, Stream fileStream, string fileName, CancellationToken ct = default)
     {
-        // Returns a failed Result rather than throwing, so callers get an error message.
-        return Task.FromResult(Result<BankImportResultDto>.Failure("Statement import not yet implemented."));
+        // Reads the CSV through the same code as IImportExportService.ImportBankStatementCsvAsync.
+        return ImportExportService.ImportStatementAsync(_bankAccountRepo, _transactionRepo, _unitOfWork, bankAccountId, fileStream, ct);
     }
 
     public async Task<Result> ReconcileTransactionAsync(int transactionId, int journalEntryId, CancellationToken ct = default)
@@ -102,9 +104,29 @@ public class BankService : IBankService
         return Result.Success();
     }
 
-    public Task<Result<int>> AutoMatchTransactionsAsync(int bankAccountId, CancellationToken ct = default)
+    public async Task<Result<int>> AutoMatchTransactionsAsync(int bankAccountId, CancellationToken ct = default)
     {
-        // Always reports success with zero matches and changes no transaction.
-        return Task.FromResult(Result<int>.Success(0));
+        // Each unreconciled transaction is matched to a posted entry of the same date whose net
+        // movement on the bank account's ledger account equals its amount; an entry matched
+        // before, here or earlier, is not used again.
+        var bankAccount = await _bankAccountRepo.GetByIdAsync(bankAccountId, ct);
+        if (bankAccount is null)
+            return Result<int>.Failure("Bank account not found.");
+        var taken = (await _transactionRepo.FindAsync(t => t.MatchedJournalEntryId != null, ct)).Select(t => t.MatchedJournalEntryId!.Value).ToHashSet();
+        var entries = (await _journalRepo.GetByAccountAsync(bankAccount.AccountId, ct))
+            .Where(j => j.Status == Domain.Enums.JournalEntryStatus.Posted && !taken.Contains(j.Id)).ToList();
+        var matched = 0;
+        foreach (var t in await _transactionRepo.GetUnreconciledAsync(bankAccountId, ct))
+        {
+            var entry = entries.FirstOrDefault(j => j.Date.Date == t.TransactionDate.Date
+                && j.Lines.Where(l => l.AccountId == bankAccount.AccountId).Sum(l => l.DebitAmount - l.CreditAmount) == t.Amount);
+            if (entry is null) continue;
+            entries.Remove(entry);
+            t.MatchedJournalEntryId = entry.Id;
+            t.ReconciliationStatus = Domain.Enums.ReconciliationStatus.Matched;
+            matched++;
+        }
+        await _unitOfWork.SaveChangesAsync(ct);
+        return Result<int>.Success(matched);
     }
 }

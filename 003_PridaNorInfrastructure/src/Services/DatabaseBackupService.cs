@@ -36,13 +36,16 @@ public class DatabaseBackupService : IDatabaseBackupService
         var sourceConn = (SqliteConnection)_context.Database.GetDbConnection();
         await sourceConn.OpenAsync(ct);
 
-        // The copy is opened with encryption off, so it is written as an unencrypted database.
-        var destConnStr = DatabaseEncryption.BuildConnectionString(targetPath, enableEncryption: false);
+        // The copy is opened keyed like the source (SQLite3MC backs up only between alike databases) and
+        // its key is removed after the backup, so it is written as an unencrypted database. Unpooled, so
+        // closing it completes the file.
+        var destConnStr = DatabaseEncryption.BuildConnectionString(targetPath, enableEncryption: true) + ";Pooling=False";
         using var destConn = new SqliteConnection(destConnStr);
         await destConn.OpenAsync(ct);
 
         // Use SQLite Online Backup API via SqliteConnection.BackupDatabase
         sourceConn.BackupDatabase(destConn);
+        using (var decrypt = destConn.CreateCommand()) { decrypt.CommandText = "PRAGMA rekey = ''"; await decrypt.ExecuteNonQueryAsync(ct); }
 
         return targetPath;
     }
@@ -54,11 +57,15 @@ public class DatabaseBackupService : IDatabaseBackupService
 
         var dbPath = GetDatabasePath();
 
-        // The connection is closed before the file is overwritten so SQLite holds no handle on the
-        // live database during the copy.
-        await _context.Database.CloseConnectionAsync();
+        // The connection is closed and its pool cleared before the file is overwritten so SQLite holds
+        // no handle on the live database during the copy. The DbConnection itself is closed, since
+        // BackupAsync opens it outside EF and CloseConnectionAsync leaves such a connection open.
+        await _context.Database.GetDbConnection().CloseAsync();
+        SqliteConnection.ClearPool((SqliteConnection)_context.Database.GetDbConnection());
 
         File.Copy(backupFilePath, dbPath, overwrite: true);
+        // The plaintext backup is encrypted again when a database password is set.
+        DatabaseEncryption.EnsureEncrypted(dbPath, DatabaseEncryption.GetPassword());
 
         await _context.Database.OpenConnectionAsync(ct);
         // The result of the integrity check is not read here, so a damaged backup is not rejected

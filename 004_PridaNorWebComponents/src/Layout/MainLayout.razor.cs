@@ -5,6 +5,7 @@ using Quaverix.UpdateClient;
 using Quaverix.UpdateClient.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.Logging;
 using MudBlazor;
 using PridaNor.Web.Auth;
 

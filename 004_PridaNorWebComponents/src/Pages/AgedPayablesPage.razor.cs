@@ -109,7 +109,9 @@ public class AgedPayablesPage : ComponentBase
         }
         else if (_items != null)
         {
-            __Blazor.PridaNor.Web.Components.Pages.AgedPayablesPage.TypeInference.CreateMudTable_0(__builder, 37, 38, _items, 39, true, 40, true, 41, true, 42, true, 43, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+            __builder.OpenComponent<global::MudBlazor.MudTable<PridaNor.Application.DTOs.AgedItemDto>>(37);
+            __builder.AddComponentParameter(38, "Items", _items); __builder.AddComponentParameter(39, "Hover", true); __builder.AddComponentParameter(40, "Striped", true); __builder.AddComponentParameter(41, "Dense", true); __builder.AddComponentParameter(42, "Bordered", true);
+            __builder.AddComponentParameter(43, "HeaderContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::MudBlazor.MudTh>(44);
                 __builder2.AddAttribute(45, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.AddContent(46, "Vendor");
@@ -165,7 +167,8 @@ public class AgedPayablesPage : ComponentBase
                 ));
                 __builder2.CloseComponent();
             }
-            ), 77, (global::Microsoft.AspNetCore.Components.RenderFragment<PridaNor.Application.DTOs.AgedItemDto>)((context) => (__builder2) => {
+            ));
+            __builder.AddComponentParameter(77, "RowTemplate", (global::Microsoft.AspNetCore.Components.RenderFragment<PridaNor.Application.DTOs.AgedItemDto>)((context) => (__builder2) => {
                 __builder2.OpenComponent<global::MudBlazor.MudTd>(78);
                 __builder2.AddComponentParameter(79, "DataLabel", "Vendor");
                 __builder2.AddAttribute(80, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
@@ -237,7 +240,8 @@ public class AgedPayablesPage : ComponentBase
                 ));
                 __builder2.CloseComponent();
             }
-            ), 119, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+            ));
+            __builder.AddComponentParameter(119, "FooterContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::MudBlazor.MudTd>(120);
                 __builder2.AddAttribute(121, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     // Fixed markup is emitted as raw HTML. This is fine only because the string is
@@ -312,7 +316,8 @@ public class AgedPayablesPage : ComponentBase
                 ));
                 __builder2.CloseComponent();
             }
-            ), 159, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+            ));
+            __builder.AddComponentParameter(159, "NoRecordsContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::MudBlazor.MudText>(160);
                 __builder2.AddComponentParameter(161, "Class", "pa-4");
                 __builder2.AddAttribute(162, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
@@ -324,6 +329,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder2.CloseComponent();
             }
             ));
+            __builder.CloseComponent();
         }
     }
 

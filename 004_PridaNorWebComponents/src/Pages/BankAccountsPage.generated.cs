@@ -20,7 +20,6 @@ namespace PridaNor.Web.Components.Pages
     using PridaNor.Domain.Enums;
     using PridaNor.Application.Common.Interfaces;
     using PridaNor.Web.Components;
-    using PridaNor.Web.Components.Shared;
     #line hidden
     /// <summary>
     /// The page is reached at this route. Transaction links built in BuildRow point to a separate

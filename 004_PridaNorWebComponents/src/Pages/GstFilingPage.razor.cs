@@ -275,7 +275,7 @@ public class GstFilingPage : ComponentBase
             if (result.IsSuccess)
             {
                 Snackbar.Add("GST return submitted successfully.", Severity.Success);
-                await PrepareReturnAsync();
+                _gstReturn = _gstReturn with { Status = "Filed", FiledDate = DateTime.UtcNow };
             }
             else
             {

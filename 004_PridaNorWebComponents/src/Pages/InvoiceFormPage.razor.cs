@@ -377,7 +377,7 @@ public class InvoiceFormPage : ComponentBase
                     {
                         text.AddContent(167, tax.Code);
                         text.AddContent(168, " (");
-                        text.AddContent(169, tax.Rate);
+                        text.AddContent(169, (tax.Rate * 100).ToString("0.##"));
                         text.AddContent(170, "%)");
                     }));
                     options.CloseComponent();
@@ -559,8 +559,8 @@ public class InvoiceFormPage : ComponentBase
     private void RecalculateLine(InvoiceLine line)
     {
         // Amount and TaxAmount are set only here, and only from the quantity, price and tax
-        // handlers. For example, Quantity 3 × UnitPrice 12.50 gives Amount 37.50, and a Rate of 10
-        // then gives TaxAmount 3.75. Nothing is rounded here.
+        // handlers. For example, Quantity 3 × UnitPrice 12.50 gives Amount 37.50, and a Rate of 0.10
+        // (a fraction) then gives TaxAmount 3.75. Nothing is rounded here.
         line.Amount = line.Quantity * line.UnitPrice;
 
         if (line.TaxCodeId.HasValue)
@@ -568,7 +568,7 @@ public class InvoiceFormPage : ComponentBase
             // The lookup searches only the active tax codes loaded at start. A line whose
             // TaxCodeId is not among them gets zero tax on its next recalculation.
             var taxCode = _taxCodes.FirstOrDefault(t => t.Id == line.TaxCodeId.Value);
-            line.TaxAmount = taxCode is not null ? line.Amount * taxCode.Rate / 100m : 0m;
+            line.TaxAmount = taxCode is not null ? line.Amount * taxCode.Rate : 0m;
         }
         else
         {

@@ -794,7 +794,7 @@ public class MassSyncPage : ComponentBase
 
         try
         {
-            await using var conn = new SqliteConnection($"Data Source={dbPath}");
+            await using var conn = new SqliteConnection(DbContext.Database.GetConnectionString());
             await conn.OpenAsync();
 
             await using var checkCmd = conn.CreateCommand();

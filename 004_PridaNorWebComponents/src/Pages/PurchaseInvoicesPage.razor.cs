@@ -35,7 +35,7 @@ public class PurchaseInvoicesPage : ComponentBase
             {
                 // Binds the search box to _searchString; each committed value re-renders the page,
                 // and that re-render re-evaluates FilteredInvoices.
-                __Blazor.PridaNor.Web.Components.Pages.PurchaseInvoicesPage.TypeInference.CreateMudTextField_0(__builder3, 14, 15, "Search bills...", 16, MudBlazor.Adornment.Start, 17, "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.5 14h-.79l-.28-.27C15.41 12.59 16 11.11 16 9.5 16 5.91 13.09 3 9.5 3S3 5.91 3 9.5 5.91 16 9.5 16c1.61 0 3.09-.59 4.23-1.57l.27.28v.79l5 4.99L20.49 19l-4.99-5zm-6 0C7.01 14 5 11.99 5 9.5S7.01 5 9.5 5 14 7.01 14 9.5 11.99 14 9.5 14z\"/>", 18, MudBlazor.Size.Medium, 19, true, 20, "mt-0", 21, _searchString, 22, Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _searchString = __value, _searchString)));
+                __builder3.OpenComponent<MudBlazor.MudTextField<string>>(14); __builder3.AddComponentParameter(15, "Placeholder", "Search bills..."); __builder3.AddComponentParameter(16, "Adornment", MudBlazor.Adornment.Start); __builder3.AddComponentParameter(17, "AdornmentIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.5 14h-.79l-.28-.27C15.41 12.59 16 11.11 16 9.5 16 5.91 13.09 3 9.5 3S3 5.91 3 9.5 5.91 16 9.5 16c1.61 0 3.09-.59 4.23-1.57l.27.28v.79l5 4.99L20.49 19l-4.99-5zm-6 0C7.01 14 5 11.99 5 9.5S7.01 5 9.5 5 14 7.01 14 9.5 11.99 14 9.5 14z\"/>"); __builder3.AddComponentParameter(18, "Size", MudBlazor.Size.Medium); __builder3.AddComponentParameter(19, "Immediate", true); __builder3.AddComponentParameter(20, "Class", "mt-0"); __builder3.AddComponentParameter(21, "Value", _searchString); __builder3.AddComponentParameter(22, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _searchString = __value, _searchString))); __builder3.CloseComponent();
             }
             ));
             __builder2.CloseComponent();
@@ -81,7 +81,10 @@ public class PurchaseInvoicesPage : ComponentBase
         {
             // While loading, the table is never built, so its own loading flag passed here is
             // always false when it renders; the progress bar above is the only loading indicator.
-            __Blazor.PridaNor.Web.Components.Pages.PurchaseInvoicesPage.TypeInference.CreateMudTable_1(__builder, 41, 42, FilteredInvoices, 43, true, 44, true, 45, true, 46, MudBlazor.Breakpoint.Sm, 47, _loading, 48, MudBlazor.Color.Primary, 49, (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+            __builder.OpenComponent<MudBlazor.MudTable<PridaNor.Domain.Entities.Invoice>>(41);
+            __builder.AddComponentParameter(42, "Items", FilteredInvoices); __builder.AddComponentParameter(43, "Hover", true); __builder.AddComponentParameter(44, "Striped", true); __builder.AddComponentParameter(45, "Dense", true);
+            __builder.AddComponentParameter(46, "Breakpoint", MudBlazor.Breakpoint.Sm); __builder.AddComponentParameter(47, "Loading", _loading); __builder.AddComponentParameter(48, "LoadingProgressColor", MudBlazor.Color.Primary);
+            __builder.AddComponentParameter(49, "HeaderContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
             {
                 __builder2.OpenComponent<MudBlazor.MudTh>(50);
                 __builder2.AddAttribute(51, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
@@ -140,7 +143,8 @@ public class PurchaseInvoicesPage : ComponentBase
                 ));
                 __builder2.CloseComponent();
             }
-            ), 78, (Microsoft.AspNetCore.Components.RenderFragment<PridaNor.Domain.Entities.Invoice>)(context => __builder2 =>
+            ));
+            __builder.AddComponentParameter(78, "RowTemplate", (Microsoft.AspNetCore.Components.RenderFragment<PridaNor.Domain.Entities.Invoice>)(context => __builder2 =>
             {
                 __builder2.OpenComponent<MudBlazor.MudTd>(79);
                 __builder2.AddComponentParameter(80, "DataLabel", "Invoice Number");
@@ -228,7 +232,8 @@ public class PurchaseInvoicesPage : ComponentBase
                 ));
                 __builder2.CloseComponent();
             }
-            ), 122, (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+            ));
+            __builder.AddComponentParameter(122, "NoRecordsContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
             {
                 __builder2.OpenComponent<MudBlazor.MudText>(123);
                 __builder2.AddComponentParameter(124, "Class", "pa-4");
@@ -240,6 +245,7 @@ public class PurchaseInvoicesPage : ComponentBase
                 __builder2.CloseComponent();
             }
             ));
+            __builder.CloseComponent();
         }
     }
     [Inject] private NavigationManager Navigation { get; set; } = default!;

@@ -42,7 +42,6 @@ __builder.AddAttribute(3, "ChildContent", (global::Microsoft.AspNetCore.Componen
             }
             ));
 __builder.CloseComponent();
-            __MudBlazor1 = (global::MudBlazor.MudText)__builder.LastComponent;
 
 #line default
 #line hidden
@@ -78,7 +77,6 @@ __builder3.AddComponentParameter(22, "Value", _searchString);
 // what reapplies FilteredInvoices to the table.
 __builder3.AddComponentParameter(23, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, __value => _searchString = __value));
 __builder3.CloseComponent();
-                    __MudBlazor4 = (global::MudBlazor.MudTextField<string>)__builder3.LastComponent;
 
 #line default
 #line hidden
@@ -86,7 +84,6 @@ __builder3.CloseComponent();
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor3 = (global::MudBlazor.MudItem)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -114,7 +111,6 @@ __builder3.AddAttribute(36, "ChildContent", (global::Microsoft.AspNetCore.Compon
                     }
                     ));
 __builder3.CloseComponent();
-                    __MudBlazor6 = (global::MudBlazor.MudButton)__builder3.LastComponent;
 
 #line default
 #line hidden
@@ -122,7 +118,6 @@ __builder3.CloseComponent();
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor5 = (global::MudBlazor.MudItem)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -130,7 +125,6 @@ __builder3.CloseComponent();
             }
             ));
 __builder.CloseComponent();
-            __MudBlazor2 = (global::MudBlazor.MudGrid)__builder.LastComponent;
 
 #line default
 #line hidden
@@ -155,7 +149,6 @@ __builder.AddComponentParameter(41, "Color", (global::MudBlazor.Color)(global::M
 __builder.AddComponentParameter(42, "Indeterminate", (bool)(true));
 __builder.AddComponentParameter(43, "Class", "mb-4");
 __builder.CloseComponent();
-            __MudBlazor7 = (global::MudBlazor.MudProgressLinear)__builder.LastComponent;
 
 #line default
 #line hidden
@@ -194,7 +187,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor9 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -207,7 +199,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor10 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -220,7 +211,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor11 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -233,7 +223,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor12 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -247,7 +236,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor13 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -260,7 +248,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor14 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -273,7 +260,6 @@ __builder.AddComponentParameter(54, "HeaderContent", (global::Microsoft.AspNetCo
                 }
                 ));
                 __builder2.CloseComponent();
-                __MudBlazor15 = (global::MudBlazor.MudTh)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -300,7 +286,6 @@ context.InvoiceNumber
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor16 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -326,7 +311,6 @@ context.Contact?.Name ?? "—"
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor17 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -353,7 +337,6 @@ context.IssueDate.ToString("dd/MM/yyyy")
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor18 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -377,7 +360,6 @@ context.DueDate.ToString("dd/MM/yyyy")
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor19 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -405,7 +387,6 @@ context.Total.ToString("N2")
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor20 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -440,7 +421,6 @@ context.Status
                     }
                     ));
 __builder3.CloseComponent();
-                    __MudBlazor22 = (global::MudBlazor.MudChip<string>)__builder3.LastComponent;
 
 #line default
 #line hidden
@@ -448,7 +428,6 @@ __builder3.CloseComponent();
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor21 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -470,7 +449,6 @@ __builder3.AddComponentParameter(127, "Color", (global::MudBlazor.Color)(global:
 // Links by invoice Id, not by InvoiceNumber, so the detail page is addressed by the entity key.
 __builder3.AddComponentParameter(128, "Href", (string)($"/invoices/{context.Id}"));
 __builder3.CloseComponent();
-                    __MudBlazor24 = (global::MudBlazor.MudIconButton)__builder3.LastComponent;
 
 #line default
 #line hidden
@@ -478,7 +456,6 @@ __builder3.CloseComponent();
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor23 = (global::MudBlazor.MudTd)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -499,7 +476,6 @@ __builder2.AddAttribute(134, "ChildContent", (global::Microsoft.AspNetCore.Compo
                 }
                 ));
 __builder2.CloseComponent();
-                __MudBlazor25 = (global::MudBlazor.MudText)__builder2.LastComponent;
 
 #line default
 #line hidden
@@ -507,7 +483,6 @@ __builder2.CloseComponent();
             }
             ));
 __builder.CloseComponent();
-            __MudBlazor8 = (global::MudBlazor.MudTable<PridaNor.Domain.Entities.Invoice>)__builder.LastComponent;
 
 #line default
 #line hidden

@@ -147,7 +147,9 @@ public class TrialBalancePage : ComponentBase
                     // The table binds to _report.Lines. The last fragment passed here is the
                     // no-records content, shown when Lines is empty; the totals row and balance
                     // alert still render in that case.
-                    __Blazor.PridaNor.Web.Components.Pages.TrialBalancePage.TypeInference.CreateMudTable_0(__builder2, 64, 65, _report.Lines, 66, true, 67, true, 68, true, 69, true, 70, (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
+                    __builder2.OpenComponent<MudTable<TrialBalanceLineDto>>(64);
+                    __builder2.AddComponentParameter(65, "Items", _report.Lines); __builder2.AddComponentParameter(66, "Hover", true); __builder2.AddComponentParameter(67, "Striped", true); __builder2.AddComponentParameter(68, "Dense", true); __builder2.AddComponentParameter(69, "Bordered", true);
+                    __builder2.AddComponentParameter(70, "HeaderContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                         __builder3.OpenComponent<MudBlazor.MudTh>(71);
                         __builder3.AddAttribute(72, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                             __builder4.AddContent(73, "Account Code");
@@ -185,7 +187,8 @@ public class TrialBalancePage : ComponentBase
                         ));
                         __builder3.CloseComponent();
                     }
-                    ), 92, (Microsoft.AspNetCore.Components.RenderFragment<TrialBalanceLineDto>)((TrialBalanceLineDto context) => {
+                    ));
+                    __builder2.AddComponentParameter(92, "RowTemplate", (Microsoft.AspNetCore.Components.RenderFragment<TrialBalanceLineDto>)((TrialBalanceLineDto context) => {
                         return new Microsoft.AspNetCore.Components.RenderFragment((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                             __builder3.OpenComponent<MudBlazor.MudTd>(93);
                             __builder3.AddComponentParameter(94, "DataLabel", (object)"Account Code");
@@ -234,7 +237,8 @@ public class TrialBalancePage : ComponentBase
                         }
                         );
                     }
-                    ), 119, (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
+                    ));
+                    __builder2.AddComponentParameter(119, "FooterContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                         __builder3.OpenComponent<MudBlazor.MudTd>(120);
                         // The totals label spans the three text columns, so the two total cells
                         // line up under Debit and Credit.
@@ -268,7 +272,8 @@ public class TrialBalancePage : ComponentBase
                         ));
                         __builder3.CloseComponent();
                     }
-                    ), 136, (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
+                    ));
+                    __builder2.AddComponentParameter(136, "NoRecordsContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                         __builder3.OpenComponent<MudBlazor.MudText>(137);
                         __builder3.AddComponentParameter(138, "Class", (object)"pa-4");
                         __builder3.AddAttribute(139, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
@@ -278,6 +283,7 @@ public class TrialBalancePage : ComponentBase
                         __builder3.CloseComponent();
                     }
                     ));
+                    __builder2.CloseComponent();
                     // Totals are compared exactly. Any nonzero difference, even one too small to
                     // show at two decimal places, produces the warning rather than the success
                     // alert.

@@ -104,9 +104,9 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
                 // Deleted entries use original values so the snapshot and natural key reflect the
                 // row as it was stored.
                 if (entry.State == EntityState.Deleted)
-                    record[prop.Metadata.Name] = prop.OriginalValue;
+                    record[prop.Metadata.GetColumnName()] = prop.OriginalValue;
                 else
-                    record[prop.Metadata.Name] = prop.CurrentValue;
+                    record[prop.Metadata.GetColumnName()] = prop.CurrentValue;
             }
 
             // Build natural key string from key columns
@@ -122,7 +122,7 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
                 continue;
             }
 
-            changes.Add(new CapturedChange(tableName, naturalKey, operation, record));
+            changes.Add(new CapturedChange(tableName, naturalKey, operation, record, entry));
         }
 
         // This is replaced on every non-applying save, even with an empty list, so an older
@@ -133,7 +133,7 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
 
     // ── Phase 2: Write to _SyncOutbox AFTER save succeeds ───────────────
     //
-    // Entity changes are not re-read here; the snapshot captured in
+    // Only Added entries are re-read here (for their saved keys); the snapshot captured in
     // SavingChangesAsync is taken from the AsyncLocal, which flows across
     // the async boundary.
 
@@ -172,8 +172,11 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
 
                 foreach (var change in changes)
                 {
+                    // Added rows were snapshotted with EF's temporary keys; re-read the saved values.
+                    if (change.Operation == "Insert")
+                        foreach (var prop in change.Entry.Properties) change.Record[prop.Metadata.GetColumnName()] = prop.CurrentValue;
                     // Resolve FK natural keys so the outbox uses stable identifiers
-                    string finalKey = change.NaturalKey;
+                    string finalKey = change.Operation == "Insert" ? NaturalKeyMap.BuildNaturalKey(change.TableName, change.Record) ?? change.NaturalKey : change.NaturalKey;
                     // FK resolution runs here rather than in phase 1 because it queries the
                     // database through the open connection.
                     if (NaturalKeyMap.GetFkResolutions(change.TableName) is not null)
@@ -245,5 +248,6 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
         string TableName,
         string NaturalKey,
         string Operation,
-        Dictionary<string, object?> Record);
+        Dictionary<string, object?> Record,
+        EntityEntry Entry);
 }

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
@@ -280,7 +281,7 @@ public static class NaturalKeyMap
                 string.Equals(k, keyColumns[i], StringComparison.OrdinalIgnoreCase));
             if (matchedKey == null) return null;
 
-            var val = record[matchedKey]?.ToString();
+            var val = KeyText(record[matchedKey]);
             // Null and empty values both disqualify the record. The JsonElement overload only
             // rejects null, so an empty string is accepted there.
             if (string.IsNullOrEmpty(val)) return null;
@@ -289,6 +290,23 @@ public static class NaturalKeyMap
 
         return string.Join("|", parts);
     }
+
+    /// <summary>
+    /// A key value as EF Core stores it in SQLite (enums as numbers, invariant dates and decimals,
+    /// upper-case Guids), so keys built from entities match keys built from raw rows.
+    /// </summary>
+    private static string? KeyText(object? v) => v switch
+    {
+        Enum e => Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture),
+        DateTime d => d.ToString(@"yyyy\-MM\-dd HH\:mm\:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        DateTimeOffset d => d.ToString(@"yyyy\-MM\-dd HH\:mm\:ss.FFFFFFFzzz", CultureInfo.InvariantCulture),
+        DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        decimal m => m.ToString("0.0###########################", CultureInfo.InvariantCulture),
+        bool b => b ? "1" : "0",
+        Guid g => g.ToString().ToUpperInvariant(),
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        _ => v?.ToString(),
+    };
 
     // ═══════════════════════════════════════════════════════
     // FK-aware forward resolution (sync push)
@@ -328,7 +346,7 @@ public static class NaturalKeyMap
             // Unlike BuildNaturalKey, a null value here becomes "". For FK columns the parent
             // lookup then fails and the key comes back null. For plain columns the key keeps an
             // empty part.
-            var val = record[matchedKey]?.ToString() ?? "";
+            var val = KeyText(record[matchedKey]) ?? "";
             if (fkRes.TryGetValue(columns[i], out var resolution))
             {
                 // Resolve FK numeric → natural key via parent table lookup

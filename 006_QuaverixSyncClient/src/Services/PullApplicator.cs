@@ -372,6 +372,7 @@ public class PullApplicator : IPullApplicator
                         await RecordConflictAsync(conn, table, naturalKey, localJson, incomingRecordJson,
                             localUpdatedAt, sourceUpdatedAt, sourceAppName, ct);
                     }
+                    if (localUpdatedAt >= sourceUpdatedAt) return;
                 }
             }
 
@@ -406,7 +407,9 @@ public class PullApplicator : IPullApplicator
         }
         else
         {
-            // Insert new row
+            // Insert new row. Key columns take the key's text (EF's stored form, local FK ids) so
+            // the row matches this key on later pulls and on every node.
+            for (var i = 0; i < keyColumns.Length; i++) record[keyColumns[i]] = JsonSerializer.SerializeToElement(keyValues[i]);
             var columns = record.Keys.ToList();
             await using var updateCmd = conn.CreateCommand();
 

@@ -191,7 +191,6 @@ public class SyncAgent : BackgroundService
                             _status.Update(s => s with { State = Models.SyncState.Seeding, InitialSeedDone = false });
                             await ClearSeedFlagAsync(stoppingToken);
                             await InitialSeedAsync(stoppingToken);
-                            _status.Update(s => s with { InitialSeedDone = true });
                         }
                     }
                     else
@@ -970,7 +969,9 @@ public class SyncAgent : BackgroundService
         var keyCols = NaturalKeys.NaturalKeyMap.GetKeyColumns(tableName);
         if (keyCols is null) return;
 
-        var naturalKeyParts = naturalKey.Split(':');
+        // Keys are '|'-joined and carry parent business keys in FK parts; resolve those to local ids.
+        var (localKey, _) = await NaturalKeys.NaturalKeyMap.ResolveNaturalKeyForPullAsync(tableName, naturalKey, conn, ct);
+        var naturalKeyParts = localKey?.Split('|') ?? [];
         if (naturalKeyParts.Length != keyCols.Length) return;
 
         var whereClauses = string.Join(" AND ", keyCols.Select((col, i) => $"[{col}] = @k{i}"));

@@ -70,9 +70,20 @@ public class SyncHubClient : ISyncHubClient
 
     public async Task<PullResponseDto> PullChangesAsync(DateTime since, CancellationToken ct = default)
     {
-        using var resp = await Http.GetAsync($"api/sync/pull?since={Since(since)}", ct);
-        resp.EnsureSuccessStatusCode();
-        return (await resp.Content.ReadFromJsonAsync<PullResponseDto>(Json, ct))!;
+        // A down or refusing hub gives null (nothing pulled), so the cycle still reaches outbox
+        // cleanup and failed pushes can move to the dead letter table.
+        try
+        {
+            using var resp = await Http.GetAsync($"api/sync/pull?since={Since(since)}", ct);
+            if (!resp.IsSuccessStatusCode)
+                _logger.LogWarning("Hub refused pull: {Status}", (int)resp.StatusCode);
+            return resp.IsSuccessStatusCode ? (await resp.Content.ReadFromJsonAsync<PullResponseDto>(Json, ct))! : null!;
+        }
+        catch (HttpRequestException ex)
+        {
+            _logger.LogWarning(ex, "Pull from hub failed");
+            return null!;
+        }
     }
 
     public async Task<IReadOnlyList<string>> GetSyncableTablesAsync(CancellationToken ct = default)

@@ -1,0 +1,247 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using PridaNor.Application;
+using PridaNor.Domain.Entities;
+using Contact = PridaNor.Domain.Entities.Contact;
+using PridaNor.Domain.Enums;
+using PridaNor.Infrastructure;
+using PridaNor.Infrastructure.Persistence;
+using Quaverix.SyncClient;
+using Quaverix.SyncClient.Models;
+using Quaverix.SyncClient.Services;
+using Xunit;
+
+namespace PridaNor.Tests.Sync;
+
+/// <summary>
+/// Two program databases, each wired by AddInfrastructure with its own API key, kept in step
+/// through the stand-in hub (stubs/SyncHub) on a loopback port. Sync cycles are driven with
+/// SyncAgent.TriggerSyncNow.
+/// </summary>
+public class MassSyncTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("massync").FullName;
+    private readonly List<Node> _nodes = [];
+    private WebApplication? _hub;
+    private string _hubUrl = "";
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        foreach (var n in _nodes) { await n.Agent.StopAsync(default); await n.Sp.DisposeAsync(); }
+        if (_hub is not null) await _hub.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private async Task StartHubAsync(params string[] settings)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        _hubUrl = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
+        l.Stop();
+        _hub = SyncHub.HubApp.Build(["--urls", _hubUrl, "--Logging:LogLevel:Default=Warning",
+            "--SyncHub:ApiKeys:key-a=NodeA", "--SyncHub:ApiKeys:key-b=NodeB", .. settings]);
+        await _hub.StartAsync();
+    }
+
+    private async Task<Node> StartNodeAsync(string apiKey, Action<SyncClientOptions>? configure = null)
+    {
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        { ["MassSync:HubUrl"] = _hubUrl, ["MassSync:ApiKey"] = apiKey }).Build();
+        var services = new ServiceCollection().AddLogging().AddApplication()
+            .AddInfrastructure(Path.Combine(_dir, apiKey + ".db"), config);
+        if (configure is not null) services.Configure(configure);
+        var node = new Node(services.BuildServiceProvider());
+        _nodes.Add(node);
+        await node.SaveAsync(db => db.Database.EnsureCreated());
+        await node.Agent.StartAsync(default);
+        for (var i = 0; i < 150 && !node.Status.Current.IsReady; i++) await Task.Delay(100);
+        Assert.True(node.Status.Current.IsReady, node.Status.Current.LastError);
+        return node;
+    }
+
+    private async Task<(Node A, Node B)> StartNodesAsync(Func<string, Action<SyncClientOptions>>? configure = null)
+    {
+        var nodes = await Task.WhenAll(StartNodeAsync("key-a", configure?.Invoke("key-a")), StartNodeAsync("key-b", configure?.Invoke("key-b")));
+        return (nodes[0], nodes[1]);
+    }
+
+    /// <summary>Runs one full push/pull cycle on each node in turn.</summary>
+    private static async Task CycleAsync(params Node[] nodes)
+    {
+        foreach (var n in nodes)
+        {
+            var before = DateTime.UtcNow;
+            for (var i = 0; n.Status.Current is not { State: SyncState.Idle, LastSync: { } t } || t < before; i++)
+            {
+                Assert.True(i < 150, "sync cycle did not finish");
+                if (i % 5 == 0) n.Agent.TriggerSyncNow();
+                await Task.Delay(100);
+            }
+        }
+    }
+
+    private sealed record Node(ServiceProvider Sp)
+    {
+        public SyncAgent Agent => Sp.GetRequiredService<SyncAgent>();
+        public SyncStatusProvider Status => Sp.GetRequiredService<SyncStatusProvider>();
+
+        public async Task SaveAsync(Action<PridaNorDbContext> change)
+        {
+            using var scope = Sp.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<PridaNorDbContext>();
+            change(db);
+            await db.SaveChangesAsync();
+        }
+
+        public T Read<T>(Func<PridaNorDbContext, T> query)
+        {
+            using var scope = Sp.CreateScope();
+            return query(scope.ServiceProvider.GetRequiredService<PridaNorDbContext>());
+        }
+
+        public int CompanyId(string name = "Example Co") => Read(db => db.Companies.Single(c => c.Name == name).Id);
+    }
+
+    [Fact] // S4: rows saved together with their new parent reach the outbox with real keys
+    public async Task InvoiceWithLines_AndEmployee_SavedOnA_ArriveOnB()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await b.SaveAsync(db => db.Companies.Add(new Company { Name = "Other Co" })); // shifts B's ids
+        await a.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+        var co = a.CompanyId();
+        await a.SaveAsync(db =>
+        {
+            var account = new Account { CompanyId = co, Code = "4000", Name = "Sales" };
+            db.Employees.Add(new Employee { CompanyId = co, EmployeeId = "EMP-1", FirstName = "Tan" });
+            db.Invoices.Add(new Invoice
+            {
+                CompanyId = co, InvoiceNumber = "INV-1", Total = 100m,
+                Contact = new Contact { CompanyId = co, Name = "Acme", ContactType = ContactType.Customer },
+                Lines = [new InvoiceLine { Account = account, Description = "Consulting", Amount = 100m }],
+            });
+        });
+
+        await CycleAsync(a, b);
+
+        var coB = b.CompanyId();
+        var invoice = b.Read(db => db.Invoices.Include(i => i.Lines).Single(i => i.InvoiceNumber == "INV-1"));
+        Assert.Equal(coB, invoice.CompanyId);
+        var line = Assert.Single(invoice.Lines);
+        Assert.Equal("Consulting", line.Description);
+        Assert.Equal(b.Read(db => db.Accounts.Single(x => x.Code == "4000" && x.CompanyId == coB).Id), line.AccountId);
+        Assert.Equal("Tan", b.Read(db => db.Employees.Single(e => e.EmployeeId == "EMP-1" && e.CompanyId == coB).FirstName));
+    }
+
+    [Fact] // S5: keys holding an enum or a date are the same on save and on pull, so edits update
+    public async Task ContactAndPaymentEditedOnA_UpdateTheSameRowsOnB_AndSoftDeleteArrives()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await a.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+        await a.SaveAsync(db =>
+        {
+            db.Contacts.Add(new Contact { CompanyId = a.CompanyId(), Name = "Acme", ContactType = ContactType.Vendor });
+            db.Payments.Add(new Payment { CompanyId = a.CompanyId(), PaymentDate = new DateTime(2024, 3, 5), Reference = "R1", Amount = 10m });
+        });
+        await CycleAsync(a, b);
+        await a.SaveAsync(db => { db.Contacts.Single().Email = "ap@acme.sg"; db.Payments.Single().Amount = 25m; });
+        await CycleAsync(a, b);
+        var contact = b.Read(db => db.Contacts.Single());
+        Assert.Equal(("ap@acme.sg", ContactType.Vendor), (contact.Email, contact.ContactType));
+        Assert.Equal(25m, b.Read(db => db.Payments.Single().Amount));
+
+        await a.SaveAsync(db => db.Contacts.Remove(db.Contacts.Single()));
+        await CycleAsync(a, b);
+        Assert.True(b.Read(db => db.Contacts.IgnoreQueryFilters().Single(c => c.Name == "Acme").IsDeleted));
+    }
+
+    [Fact]
+    public async Task PulledUserEdit_KeepsLocalRole()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await a.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U", Role = UserRole.Business }));
+        await b.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U", Role = UserRole.Business }));
+        await a.SaveAsync(db => { var u = db.Users.Single(); u.FullName = "Renamed"; u.Role = UserRole.Admin; });
+        await CycleAsync(a, b);
+
+        var user = b.Read(db => db.Users.Single());
+        Assert.Equal("Renamed", user.FullName);
+        Assert.Equal(UserRole.Business, user.Role);
+    }
+
+    [Fact] // S3: on shared tables (skip fields set) the newer edit wins on both nodes
+    public async Task ConcurrentUserEdits_NewerWinsOnBothNodes()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await a.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U" }));
+        await b.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U" }));
+        await a.SaveAsync(db => db.Users.Single().FullName = "A-older");
+        await b.SaveAsync(db => db.Users.Single().FullName = "B-newer");
+        await CycleAsync(a, b, a);
+
+        Assert.Equal("B-newer", a.Read(db => db.Users.Single().FullName));
+        Assert.Equal("B-newer", b.Read(db => db.Users.Single().FullName));
+    }
+
+    [Fact]
+    public async Task RefusedPushes_MoveToDeadLetterAfterTenCycles()
+    {
+        await StartHubAsync();
+        var n = await StartNodeAsync("revoked-key");
+        await n.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+        for (var i = 0; i < 10; i++)
+        {
+            Assert.Equal(0, n.Status.Current.DeadLetterCount);
+            await CycleAsync(n);
+        }
+        Assert.Equal((0, 1), (n.Status.Current.PendingOutboxCount, n.Status.Current.DeadLetterCount));
+    }
+
+    [Fact] // S2: a hub-requested reseed that is deferred leaves InitialSeedDone false
+    public async Task DeferredReseed_IsNotReportedDone()
+    {
+        await StartHubAsync("--SyncHub:Tables=", "--SyncHub:ReseedApps=NodeA");
+        var a = await StartNodeAsync("key-a");
+        Assert.False(a.Status.Current.InitialSeedDone);
+    }
+
+    [Fact] // S1: a downloaded file's path is written back to the row its FK-resolved key names
+    public async Task PulledFile_PathIsRewrittenOnTheReceivingRow()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync(key => o => { o.FileStorageDirectory = Path.Combine(_dir, key); o.FilePathFields["HrDocuments"] = ["FilePath"]; });
+        await b.SaveAsync(db => db.Companies.Add(new Company { Name = "Other Co" })); // shifts B's ids
+        var source = Path.Combine(_dir, "contract.pdf");
+        await File.WriteAllTextAsync(source, "signed");
+        foreach (var (n, path) in new[] { (a, source), (b, (string?)null) })
+        {
+            await n.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+            var co = n.CompanyId();
+            await n.SaveAsync(db => db.Employees.Add(new Employee { CompanyId = co, EmployeeId = "EMP-1" }));
+            var emp = n.Read(db => db.Employees.Single(e => e.CompanyId == co).Id);
+            // HrDocuments belongs to the HR app; a plain table stands in for it here.
+            await n.SaveAsync(db => db.Database.ExecuteSql($"""
+                CREATE TABLE HrDocuments (Id INTEGER PRIMARY KEY, EmployeeId INTEGER, DocumentType TEXT, IssueDate TEXT, FilePath TEXT);
+                INSERT INTO HrDocuments (EmployeeId, DocumentType, IssueDate, FilePath) VALUES ({emp}, 'Contract', '2024-03-05', {path});
+                """));
+        }
+        await CycleAsync(a);
+        File.Delete(source);
+        await CycleAsync(b);
+
+        var expected = Path.Combine(_dir, "key-b", "HrDocuments", "contract.pdf");
+        Assert.Equal("signed", await File.ReadAllTextAsync(expected));
+        Assert.Equal(expected, b.Read(db => db.Database.SqlQuery<string>($"SELECT FilePath AS Value FROM HrDocuments").Single()));
+    }
+}

@@ -1,0 +1,169 @@
+using System.Net;
+using System.Text;
+using Bunit;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using MudBlazor;
+using Xunit;
+using PridaNor.Application.Common.Interfaces;
+using PridaNor.Application.Services;
+using PridaNor.Infrastructure.Persistence;
+using PridaNor.Web.Components.Pages;
+using Quaverix.SyncClient;
+
+namespace PridaNor.Tests.Web;
+
+public class AdminPageTests : WebTestBase
+{
+    private PridaNorDbContext Db => Get<PridaNorDbContext>();
+
+    [Fact]
+    public async Task Employees_are_added_edited_and_deleted_with_the_licence_refused_and_no_quota_shown()
+    {
+        var dialogs = Render<MudDialogProvider>();
+        var cut = Render<EmployeesPage>();
+        cut.WaitForAssertion(() => Button(cut, "Add Employee").Click());
+        dialogs.WaitForAssertion(() => Type(dialogs, "Employee ID", "E001"));
+        Type(dialogs, "First Name", "Wei Ming");
+        Button(dialogs, "Save").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Employee ID, First Name, and Last Name are required.", Snacks));
+
+        Type(dialogs, "Last Name", "Tan");
+        Button(dialogs, "Save").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Wei Ming Tan", cut.Markup));
+        Assert.DoesNotContain("employees used", cut.Markup);
+
+        cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[0].Click();
+        dialogs.WaitForAssertion(() => Type(dialogs, "Department", "Finance"));
+        Button(dialogs, "Save").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Finance", cut.Markup));
+
+        cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[1].Click();
+        cut.WaitForAssertion(() => Assert.Contains("Employee deleted.", Snacks));
+        Assert.DoesNotContain("Wei Ming Tan", cut.Markup);
+        Assert.Empty(await Db.Employees.ToListAsync());
+    }
+
+    [Fact]
+    public async Task MassSync_settings_are_saved_and_the_status_tiles_count_the_outbox_of_the_programs_database()
+    {
+        Get<IOptions<SyncClientOptions>>().Value.DatabasePath = Fx.DbPath;
+        await Db.Database.ExecuteSqlRawAsync("""
+            CREATE TABLE _SyncOutbox (Id INTEGER PRIMARY KEY AUTOINCREMENT, TableName TEXT NOT NULL, NaturalKey TEXT NOT NULL, Operation TEXT NOT NULL, UpdatedAt TEXT NOT NULL, IsPushed INTEGER NOT NULL);
+            CREATE TABLE _SyncMeta (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);
+            INSERT INTO _SyncOutbox (TableName, NaturalKey, Operation, UpdatedAt, IsPushed) VALUES ({0}, {1}, {2}, {3}, 0), ({0}, {4}, {2}, {3}, 1), ({0}, {5}, {2}, {3}, 1);
+            """, "Contacts", "Lim Trading", "Upsert", "2026-12-01T00:00:00Z", "Koh Supplies", "Tan & Co");
+
+        var cut = Render<MassSyncPage>();
+        cut.WaitForAssertion(() => Assert.Contains("Tan &amp; Co", cut.Markup));
+        Assert.Matches("Pending Push</span><h5[^>]*>1</h5>", cut.Markup);
+        Assert.Matches("Total Pushed</span><h5[^>]*>2</h5>", cut.Markup);
+
+        Click(cut, "Test Connection");
+        Assert.Contains("Enter Hub URL and API Key first.", Snacks);
+        Type(cut, "Hub URL", "https://hub.example.sg");
+        Type(cut, "API Key", "key-123");
+        Click(cut, "Save Settings");
+        cut.WaitForAssertion(() => Assert.Contains("MassSync settings saved. Restart the app for changes to take effect.", Snacks));
+        var saved = await Db.CompanySettings.IgnoreQueryFilters().Where(s => s.Key.StartsWith("MassSync:")).ToDictionaryAsync(s => s.Key, s => s.Value);
+        Assert.Equal(("https://hub.example.sg", "key-123"), (saved["MassSync:HubUrl"], saved["MassSync:ApiKey"]));
+    }
+
+    [Fact]
+    public async Task Companies_page_creates_switches_to_and_deactivates_a_company_but_not_without_a_name()
+    {
+        var cut = Render<CompaniesPage>();
+        Type(cut, "UEN", "202612345K");
+        Button(cut, "Create").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup));
+
+        Type(cut, "Name", "Second Venture Pte Ltd");
+        Button(cut, "Create").Click();
+        cut.WaitForAssertion(() => Assert.Contains("202612345K", cut.Markup));
+        var id = (await Get<IAuthenticationService>().GetUserCompaniesAsync()).Single(c => c.Name == "Second Venture Pte Ltd").Id;
+
+        cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Switch").Click();
+        cut.WaitForAssertion(() => Assert.Equal(id, Get<ISessionStore>().CompanyId));
+
+        cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Deactivate").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Inactive", cut.Markup));
+        Assert.False((await Get<IAuthenticationService>().GetUserCompaniesAsync()).Single(c => c.Id == id).IsActive);
+    }
+
+    [Fact]
+    public void Licence_page_reports_the_refusal_stays_on_check_again_and_signs_out()
+    {
+        Get<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("/license");
+        var cut = Render<LicensePage>();
+        cut.WaitForAssertion(() => Assert.Contains("cannot be validated", cut.Markup));
+        Click(cut, "Check again");
+        Assert.EndsWith("/license", Uri);
+
+        Click(cut, "Sign out");
+        cut.WaitForAssertion(() => Assert.EndsWith("/login", Uri));
+        Assert.False(Get<ISessionStore>().IsAuthenticated);
+    }
+
+    [Fact]
+    public void Every_menu_link_opens_a_page_of_the_program()
+    {
+        var routes = typeof(NotFound).Assembly.GetTypes()
+            .SelectMany(t => t.GetCustomAttributes(typeof(Microsoft.AspNetCore.Components.RouteAttribute), false))
+            .Select(a => ((Microsoft.AspNetCore.Components.RouteAttribute)a).Template).ToHashSet();
+        var links = Render<PridaNor.Web.Components.Layout.NavMenu>().FindAll("a").Select(a => a.GetAttribute("href")!).ToList();
+        Assert.Equal(28, links.Count);
+        Assert.All(links, href => Assert.Contains(href, routes));
+    }
+
+    [Fact]
+    public void Settings_page_shows_the_installed_version_and_that_no_update_was_found()
+    {
+        var cut = Render<SettingsPage>();
+        cut.WaitForAssertion(() => Assert.Contains("No newer version was found.", cut.Markup));
+        Assert.Contains("Installed version: 1.0.0", cut.Markup);
+        var notFound = Render<NotFound>();
+        Assert.Contains("Page not found", notFound.Markup);
+    }
+}
+
+/// <summary>FreshBooks through a fake API that answers the token, user and contacts calls.</summary>
+public class FreshBooksPageTests() : WebTestBase(configure: s => s.AddHttpClient("FreshBooks").ConfigurePrimaryHttpMessageHandler(() => new FakeApi()))
+{
+    [Fact]
+    public async Task Credentials_are_saved_the_code_connects_and_a_contacts_sync_shows_its_result_and_history()
+    {
+        var cut = Render<FreshBooksPage>();
+        cut.WaitForAssertion(() => Assert.True(Button(cut, "Save Credentials").HasAttribute("disabled")));
+        Type(cut, "Client ID", "cid");
+        Type(cut, "Client Secret", "secret");
+        Click(cut, "Save Credentials");
+        cut.WaitForAssertion(() => Assert.Contains("Credentials saved.", Snacks));
+        Click(cut, "Get Auth URL");
+        cut.WaitForAssertion(() => Assert.Contains("client_id=cid", cut.Markup));
+
+        Type(cut, "Authorization Code (paste from FreshBooks)", "code1");
+        Click(cut, "Connect");
+        cut.WaitForAssertion(() => Assert.Contains("Connected to FreshBooks!", Snacks));
+        Click(cut, "Sync Contacts");
+        cut.WaitForAssertion(() => Assert.Contains("Contacts sync completed.", Snacks));
+        Assert.Equal("Harbour Cafe", (await Get<PridaNorDbContext>().Contacts.SingleAsync()).Name);
+        Assert.DoesNotContain("No sync history yet.", cut.Markup);
+    }
+
+    private sealed class FakeApi : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.RequestUri!.AbsolutePath switch
+            {
+                "/auth/oauth/token" => """{"access_token":"at1","refresh_token":"rt1","expires_in":43200,"token_type":"Bearer"}""",
+                "/auth/api/v1/users/me" => """{"response":{"id":1,"business_memberships":[{"business":{"id":77,"account_id":"acc9"}}]}}""",
+                "/accounting/account/acc9/users/clients" => """{"response":{"result":{"clients":[{"id":11,"organization":"Harbour Cafe","email":"hi@harbour.sg"}],"page":1,"pages":1,"per_page":100,"total":1}}}""",
+                _ => null,
+            };
+            return Task.FromResult(body is null ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        }
+    }
+}
