@@ -77,8 +77,9 @@ public class FreshBooksPageTests : IAsyncLifetime
         return port;
     }
 
+    // Found and clicked on the renderer's thread, so no re-render comes between.
     private static void Click(IRenderedComponent<FreshBooksPage> cut, string text) =>
-        cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+        cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click()).GetAwaiter().GetResult();
 
     private string LastSnackbar() => _ctx.Services.GetRequiredService<ISnackbar>().ShownSnackbars.Last().Message;
 
@@ -87,8 +88,8 @@ public class FreshBooksPageTests : IAsyncLifetime
     {
         var cut = _ctx.Render<FreshBooksPage>();
         cut.WaitForAssertion(() => Assert.Contains("Save Credentials", cut.Markup));
-        cut.FindAll("input")[0].Change("stub-client-id");
-        cut.FindAll("input")[1].Change("stub-client-secret");
+        cut.InvokeAsync(() => cut.FindAll("input")[0].Change("stub-client-id")).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => cut.FindAll("input")[1].Change("stub-client-secret")).GetAwaiter().GetResult();
         Click(cut, "Save Credentials");
         Click(cut, "Get Auth URL");
         var authUrl = cut.WaitForElement("code").TextContent;
@@ -97,7 +98,7 @@ public class FreshBooksPageTests : IAsyncLifetime
         using var browser = new HttpClient();
         var page = await browser.GetStringAsync(authUrl);
         var code = Regex.Match(page, "<code id=\"code\">([^<]+)</code>").Groups[1].Value;
-        cut.FindAll("input")[2].Change(code);
+        cut.InvokeAsync(() => cut.FindAll("input")[2].Change(code)).GetAwaiter().GetResult();
         Click(cut, "Connect");
         cut.WaitForAssertion(() => Assert.Contains("Account ID: xZ12ab", cut.Markup));
 
@@ -120,13 +121,13 @@ public class FreshBooksPageTests : IAsyncLifetime
         var cut = _ctx.Render<FreshBooksPage>();
         cut.WaitForAssertion(() => Assert.Contains("Save Credentials", cut.Markup));
 
-        cut.FindAll("input")[0].Change("stub-client-id");      // typed but never saved
+        cut.InvokeAsync(() => cut.FindAll("input")[0].Change("stub-client-id")).GetAwaiter().GetResult();      // typed but never saved
         Click(cut, "Get Auth URL");
         cut.WaitForAssertion(() => Assert.Equal("Save the FreshBooks client ID first.", LastSnackbar()));
 
-        cut.FindAll("input")[1].Change("stub-client-secret");
+        cut.InvokeAsync(() => cut.FindAll("input")[1].Change("stub-client-secret")).GetAwaiter().GetResult();
         Click(cut, "Save Credentials");
-        cut.FindAll("input")[2].Change("not-a-code");
+        cut.InvokeAsync(() => cut.FindAll("input")[2].Change("not-a-code")).GetAwaiter().GetResult();
         Click(cut, "Connect");
         cut.WaitForAssertion(() => Assert.StartsWith("FreshBooks refused the authorization code", LastSnackbar()));
 

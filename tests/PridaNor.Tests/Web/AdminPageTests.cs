@@ -23,23 +23,23 @@ public class AdminPageTests : WebTestBase
     {
         var dialogs = Render<MudDialogProvider>();
         var cut = Render<EmployeesPage>();
-        cut.WaitForAssertion(() => Button(cut, "Add Employee").Click());
+        Click(cut, "Add Employee");
         dialogs.WaitForAssertion(() => Type(dialogs, "Employee ID", "E001"));
         Type(dialogs, "First Name", "Wei Ming");
-        Button(dialogs, "Save").Click();
+        Click(dialogs, "Save");
         cut.WaitForAssertion(() => Assert.Contains("Employee ID, First Name, and Last Name are required.", Snacks));
 
         Type(dialogs, "Last Name", "Tan");
-        Button(dialogs, "Save").Click();
+        Click(dialogs, "Save");
         cut.WaitForAssertion(() => Assert.Contains("Wei Ming Tan", cut.Markup));
         Assert.DoesNotContain("employees used", cut.Markup);
 
-        cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[0].Click();
+        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[0].Click());
         dialogs.WaitForAssertion(() => Type(dialogs, "Department", "Finance"));
-        Button(dialogs, "Save").Click();
+        Click(dialogs, "Save");
         cut.WaitForAssertion(() => Assert.Contains("Finance", cut.Markup));
 
-        cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[1].Click();
+        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("E001")).QuerySelectorAll("button")[1].Click());
         cut.WaitForAssertion(() => Assert.Contains("Employee deleted.", Snacks));
         Assert.DoesNotContain("Wei Ming Tan", cut.Markup);
         Assert.Empty(await Db.Employees.ToListAsync());
@@ -75,18 +75,18 @@ public class AdminPageTests : WebTestBase
     {
         var cut = Render<CompaniesPage>();
         Type(cut, "UEN", "202612345K");
-        Button(cut, "Create").Click();
+        Click(cut, "Create");
         cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup));
 
         Type(cut, "Name", "Second Venture Pte Ltd");
-        Button(cut, "Create").Click();
+        Click(cut, "Create");
         cut.WaitForAssertion(() => Assert.Contains("202612345K", cut.Markup));
         var id = (await Get<IAuthenticationService>().GetUserCompaniesAsync()).Single(c => c.Name == "Second Venture Pte Ltd").Id;
 
-        cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Switch").Click();
+        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Switch").Click());
         cut.WaitForAssertion(() => Assert.Equal(id, Get<ISessionStore>().CompanyId));
 
-        cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Deactivate").Click();
+        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Deactivate").Click());
         cut.WaitForAssertion(() => Assert.Contains("Inactive", cut.Markup));
         Assert.False((await Get<IAuthenticationService>().GetUserCompaniesAsync()).Single(c => c.Id == id).IsActive);
     }

@@ -16,7 +16,7 @@ public class SignedOutPageTests : WebTestBase
     public async Task Register_signs_the_new_user_in_and_opens_the_dashboard_but_not_with_an_empty_name()
     {
         var cut = Render<LoginPage>();
-        Button(cut, "New user? Create Account").Click();
+        Click(cut, "New user? Create Account");
         Type(cut, "Email", "new@example.sg");
         Type(cut, "Phone", "+65 9123 4567");
         Type(cut, "PIN", "2468");

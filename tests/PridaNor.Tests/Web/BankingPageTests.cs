@@ -30,11 +30,11 @@ public class BankingPageTests : WebTestBase
     {
         var dialogs = Render<MudDialogProvider>();
         var cut = Render<BankAccountsPage>();
-        cut.WaitForAssertion(() => Button(cut, "Add Bank Account").Click());
+        Click(cut, "Add Bank Account");
         dialogs.WaitForAssertion(() => Type(dialogs, "Bank Name", "OCBC"));
         Type(dialogs, "Account Number", "555-1");
         Type(dialogs, "Account Name", "Payroll");
-        Button(dialogs, "Save").Click();
+        Click(dialogs, "Save");
 
         cut.WaitForAssertion(() => Assert.Contains("555-1", cut.Markup));
         var saved = await Db.BankAccounts.SingleAsync();
@@ -82,8 +82,8 @@ public class BankingPageTests : WebTestBase
         var cut = Render<BankReconciliationPage>();
         cut.WaitForAssertion(() => Pick<int?>(cut, "Bank Account", bank.Id));
         Click(cut, "Load Unreconciled");
-        cut.WaitForAssertion(() => cut.FindAll("tr").First(r => r.TextContent.Contains("Cheque 17")).Click());
-        cut.FindAll("tr").First(r => r.TextContent.Contains("JE-HAND")).Click();
+        cut.WaitForAssertion(() => OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Cheque 17")).Click()));
+        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("JE-HAND")).Click());
         Click(cut, "Match Selected");
         cut.WaitForAssertion(() => Assert.Contains("Transaction matched successfully.", Snacks));
 

@@ -53,13 +53,16 @@ public abstract class WebTestBase : BunitContext, IAsyncLifetime
     /// <summary>Types into the text field with this label or placeholder (keystrokes or blur, as the field listens).</summary>
     protected static void Type(IRenderedComponent<IComponent> cut, string label, string value, int nth = 0)
     {
-        var field = cut.FindComponents<MudTextField<string>>().Where(c => c.Instance.Label == label || c.Instance.Placeholder == label).ElementAt(nth);
-        var input = field.Find("input,textarea");
-        if (field.Instance.Immediate) input.Input(value); else input.Change(value);
+        OnRenderer(cut, () =>
+        {
+            var field = cut.FindComponents<MudTextField<string>>().Where(c => c.Instance.Label == label || c.Instance.Placeholder == label).ElementAt(nth);
+            var input = field.Find("input,textarea");
+            if (field.Instance.Immediate) input.Input(value); else input.Change(value);
+        });
     }
 
-    protected static void Number<TValue>(IRenderedComponent<IComponent> cut, string label, string value, int nth = 0) =>
-        cut.FindComponents<MudNumericField<TValue>>().Where(c => c.Instance.Label == label).ElementAt(nth).Find("input").Change(value);
+    protected static void Number<TValue>(IRenderedComponent<IComponent> cut, string label, string value, int nth = 0) => OnRenderer(cut, () =>
+        cut.FindComponents<MudNumericField<TValue>>().Where(c => c.Instance.Label == label).ElementAt(nth).Find("input").Change(value));
 
     /// <summary>Picks a value in the select with this label, as a click on one of its items does.</summary>
     protected static void Pick<TValue>(IRenderedComponent<IComponent> cut, string label, TValue value, int nth = 0)
@@ -81,8 +84,13 @@ public abstract class WebTestBase : BunitContext, IAsyncLifetime
     protected static void Click(IRenderedComponent<IComponent> cut, string text)
     {
         cut.WaitForAssertion(() => Assert.False(Button(cut, text).HasAttribute("disabled")));
-        Button(cut, text).Click();
+        OnRenderer(cut, () => Button(cut, text).Click());
     }
+
+    /// <summary>Finds and acts in one step on the renderer's thread, so no re-render (a form's delayed
+    /// validation, say) comes between finding an element and firing its event.</summary>
+    protected static void OnRenderer(IRenderedComponent<IComponent> cut, Action act) =>
+        cut.InvokeAsync(act).GetAwaiter().GetResult();
 
     /// <summary>Validates every form on the page now, as MudForm does after its delay.</summary>
     protected static void Validate(IRenderedComponent<IComponent> cut)
