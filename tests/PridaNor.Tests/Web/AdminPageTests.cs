@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Bunit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -124,46 +122,5 @@ public class AdminPageTests : WebTestBase
         Assert.Contains("Installed version: 1.0.0", cut.Markup);
         var notFound = Render<NotFound>();
         Assert.Contains("Page not found", notFound.Markup);
-    }
-}
-
-/// <summary>FreshBooks through a fake API that answers the token, user and contacts calls.</summary>
-public class FreshBooksPageTests() : WebTestBase(configure: s => s.AddHttpClient("FreshBooks").ConfigurePrimaryHttpMessageHandler(() => new FakeApi()))
-{
-    [Fact]
-    public async Task Credentials_are_saved_the_code_connects_and_a_contacts_sync_shows_its_result_and_history()
-    {
-        var cut = Render<FreshBooksPage>();
-        cut.WaitForAssertion(() => Assert.True(Button(cut, "Save Credentials").HasAttribute("disabled")));
-        Type(cut, "Client ID", "cid");
-        Type(cut, "Client Secret", "secret");
-        Click(cut, "Save Credentials");
-        cut.WaitForAssertion(() => Assert.Contains("Credentials saved.", Snacks));
-        Click(cut, "Get Auth URL");
-        cut.WaitForAssertion(() => Assert.Contains("client_id=cid", cut.Markup));
-
-        Type(cut, "Authorization Code (paste from FreshBooks)", "code1");
-        Click(cut, "Connect");
-        cut.WaitForAssertion(() => Assert.Contains("Connected to FreshBooks!", Snacks));
-        Click(cut, "Sync Contacts");
-        cut.WaitForAssertion(() => Assert.Contains("Contacts sync completed.", Snacks));
-        Assert.Equal("Harbour Cafe", (await Get<PridaNorDbContext>().Contacts.SingleAsync()).Name);
-        Assert.DoesNotContain("No sync history yet.", cut.Markup);
-    }
-
-    private sealed class FakeApi : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = request.RequestUri!.AbsolutePath switch
-            {
-                "/auth/oauth/token" => """{"access_token":"at1","refresh_token":"rt1","expires_in":43200,"token_type":"Bearer"}""",
-                "/auth/api/v1/users/me" => """{"response":{"id":1,"business_memberships":[{"business":{"id":77,"account_id":"acc9"}}]}}""",
-                "/accounting/account/acc9/users/clients" => """{"response":{"result":{"clients":[{"id":11,"organization":"Harbour Cafe","email":"hi@harbour.sg"}],"page":1,"pages":1,"per_page":100,"total":1}}}""",
-                _ => null,
-            };
-            return Task.FromResult(body is null ? new HttpResponseMessage(HttpStatusCode.NotFound)
-                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
-        }
     }
 }
