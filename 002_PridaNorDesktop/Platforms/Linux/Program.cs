@@ -37,7 +37,7 @@ public static class Program
         return (window, webView, await webView.StartAsync(app.Services, port));
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using DesktopProgram = PridaNor.Desktop.Program;
 using PridaNor.Desktop.Auth;
@@ -16,7 +14,7 @@ public class DesktopStartTests
     {
         await InTempDataFolder(async data =>
         {
-            var (window, webView, url) = await DesktopProgram.StartAsync(FreePort());
+            var (window, webView, url) = await DesktopProgram.StartAsync(DesktopProgram.FreePort());
             try
             {
                 using var http = new HttpClient { BaseAddress = url };
@@ -70,12 +68,4 @@ public class DesktopStartTests
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

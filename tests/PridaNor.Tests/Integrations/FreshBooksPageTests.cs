@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Bunit;
 using Xunit;
@@ -30,7 +28,7 @@ public class FreshBooksPageTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var port = FreePort();
+        var port = PridaNor.Desktop.Program.FreePort();
         _url = $"http://127.0.0.1:{port}";
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "PridaNor.sln"))) root = Path.GetDirectoryName(root)!;
@@ -68,14 +66,6 @@ public class FreshBooksPageTests : IAsyncLifetime
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     // Found and clicked on the renderer's thread, so no re-render comes between.
     private static void Click(IRenderedComponent<FreshBooksPage> cut, string text) =>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -42,10 +40,7 @@ public class MassSyncTests : IAsyncLifetime
 
     private async Task StartHubAsync(params string[] settings)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        _hubUrl = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
+        _hubUrl = $"http://127.0.0.1:{PridaNor.Desktop.Program.FreePort()}";
         _hub = SyncHub.HubApp.Build(["--urls", _hubUrl, "--Logging:LogLevel:Default=Warning",
             "--SyncHub:ApiKeys:key-a=NodeA", "--SyncHub:ApiKeys:key-b=NodeB", .. settings]);
         await _hub.StartAsync();
