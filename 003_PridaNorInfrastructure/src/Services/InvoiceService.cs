@@ -386,8 +386,9 @@ public class InvoiceService : IInvoiceService
             return (0, line.GstType);
 
         // Tax is computed on the line Amount, which is treated as excluding tax. Quantity and
-        // UnitPrice are stored but not used in this calculation.
-        return (GstCalculator.CalculateGstExclusive(line.Amount, taxCode.Rate), taxCode.GstType);
+        // UnitPrice are stored but not used in this calculation. GstCalculator takes a rate of 0
+        // as 9%, so a zero-rated, exempt or out-of-scope code gives 0 here.
+        return (taxCode.Rate > 0 ? GstCalculator.CalculateGstExclusive(line.Amount, taxCode.Rate) : 0, taxCode.GstType);
     }
 
     /// <summary>

@@ -336,8 +336,9 @@ public class FreshBooksPage : ComponentBase
         builder.AddComponentParameter(7, "RowTemplate", (RenderFragment<IntegrationSyncLogDto>)(log => b =>
         {
             AddCell(b, 0, cell => cell.AddContent(0, log.SyncType));
-            // Times are shown day first with a 24-hour clock, e.g. 05/03/2025 14:30.
-            AddCell(b, 1, cell => cell.AddContent(0, log.SyncStartedAt.ToString("dd/MM/yyyy HH:mm")));
+            // Times are stored in UTC and shown in local time, day first with a 24-hour clock,
+            // e.g. 05/03/2025 14:30.
+            AddCell(b, 1, cell => cell.AddContent(0, log.SyncStartedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm")));
             AddCell(b, 2, cell => cell.AddContent(0, log.RecordsProcessed));
             AddCell(b, 3, cell => cell.AddContent(0, log.RecordsCreated));
             AddCell(b, 4, cell =>

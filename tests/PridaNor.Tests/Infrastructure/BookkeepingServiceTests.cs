@@ -111,7 +111,8 @@ public class BookkeepingServiceTests
     {
         await using var f = await CreateAsync();
         var contact = (await f.Get<IContactService>().CreateContactAsync(new ContactDto(0, "Acme Pte Ltd", ContactType.Customer, null, null, null, null, 30, true))).Value!;
-        var sr = (await f.Get<ITaxService>().GetTaxCodesAsync()).Single(t => t.Code == "SR");
+        var codes = await f.Get<ITaxService>().GetTaxCodesAsync();
+        var (sr, zr) = (codes.Single(t => t.Code == "SR"), codes.Single(t => t.Code == "ZR"));
         var sales = await f.AccountIdAsync("4000");
         var invoices = f.Get<IInvoiceService>();
         InvoiceDto Dto(InvoiceType type) => new(0, "", type, contact.Id, null, Day(3, 1), Day(3, 31), InvoiceStatus.Draft, 0, 0, 0, 0, null,
@@ -120,7 +121,9 @@ public class BookkeepingServiceTests
         var invoice = (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Sales))).Value!;
         Assert.Equal(("INV-000001", 100m, 9m, 109m), (invoice.InvoiceNumber, invoice.SubTotal, invoice.TaxTotal, invoice.Total));
         Assert.Equal("INV-000002", (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Sales))).Value!.InvoiceNumber);
-        Assert.Equal("BILL-000001", (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Purchase))).Value!.InvoiceNumber);
+        var bill = Dto(InvoiceType.Purchase);
+        bill = (await invoices.CreateInvoiceAsync(bill with { Lines = [.. bill.Lines!, new(0, sales, null, "Export", 1, 300, 300, zr.Id, 0, GstType.ZeroRated)] })).Value!;
+        Assert.Equal(("BILL-000001", 400m, 9m, 409m), (bill.InvoiceNumber, bill.SubTotal, bill.TaxTotal, bill.Total)); // zero-rated: no GST
 
         Assert.True((await invoices.SendInvoiceAsync(invoice.Id)).IsSuccess);
         Assert.False((await invoices.SendInvoiceAsync(invoice.Id)).IsSuccess);
@@ -169,16 +172,16 @@ public class BookkeepingServiceTests
         var fee = await f.PostEntryAsync(Day(3, 6), Dr(fees, 12.5m), Cr(bank, 12.5m));
         await f.PostEntryAsync(Day(3, 7), Dr(bank, 80), Cr(sales, 80));
         var y = DateTime.UtcNow.Year;
-        var csv = $"Date,Description,Reference,Amount\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-06,Service fee,,-12.50\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-07,Unknown,,abc\n{y}-03-09,Interest,,80\n";
+        var csv = $"Date,Description,Reference,Amount\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-06,Service fee,,-12.50\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-07,Unknown,,abc\n{y}-03-09,Interest,,80\n{y}-03-09,Interest,,0.50\n";
 
         var result = (await banking.ImportStatementAsync(account.Id, Csv(csv), "march.csv")).Value!;
-        Assert.Equal((5, 3, 1), (result.TotalRows, result.ImportedCount, result.SkippedCount));
+        Assert.Equal((6, 4, 1), (result.TotalRows, result.ImportedCount, result.SkippedCount));
         Assert.StartsWith("Row 5:", Assert.Single(result.Errors));
         Assert.Equal(0, (await banking.ImportStatementAsync(account.Id, Csv(csv), "march.csv")).Value!.ImportedCount);
         Assert.False((await banking.ImportStatementAsync(account.Id, Csv("When,What\n"), "x.csv")).IsSuccess);
 
         Assert.Equal(2, (await banking.AutoMatchTransactionsAsync(account.Id)).Value);
-        Assert.Equal(new (int?, string, string, string?)[] { (receipt, "Matched", "Deposit", "Payment, Acme"), (fee, "Matched", "Withdrawal", "Service fee"), (null, "Unreconciled", "Deposit", "Interest") },
+        Assert.Equal(new (int?, string, string, string?)[] { (receipt, "Matched", "Deposit", "Payment, Acme"), (fee, "Matched", "Withdrawal", "Service fee"), (null, "Unreconciled", "Deposit", "Interest"), (null, "Unreconciled", "Deposit", "Interest") },
             (await banking.GetTransactionsAsync(account.Id)).Select(t => (t.MatchedJournalEntryId, t.ReconciliationStatus, t.TransactionType, t.Description)));
         Assert.Equal(0, (await banking.AutoMatchTransactionsAsync(account.Id)).Value);
     }

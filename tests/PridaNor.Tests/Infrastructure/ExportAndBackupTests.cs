@@ -31,7 +31,7 @@ public class ExportAndBackupTests
 
         var accounts = Lines(await io.ExportChartOfAccountsAsync());
         Assert.Equal(("Code,Name,AccountType,AccountSubType,IsActive,Description", 44), (accounts[0], accounts.Length));
-        Assert.Equal("1000,Cash on Hand,Asset,CurrentAsset,True,", accounts[1]);
+        Assert.Equal("1000,Cash on Hand,Asset,Cash,True,", accounts[1]);
         Assert.Equal([$"JE-000001,{y}-03-02,Test entry,,Posted,1000,Cash on Hand,250,0,0", $"JE-000001,{y}-03-02,Test entry,,Posted,4000,Sales Revenue,0,250,0"],
             Lines(await io.ExportJournalEntriesAsync(Day(3, 1), Day(3, 31))).Skip(1));
         Assert.Equal($"INV-000001,Sales,\"Tan \"\"Ah Kow\"\", Pte Ltd\",{y}-03-03,{y}-04-02,Draft,10,0,10,0",

@@ -17,8 +17,10 @@ namespace PridaNor.Tests.Integrations;
 /// <summary>
 /// FreshBooksPage rendered on its own (the layout's licence check stays refused) with the real
 /// FreshBooksService pointed, through the FreshBooks:ApiUrl/AuthUrl settings, at the stand-in
-/// started on a loopback port.
+/// started on a loopback port. They run alone, as one test sets the local time zone.
 /// </summary>
+[CollectionDefinition(nameof(FreshBooksPageTests), DisableParallelization = true)]
+[Collection(nameof(FreshBooksPageTests))]
 public class FreshBooksPageTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "pridanor-fbpage-" + Guid.NewGuid().ToString("N"));
@@ -59,6 +61,8 @@ public class FreshBooksPageTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        Environment.SetEnvironmentVariable("TZ", null);
+        TimeZoneInfo.ClearCachedData();
         if (!_standIn.HasExited) _standIn.Kill();
         _standIn.Dispose();
         await _ctx.DisposeAsync();
@@ -76,6 +80,8 @@ public class FreshBooksPageTests : IAsyncLifetime
     [Fact]
     public async Task Connect_with_a_code_then_sync_contacts_lists_the_customers_and_the_run()
     {
+        Environment.SetEnvironmentVariable("TZ", "Asia/Singapore"); // 8 hours ahead of the UTC the run is stored in
+        TimeZoneInfo.ClearCachedData();
         var cut = _ctx.Render<FreshBooksPage>();
         cut.WaitForAssertion(() => Assert.Contains("Save Credentials", cut.Markup));
         cut.InvokeAsync(() => cut.FindAll("input")[0].Change("stub-client-id")).GetAwaiter().GetResult();
@@ -95,6 +101,11 @@ public class FreshBooksPageTests : IAsyncLifetime
         Click(cut, "Sync Contacts");
         cut.WaitForAssertion(() => Assert.Equal("Contacts sync completed.", LastSnackbar()));
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tbody tr"), r => r.TextContent.Contains("Contacts") && r.TextContent.Contains("Success")));
+        using (var scope = _ctx.Services.GetRequiredService<IServiceScopeFactory>().CreateScope())
+        {
+            var started = scope.ServiceProvider.GetRequiredService<PridaNorDbContext>().IntegrationSyncLogs.Single().SyncStartedAt;
+            Assert.Contains(started.AddHours(8).ToString("dd/MM/yyyy HH:mm"), cut.Find("tbody tr").TextContent);
+        }
 
         var customers = _ctx.Render<CustomersPage>();
         customers.WaitForAssertion(() =>

@@ -1,4 +1,5 @@
 using Bunit;
+using Bunit.TestDoubles;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -79,10 +80,13 @@ public class AdminPageTests : WebTestBase
         Type(cut, "Name", "Second Venture Pte Ltd");
         Click(cut, "Create");
         cut.WaitForAssertion(() => Assert.Contains("202612345K", cut.Markup));
+        var reloads = Get<BunitNavigationManager>().History;
+        Assert.True(reloads.Single().Options.ForceLoad); // the layout's app bar loads the companies again
         var id = (await Get<IAuthenticationService>().GetUserCompaniesAsync()).Single(c => c.Name == "Second Venture Pte Ltd").Id;
 
         OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Switch").Click());
         cut.WaitForAssertion(() => Assert.Equal(id, Get<ISessionStore>().CompanyId));
+        Assert.Equal(2, reloads.Count(h => h.Options.ForceLoad));
 
         OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Second Venture")).QuerySelectorAll("button").First(b => b.TextContent == "Deactivate").Click());
         cut.WaitForAssertion(() => Assert.Contains("Inactive", cut.Markup));

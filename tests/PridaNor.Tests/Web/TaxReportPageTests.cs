@@ -20,7 +20,6 @@ public class TaxReportPageTests : WebTestBase
     {
         Account Of(AccountType type) => Db.Accounts.Where(a => a.AccountType == type && a.IsActive).OrderBy(a => a.Code).First();
         var cash = Db.Accounts.Single(a => a.Code == "1000");
-        cash.AccountSubType = AccountSubType.Cash; // the seeded chart has no Cash-type account, which the cash flow reads
         var (revenue, liability, expense) = (Of(AccountType.Revenue), Of(AccountType.Liability), Of(AccountType.Expense));
         var sr = Db.TaxCodes.Single(t => t.Code == "SR");
         JournalEntry Posted(string no, params JournalEntryLine[] lines) => new() { EntryNumber = no, Date = DateTime.Today, Status = JournalEntryStatus.Posted, Lines = lines };

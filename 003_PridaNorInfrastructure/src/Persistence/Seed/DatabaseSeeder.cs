@@ -253,9 +253,9 @@ public static class DatabaseSeeder
     private static List<Account> GetDefaultChartOfAccounts(int companyId) =>
     [
         // Assets
-        new() { Code = "1000", Name = "Cash on Hand", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, IsSystemAccount = true, CompanyId = companyId },
-        new() { Code = "1010", Name = "Petty Cash", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, CompanyId = companyId },
-        new() { Code = "1100", Name = "Bank Account", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, IsSystemAccount = true, CompanyId = companyId },
+        new() { Code = "1000", Name = "Cash on Hand", AccountType = AccountType.Asset, AccountSubType = AccountSubType.Cash, IsSystemAccount = true, CompanyId = companyId },
+        new() { Code = "1010", Name = "Petty Cash", AccountType = AccountType.Asset, AccountSubType = AccountSubType.Cash, CompanyId = companyId },
+        new() { Code = "1100", Name = "Bank Account", AccountType = AccountType.Asset, AccountSubType = AccountSubType.Cash, IsSystemAccount = true, CompanyId = companyId },
         new() { Code = "1200", Name = "Accounts Receivable", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, IsSystemAccount = true, CompanyId = companyId },
         new() { Code = "1300", Name = "Inventory", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, CompanyId = companyId },
         new() { Code = "1400", Name = "Prepaid Expenses", AccountType = AccountType.Asset, AccountSubType = AccountSubType.CurrentAsset, CompanyId = companyId },
