@@ -110,9 +110,12 @@ public static class DependencyInjection
         services.AddScoped<INotificationService, NotificationService>();
         services.AddScoped<IEmployeeService, EmployeeService>();
 
-        // FreshBooks API and sign-in hosts, read like MassSync's: database, then configuration, then the fixed address.
-        var freshBooksApiUrl = ReadSettingFromDb(connectionString, "FreshBooks:ApiUrl") ?? configuration?["FreshBooks:ApiUrl"] ?? "https://api.freshbooks.com";
-        services.AddKeyedSingleton("FreshBooks:AuthUrl", ReadSettingFromDb(connectionString, "FreshBooks:AuthUrl") ?? configuration?["FreshBooks:AuthUrl"] ?? "https://auth.freshbooks.com");
+        // Server addresses (FreshBooks, Wise, the update server), read like MassSync's: database, then
+        // configuration, then the fixed address.
+        string? Address(string key) => ReadSettingFromDb(connectionString, key) ?? configuration?[key];
+        var freshBooksApiUrl = Address("FreshBooks:ApiUrl") ?? "https://api.freshbooks.com";
+        services.AddKeyedSingleton("FreshBooks:AuthUrl", Address("FreshBooks:AuthUrl") ?? "https://auth.freshbooks.com");
+        var wiseApiUrl = Address("Wise:ApiUrl");
 
         // Register HTTP client factory for API integrations
         services.AddHttpClient("FreshBooks", client =>
@@ -124,6 +127,8 @@ public static class DependencyInjection
 
         services.AddHttpClient("Wise", client =>
         {
+            // Wise:ApiUrl, when set, is used in place of both the live and the sandbox host.
+            if (wiseApiUrl is not null) client.BaseAddress = new Uri(wiseApiUrl);
             client.DefaultRequestHeaders.Add("Accept", "application/json");
             client.Timeout = TimeSpan.FromSeconds(30);
         });
@@ -135,7 +140,7 @@ public static class DependencyInjection
         // Auto-updates via the update server
         services.AddQuaverixUpdateClient(options =>
         {
-            options.ServerBaseUrl = "https://updates.softvendor.example";
+            options.ServerBaseUrl = Address("Updates:ServerBaseUrl") ?? "https://updates.softvendor.example";
             options.CurrentVersion = appVersion;
             options.AppName = "PridaNor";
             options.AppVariant = appDirectoryName;

@@ -14,9 +14,9 @@ using PridaNor.Infrastructure.Persistence;
 namespace PridaNor.Infrastructure.Services;
 
 /// <summary>
-/// Link to Wise over the named "Wise" client, which has no address of its own: each call goes to
-/// the sandbox or the live host as the stored settings say. Settings are CompanySettings rows
-/// under "Wise:*" for the current company.
+/// Link to Wise over the named "Wise" client. Without an address of its own (the Wise:ApiUrl
+/// setting gives it one) each call goes to the sandbox or the live host as the stored settings
+/// say. Settings are CompanySettings rows under "Wise:*" for the current company.
 /// </summary>
 public class WiseService(PridaNorDbContext db, IHttpClientFactory httpClientFactory) : IWiseService
 {
@@ -176,9 +176,10 @@ public class WiseService(PridaNorDbContext db, IHttpClientFactory httpClientFact
 
     private async Task<JsonElement> GetJsonAsync(Dictionary<string, string?> s, string path, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, (s.GetValueOrDefault("UseSandbox") == "true" ? SandboxHost : LiveHost) + path);
+        var client = httpClientFactory.CreateClient(Provider);
+        using var request = new HttpRequestMessage(HttpMethod.Get, (client.BaseAddress is not null ? "" : s.GetValueOrDefault("UseSandbox") == "true" ? SandboxHost : LiveHost) + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", s["ApiToken"]);
-        using var response = await httpClientFactory.CreateClient(Provider).SendAsync(request, ct);
+        using var response = await client.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"Wise answered {(int)response.StatusCode} for {path.Split('?')[0]}.", null, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JsonElement>(ct)).Clone();

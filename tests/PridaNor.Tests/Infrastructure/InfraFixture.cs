@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PridaNor.Application;
 using PridaNor.Application.Common.Interfaces;
@@ -37,12 +38,13 @@ public sealed class InfraFixture : IAsyncDisposable
 
     /// <param name="signIn">false leaves the database seeded with no user.</param>
     /// <param name="configure">runs after AddInfrastructure, e.g. to swap an HTTP handler.</param>
-    public static async Task<InfraFixture> CreateAsync(bool signIn = true, Action<IServiceCollection>? configure = null)
+    /// <param name="configuration">the program's configuration, e.g. server addresses.</param>
+    public static async Task<InfraFixture> CreateAsync(bool signIn = true, Action<IServiceCollection>? configure = null, IConfiguration? configuration = null)
     {
         var dir = Path.Combine(Path.GetTempPath(), "pridanor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         var services = new ServiceCollection().AddLogging().AddApplication();
-        services.AddInfrastructure(Path.Combine(dir, "test.db"));
+        services.AddInfrastructure(Path.Combine(dir, "test.db"), configuration);
         services.AddSingleton<ISessionStore, MemorySessionStore>();
         configure?.Invoke(services);
         var fixture = new InfraFixture(dir, services.BuildServiceProvider());

@@ -1,5 +1,7 @@
+using System.Net;
 using Bunit;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using MudBlazor;
@@ -12,8 +14,12 @@ using Quaverix.SyncClient;
 
 namespace PridaNor.Tests.Web;
 
-public class AdminPageTests : WebTestBase
+public class AdminPageTests() : WebTestBase(configuration: new ConfigurationBuilder()
+    .AddInMemoryCollection([new("Updates:ServerBaseUrl", UpdateServer)]).Build())
 {
+    // The update server the program is pointed at; the update check test answers on it.
+    private static readonly string UpdateServer = $"http://127.0.0.1:{PridaNor.Desktop.Program.FreePort()}/";
+
     private PridaNorDbContext Db => Get<PridaNorDbContext>();
 
     [Fact]
@@ -115,10 +121,19 @@ public class AdminPageTests : WebTestBase
     }
 
     [Fact]
-    public void Settings_page_shows_the_installed_version_and_that_no_update_was_found()
+    public void Settings_page_shows_the_installed_version_and_the_newer_one_the_update_server_offers()
     {
+        using var server = new HttpListener { Prefixes = { UpdateServer } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var call = await server.GetContextAsync();
+            call.Response.StatusCode = call.Request.Url!.AbsolutePath == "/api/updates/PridaNor/stable/latest" ? 200 : 404;
+            await call.Response.OutputStream.WriteAsync("""{"Version":"1.2.0","ForceUpdate":false}"""u8.ToArray());
+            call.Response.Close();
+        });
         var cut = Render<SettingsPage>();
-        cut.WaitForAssertion(() => Assert.Contains("No newer version was found.", cut.Markup));
+        cut.WaitForAssertion(() => Assert.Contains("Version 1.2.0 is available.", cut.Markup));
         Assert.Contains("Installed version: 1.0.0", cut.Markup);
         var notFound = Render<NotFound>();
         Assert.Contains("Page not found", notFound.Markup);

@@ -3,6 +3,7 @@ using Xunit;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
@@ -21,9 +22,9 @@ public abstract class WebTestBase : BunitContext, IAsyncLifetime
 {
     protected readonly InfraFixture Fx;
 
-    protected WebTestBase(bool signedIn = true, Action<IServiceCollection>? configure = null)
+    protected WebTestBase(bool signedIn = true, Action<IServiceCollection>? configure = null, IConfiguration? configuration = null)
     {
-        Fx = InfraFixture.CreateAsync(signedIn, configure).GetAwaiter().GetResult();
+        Fx = InfraFixture.CreateAsync(signedIn, configure, configuration).GetAwaiter().GetResult();
         Services.AddFallbackServiceProvider(Fx.Services);
         JSInterop.Mode = JSRuntimeMode.Loose;
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
