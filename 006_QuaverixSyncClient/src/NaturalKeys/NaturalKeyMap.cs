@@ -295,7 +295,7 @@ public static class NaturalKeyMap
     /// A key value as EF Core stores it in SQLite (enums as numbers, invariant dates and decimals,
     /// upper-case Guids), so keys built from entities match keys built from raw rows.
     /// </summary>
-    private static string? KeyText(object? v) => v switch
+    internal static string? KeyText(object? v) => v switch
     {
         Enum e => Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture),
         DateTime d => d.ToString(@"yyyy\-MM\-dd HH\:mm\:ss.FFFFFFF", CultureInfo.InvariantCulture),

@@ -505,7 +505,9 @@ public class PullApplicator : IPullApplicator
     }
 
     /// <summary>
-    /// Booleans become 1 and 0, matching how SQLite stores them in integer columns.
+    /// Booleans become 1 and 0, matching how SQLite stores them in integer columns. DateTimes come
+    /// as ISO text ("2026-12-14T00:00:00Z") and are stored as EF stores them, so queries comparing
+    /// the text find pulled rows.
     /// </summary>
     private static object? GetSqlValue(JsonElement element) => element.ValueKind switch
     {
@@ -513,6 +515,7 @@ public class PullApplicator : IPullApplicator
         JsonValueKind.True => 1,
         JsonValueKind.False => 0,
         JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.GetDouble(),
+        JsonValueKind.String when element.GetString() is { Length: > 10 } s && s[10] == 'T' && element.TryGetDateTime(out var d) => NaturalKeyMap.KeyText(d),
         JsonValueKind.String => element.GetString() ?? "",
         _ => element.GetRawText()
     };

@@ -4,6 +4,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PridaNor.Application;
+using PridaNor.Application.DTOs;
+using PridaNor.Application.Services;
 using PridaNor.Domain.Entities;
 using Contact = PridaNor.Domain.Entities.Contact;
 using PridaNor.Domain.Enums;
@@ -103,6 +105,14 @@ public class MassSyncTests : IAsyncLifetime
         }
 
         public int CompanyId(string name = "Example Co") => Read(db => db.Companies.Single(c => c.Name == name).Id);
+
+        /// <summary>A scope signed in as a newly registered user (linked to the first company), as after the login screen.</summary>
+        public async Task<IServiceScope> SignUpAsync()
+        {
+            var scope = Sp.CreateScope();
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthenticationService>().RegisterAsync("owner@x.sg", "", "1234", "Owner")).IsSuccess);
+            return scope;
+        }
     }
 
     [Fact] // S4: rows saved together with their new parent reach the outbox with real keys
@@ -134,6 +144,28 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Equal("Consulting", line.Description);
         Assert.Equal(b.Read(db => db.Accounts.Single(x => x.Code == "4000" && x.CompanyId == coB).Id), line.AccountId);
         Assert.Equal("Tan", b.Read(db => db.Employees.Single(e => e.EmployeeId == "EMP-1" && e.CompanyId == coB).FirstName));
+    }
+
+    [Fact] // pulled dates are stored as EF stores them, so B's reports find pulled rows
+    public async Task InvoiceCreatedAndEditedOnA_ReadsTheSameOnB()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await a.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+        await a.SaveAsync(db =>
+        {
+            db.Accounts.Add(new Account { CompanyId = a.CompanyId(), Code = "4000", Name = "Sales" });
+            db.Contacts.Add(new Contact { CompanyId = a.CompanyId(), Name = "Acme", ContactType = ContactType.Customer });
+        });
+        var (account, contact, day) = (a.Read(db => db.Accounts.Single().Id), a.Read(db => db.Contacts.Single().Id), new DateTime(2026, 12, 14));
+        InvoiceLineDto Line(string text, decimal amount) => new(0, account, "", text, 1, amount, amount, null, 0, GstType.StandardRated);
+        using var scope = await a.SignUpAsync();
+        var invoices = scope.ServiceProvider.GetRequiredService<IInvoiceService>();
+        await invoices.CreateInvoiceAsync(new InvoiceDto(0, "", InvoiceType.Sales, contact, "", day, day.AddDays(30),
+            InvoiceStatus.Draft, 0, 0, 0, 0, null, [Line("Design", 1500), Line("Hosting", 300)]));
+        await CycleAsync(a, b);
+        using (var scopeB = b.Sp.CreateScope())
+            Assert.Equal(1800m, Assert.Single(await scopeB.ServiceProvider.GetRequiredService<IReportService>().GetAgedReceivablesAsync(day)).Total);
     }
 
     [Fact] // S5: keys holding an enum or a date are the same on save and on pull, so edits update
