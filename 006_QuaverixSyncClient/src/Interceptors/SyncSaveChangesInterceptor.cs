@@ -170,7 +170,9 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
                 // UTC time has a fixed width, so these strings sort in time order.
                 var now = DateTime.UtcNow.ToString("o");
 
-                foreach (var change in changes)
+                // Deletes are written first, so a row removed and re-added under the same natural
+                // key in one save ends on its Insert, the entry the push keeps as newest for the key.
+                foreach (var change in changes.OrderBy(c => c.Operation != "Delete"))
                 {
                     // Added rows were snapshotted with EF's temporary keys; re-read the saved values.
                     if (change.Operation == "Insert")

@@ -146,7 +146,7 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Equal("Tan", b.Read(db => db.Employees.Single(e => e.EmployeeId == "EMP-1" && e.CompanyId == coB).FirstName));
     }
 
-    [Fact] // pulled dates are stored as EF stores them, so B's reports find pulled rows
+    [Fact] // pulled dates are stored as EF stores them; an edit that re-adds lines leaves B with A's lines
     public async Task InvoiceCreatedAndEditedOnA_ReadsTheSameOnB()
     {
         await StartHubAsync();
@@ -161,11 +161,15 @@ public class MassSyncTests : IAsyncLifetime
         InvoiceLineDto Line(string text, decimal amount) => new(0, account, "", text, 1, amount, amount, null, 0, GstType.StandardRated);
         using var scope = await a.SignUpAsync();
         var invoices = scope.ServiceProvider.GetRequiredService<IInvoiceService>();
-        await invoices.CreateInvoiceAsync(new InvoiceDto(0, "", InvoiceType.Sales, contact, "", day, day.AddDays(30),
+        var created = await invoices.CreateInvoiceAsync(new InvoiceDto(0, "", InvoiceType.Sales, contact, "", day, day.AddDays(30),
             InvoiceStatus.Draft, 0, 0, 0, 0, null, [Line("Design", 1500), Line("Hosting", 300)]));
         await CycleAsync(a, b);
         using (var scopeB = b.Sp.CreateScope())
             Assert.Equal(1800m, Assert.Single(await scopeB.ServiceProvider.GetRequiredService<IReportService>().GetAgedReceivablesAsync(day)).Total);
+
+        await invoices.UpdateInvoiceAsync(created.Value! with { Lines = [Line("Design work", 1500), Line("Hosting", 300)] });
+        await CycleAsync(a, b);
+        Assert.Equal(["Design work", "Hosting"], b.Read(db => db.InvoiceLines.OrderBy(l => l.Description).Select(l => l.Description).ToList()));
     }
 
     [Fact] // S5: keys holding an enum or a date are the same on save and on pull, so edits update
