@@ -195,6 +195,7 @@ public class PullApplicator : IPullApplicator
             }
 
             var filteredRecord = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
+            var newRowOnly = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
             var skipFields = _options.SkipFieldsOnPull.TryGetValue(change.TableName, out var skip) ? skip : null;
 
             foreach (var kvp in recordDict)
@@ -206,9 +207,14 @@ public class PullApplicator : IPullApplicator
                 if (string.Equals(col, "Id", StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                // Skip fields the cloud shouldn't own (sensitive columns like TIN, NRIC, salary, bank)
+                // Skip fields the cloud shouldn't own (sensitive columns like TIN, NRIC, salary, bank).
+                // A row new here has no local value, so a number takes the zero a new entity starts
+                // with (Users.Role: Business), which a NOT NULL column needs.
                 if (skipFields is not null && skipFields.Contains(col))
+                {
+                    if (val.ValueKind == JsonValueKind.Number && localColumns.Contains(col)) newRowOnly[col] = JsonSerializer.SerializeToElement(0);
                     continue;
+                }
 
                 // Skip columns that don't exist in the local schema
                 if (localColumns.Count > 0 && !localColumns.Contains(col))
@@ -230,7 +236,7 @@ public class PullApplicator : IPullApplicator
             var isSharedTable = skipFields is not null && skipFields.Count > 0;
 
             // Upsert: check if row exists by natural key
-            await UpsertByNaturalKeyAsync(conn, change.TableName, naturalKey, keyColumns, filteredRecord, change.SourceUpdatedAt, isSharedTable, change.RecordData, change.SourceAppName, ct);
+            await UpsertByNaturalKeyAsync(conn, change.TableName, naturalKey, keyColumns, filteredRecord, newRowOnly, change.SourceUpdatedAt, isSharedTable, change.RecordData, change.SourceAppName, ct);
             return 1;
         }
         catch (SqliteException fkEx) when (fkEx.SqliteErrorCode == 19) // SQLITE_CONSTRAINT
@@ -300,7 +306,7 @@ public class PullApplicator : IPullApplicator
 
     private async Task UpsertByNaturalKeyAsync(
         SqliteConnection conn, string table, string naturalKey, string[] keyColumns,
-        Dictionary<string, JsonElement> record, DateTime sourceUpdatedAt,
+        Dictionary<string, JsonElement> record, Dictionary<string, JsonElement> newRowOnly, DateTime sourceUpdatedAt,
         bool isSharedTable, string incomingRecordJson, string? sourceAppName, CancellationToken ct)
     {
         var keyValues = naturalKey.Split('|');
@@ -410,6 +416,7 @@ public class PullApplicator : IPullApplicator
             // Insert new row. Key columns take the key's text (EF's stored form, local FK ids) so
             // the row matches this key on later pulls and on every node.
             for (var i = 0; i < keyColumns.Length; i++) record[keyColumns[i]] = JsonSerializer.SerializeToElement(keyValues[i]);
+            foreach (var (col, val) in newRowOnly) record[col] = val;
             var columns = record.Keys.ToList();
             await using var updateCmd = conn.CreateCommand();
 

@@ -210,6 +210,18 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Equal(UserRole.Business, user.Role);
     }
 
+    [Fact] // a user new to B lands with a new local user's role
+    public async Task UserRegisteredOnA_ArrivesOnBAsBusiness()
+    {
+        await StartHubAsync();
+        var (a, b) = await StartNodesAsync();
+        await a.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+        (await a.SignUpAsync()).Dispose(); // the first user here, so Admin on A
+        await CycleAsync(a, b);
+
+        Assert.Equal(UserRole.Business, b.Read(db => db.Users.Single(u => u.Email == "owner@x.sg").Role));
+    }
+
     [Fact] // S3: on shared tables (skip fields set) the newer edit wins on both nodes
     public async Task ConcurrentUserEdits_NewerWinsOnBothNodes()
     {
