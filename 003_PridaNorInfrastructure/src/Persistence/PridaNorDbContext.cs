@@ -135,7 +135,9 @@ public class PridaNorDbContext(
         if (_currentUser?.CompanyId is int tenantId)
         {
             // A CompanyId of 0 is taken to mean unset; any other value set by the caller is kept.
-            foreach (var entry in ChangeTracker.Entries<ICompanyEntity>().Where(e => e.State == EntityState.Added && e.Entity.CompanyId == 0))
+            // MassSync's settings keep 0: they belong to this machine, and 0 keeps them out of the sync.
+            foreach (var entry in ChangeTracker.Entries<ICompanyEntity>().Where(e => e.State == EntityState.Added && e.Entity.CompanyId == 0
+                && !(e.Entity is CompanySetting s && s.Key.StartsWith("MassSync:"))))
             {
                 // An explicit assignment of 0 on an already tracked entity counts as modified and
                 // is left alone.

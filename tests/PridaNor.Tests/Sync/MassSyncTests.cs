@@ -210,16 +210,23 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Equal(UserRole.Business, user.Role);
     }
 
-    [Fact] // a user new to B lands with a new local user's role
-    public async Task UserRegisteredOnA_ArrivesOnBAsBusiness()
+    [Fact] // a user new to B lands with a new local user's role; MassSync settings saved on A stay on A
+    public async Task UserRegisteredOnA_ArrivesOnBAsBusiness_AndMassSyncSettingsStayOnA()
     {
         await StartHubAsync();
         var (a, b) = await StartNodesAsync();
         await a.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
-        (await a.SignUpAsync()).Dispose(); // the first user here, so Admin on A
+        using (var scope = await a.SignUpAsync()) // the first user here, so Admin on A
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PridaNorDbContext>();
+            db.CompanySettings.Add(new CompanySetting { Key = "MassSync:ApiKey", Value = "key-a", CompanyId = 0 }); // as MassSyncPage saves it
+            await db.SaveChangesAsync();
+        }
         await CycleAsync(a, b);
 
         Assert.Equal(UserRole.Business, b.Read(db => db.Users.Single(u => u.Email == "owner@x.sg").Role));
+        Assert.Equal(0, a.Read(db => db.CompanySettings.Single().CompanyId));
+        Assert.Empty(b.Read(db => db.CompanySettings.ToList()));
     }
 
     [Fact] // S3: on shared tables (skip fields set) the newer edit wins on both nodes
