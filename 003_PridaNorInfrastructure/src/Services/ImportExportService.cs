@@ -80,8 +80,8 @@ public class ImportExportService(
     /// <summary>
     /// Reads a statement CSV whose header names Date, Description and Amount (Reference is
     /// optional, order is free). A positive amount is a deposit, a negative one a withdrawal. Rows
-    /// already held for the account, or repeated in the file, with the same date, description and
-    /// amount are skipped; unreadable rows are listed in Errors. New rows start Unreconciled.
+    /// already held for the account, or repeated in the file, with the same date, description,
+    /// amount and reference (none counts as empty) are skipped; unreadable rows are listed in Errors. New rows start Unreconciled.
     /// </summary>
     internal static async Task<Result<BankImportResultDto>> ImportStatementAsync(
         IRepository<BankAccount> bankAccounts, IBankTransactionRepository transactions, IUnitOfWork unitOfWork,
@@ -100,7 +100,7 @@ public class ImportExportService(
             return Result<BankImportResultDto>.Failure("The file needs a header with Date, Description and Amount columns.");
 
         var seen = (await transactions.GetByBankAccountAsync(bankAccountId, ct: ct))
-            .Select(t => (t.TransactionDate, t.Description ?? "", t.Amount)).ToHashSet();
+            .Select(t => (t.TransactionDate, t.Description ?? "", t.Amount, t.Reference ?? "")).ToHashSet();
         int total = 0, imported = 0, skipped = 0, row = 1;
         var errors = new List<string>();
         while (await reader.ReadLineAsync(ct) is { } line)
@@ -122,7 +122,7 @@ public class ImportExportService(
                 continue;
             }
             var description = Field(descCol);
-            if (!seen.Add((date, description, amount)))
+            if (!seen.Add((date, description, amount, Field(refCol))))
             {
                 skipped++;
                 continue;

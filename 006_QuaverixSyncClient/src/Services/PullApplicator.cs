@@ -72,6 +72,10 @@ public class PullApplicator : IPullApplicator
         // Two-pass apply to respect FK constraints:
         // Pass 1: DELETE in reverse order (children first, parents later)
         // Pass 2: INSERT/UPDATE in dependency order (parents first, children later)
+        // Several changes for one table and natural key in a batch: only the newest (highest
+        // LedgerId) is applied, as the push keeps only the latest outbox entry per entity.
+        changes = changes.GroupBy(c => (c.TableName, c.NaturalKey)).Select(g => g.MaxBy(c => c.LedgerId)!).ToList();
+
         var upserts = changes
             .Where(c => c.Operation != "Delete")
             .OrderBy(c => TableOrder.GetValueOrDefault(c.TableName, 99))
@@ -513,8 +517,9 @@ public class PullApplicator : IPullApplicator
 
     /// <summary>
     /// Booleans become 1 and 0, matching how SQLite stores them in integer columns. DateTimes come
-    /// as ISO text ("2026-12-14T00:00:00Z") and are stored as EF stores them, so queries comparing
-    /// the text find pulled rows.
+    /// as ISO text ("2026-12-14T00:00:00Z", "2026-12-15T00:00:00+08:00") and are stored as EF
+    /// stores them, with the clock time as written, so queries comparing the text find pulled rows
+    /// and the sender's date stands whatever this machine's time zone.
     /// </summary>
     private static object? GetSqlValue(JsonElement element) => element.ValueKind switch
     {
@@ -522,7 +527,7 @@ public class PullApplicator : IPullApplicator
         JsonValueKind.True => 1,
         JsonValueKind.False => 0,
         JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.GetDouble(),
-        JsonValueKind.String when element.GetString() is { Length: > 10 } s && s[10] == 'T' && element.TryGetDateTime(out var d) => NaturalKeyMap.KeyText(d),
+        JsonValueKind.String when element.GetString() is { Length: > 10 } s && s[10] == 'T' && element.TryGetDateTimeOffset(out var d) => NaturalKeyMap.KeyText(d.DateTime),
         JsonValueKind.String => element.GetString() ?? "",
         _ => element.GetRawText()
     };

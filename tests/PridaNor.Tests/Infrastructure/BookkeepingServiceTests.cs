@@ -172,16 +172,17 @@ public class BookkeepingServiceTests
         var fee = await f.PostEntryAsync(Day(3, 6), Dr(fees, 12.5m), Cr(bank, 12.5m));
         await f.PostEntryAsync(Day(3, 7), Dr(bank, 80), Cr(sales, 80));
         var y = DateTime.UtcNow.Year;
-        var csv = $"Date,Description,Reference,Amount\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-06,Service fee,,-12.50\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-07,Unknown,,abc\n{y}-03-09,Interest,,80\n{y}-03-09,Interest,,0.50\n";
+        var csv = $"Date,Description,Reference,Amount\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-06,Service fee,,-12.50\n05/03/{y},\"Payment, Acme\",R1,500.00\n{y}-03-07,Unknown,,abc\n{y}-03-09,Interest,,80\n{y}-03-09,Interest,,0.50\n{y}-03-10,GIRO payment,G-001,-75.00\n{y}-03-10,GIRO payment,G-002,-75.00\n";
 
         var result = (await banking.ImportStatementAsync(account.Id, Csv(csv), "march.csv")).Value!;
-        Assert.Equal((6, 4, 1), (result.TotalRows, result.ImportedCount, result.SkippedCount));
+        Assert.Equal((8, 6, 1), (result.TotalRows, result.ImportedCount, result.SkippedCount));
         Assert.StartsWith("Row 5:", Assert.Single(result.Errors));
         Assert.Equal(0, (await banking.ImportStatementAsync(account.Id, Csv(csv), "march.csv")).Value!.ImportedCount);
         Assert.False((await banking.ImportStatementAsync(account.Id, Csv("When,What\n"), "x.csv")).IsSuccess);
 
         Assert.Equal(2, (await banking.AutoMatchTransactionsAsync(account.Id)).Value);
-        Assert.Equal(new (int?, string, string, string?)[] { (receipt, "Matched", "Deposit", "Payment, Acme"), (fee, "Matched", "Withdrawal", "Service fee"), (null, "Unreconciled", "Deposit", "Interest"), (null, "Unreconciled", "Deposit", "Interest") },
+        Assert.Equal(new (int?, string, string, string?)[] { (receipt, "Matched", "Deposit", "Payment, Acme"), (fee, "Matched", "Withdrawal", "Service fee"), (null, "Unreconciled", "Deposit", "Interest"), (null, "Unreconciled", "Deposit", "Interest"),
+            (null, "Unreconciled", "Withdrawal", "GIRO payment"), (null, "Unreconciled", "Withdrawal", "GIRO payment") },
             (await banking.GetTransactionsAsync(account.Id)).Select(t => (t.MatchedJournalEntryId, t.ReconciliationStatus, t.TransactionType, t.Description)));
         Assert.Equal(0, (await banking.AutoMatchTransactionsAsync(account.Id)).Value);
     }

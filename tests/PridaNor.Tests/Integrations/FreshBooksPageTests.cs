@@ -14,13 +14,16 @@ using PridaNor.Web.Components.Pages;
 
 namespace PridaNor.Tests.Integrations;
 
+/// <summary>Tests that set the local time zone run alone.</summary>
+[CollectionDefinition(nameof(LocalTimeZoneCollection), DisableParallelization = true)]
+public class LocalTimeZoneCollection;
+
 /// <summary>
 /// FreshBooksPage rendered on its own (the layout's licence check stays refused) with the real
 /// FreshBooksService pointed, through the FreshBooks:ApiUrl/AuthUrl settings, at the stand-in
 /// started on a loopback port. They run alone, as one test sets the local time zone.
 /// </summary>
-[CollectionDefinition(nameof(FreshBooksPageTests), DisableParallelization = true)]
-[Collection(nameof(FreshBooksPageTests))]
+[Collection(nameof(LocalTimeZoneCollection))]
 public class FreshBooksPageTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "pridanor-fbpage-" + Guid.NewGuid().ToString("N"));

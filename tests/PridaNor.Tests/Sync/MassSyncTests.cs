@@ -11,6 +11,7 @@ using Contact = PridaNor.Domain.Entities.Contact;
 using PridaNor.Domain.Enums;
 using PridaNor.Infrastructure;
 using PridaNor.Infrastructure.Persistence;
+using PridaNor.Tests.Integrations;
 using Quaverix.SyncClient;
 using Quaverix.SyncClient.Models;
 using Quaverix.SyncClient.Services;
@@ -21,8 +22,9 @@ namespace PridaNor.Tests.Sync;
 /// <summary>
 /// Two program databases, each wired by AddInfrastructure with its own API key, kept in step
 /// through the stand-in hub (stubs/SyncHub) on a loopback port. Sync cycles are driven with
-/// SyncAgent.TriggerSyncNow.
+/// SyncAgent.TriggerSyncNow. They run alone, as one test sets the local time zone.
 /// </summary>
+[Collection(nameof(LocalTimeZoneCollection))]
 public class MassSyncTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("massync").FullName;
@@ -36,6 +38,7 @@ public class MassSyncTests : IAsyncLifetime
     {
         foreach (var n in _nodes) { await n.Agent.StopAsync(default); await n.Sp.DisposeAsync(); }
         if (_hub is not null) await _hub.DisposeAsync();
+        UseTimeZone(null);
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
@@ -68,6 +71,12 @@ public class MassSyncTests : IAsyncLifetime
     {
         var nodes = await Task.WhenAll(StartNodeAsync("key-a", configure?.Invoke("key-a")), StartNodeAsync("key-b", configure?.Invoke("key-b")));
         return (nodes[0], nodes[1]);
+    }
+
+    private static void UseTimeZone(string? zone)
+    {
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
     }
 
     /// <summary>Runs one full push/pull cycle on each node in turn.</summary>
@@ -146,7 +155,7 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Equal("Tan", b.Read(db => db.Employees.Single(e => e.EmployeeId == "EMP-1" && e.CompanyId == coB).FirstName));
     }
 
-    [Fact] // pulled dates are stored as EF stores them; an edit that re-adds lines leaves B with A's lines
+    [Fact] // pulled dates are stored as EF stores them, at A's clock time; edits pulled together leave B with A's lines
     public async Task InvoiceCreatedAndEditedOnA_ReadsTheSameOnB()
     {
         await StartHubAsync();
@@ -157,19 +166,28 @@ public class MassSyncTests : IAsyncLifetime
             db.Accounts.Add(new Account { CompanyId = a.CompanyId(), Code = "4000", Name = "Sales" });
             db.Contacts.Add(new Contact { CompanyId = a.CompanyId(), Name = "Acme", ContactType = ContactType.Customer });
         });
-        var (account, contact, day) = (a.Read(db => db.Accounts.Single().Id), a.Read(db => db.Contacts.Single().Id), new DateTime(2026, 12, 14));
+        UseTimeZone("Asia/Singapore"); // A, 8 hours ahead of B; the form's DateTime.Today carries A's offset to the hub
+        var (account, contact, day) = (a.Read(db => db.Accounts.Single().Id), a.Read(db => db.Contacts.Single().Id), new DateTime(2026, 12, 15, 0, 0, 0, DateTimeKind.Local));
         InvoiceLineDto Line(string text, decimal amount) => new(0, account, "", text, 1, amount, amount, null, 0, GstType.StandardRated);
         using var scope = await a.SignUpAsync();
         var invoices = scope.ServiceProvider.GetRequiredService<IInvoiceService>();
         var created = await invoices.CreateInvoiceAsync(new InvoiceDto(0, "", InvoiceType.Sales, contact, "", day, day.AddDays(30),
             InvoiceStatus.Draft, 0, 0, 0, 0, null, [Line("Design", 1500), Line("Hosting", 300)]));
         await CycleAsync(a, b);
-        using (var scopeB = b.Sp.CreateScope())
-            Assert.Equal(1800m, Assert.Single(await scopeB.ServiceProvider.GetRequiredService<IReportService>().GetAgedReceivablesAsync(day)).Total);
 
-        await invoices.UpdateInvoiceAsync(created.Value! with { Lines = [Line("Design work", 1500), Line("Hosting", 300)] });
-        await CycleAsync(a, b);
-        Assert.Equal(["Design work", "Hosting"], b.Read(db => db.InvoiceLines.OrderBy(l => l.Description).Select(l => l.Description).ToList()));
+        await b.Agent.StopAsync(default); // B is not running while A edits twice, pushing after each
+        foreach (var (text, amount) in new[] { ("Design v2", 1700m), ("Design v3", 1750m) })
+        {
+            await invoices.UpdateInvoiceAsync(created.Value! with { Lines = [Line(text, amount), Line("Hosting", 300)] });
+            await CycleAsync(a);
+        }
+        UseTimeZone("UTC");
+        await b.Agent.StartAsync(default);
+        await CycleAsync(b); // one pull holds both edits
+        Assert.Equal(["Design v3", "Hosting"], b.Read(db => db.InvoiceLines.OrderBy(l => l.Description).Select(l => l.Description).ToList()));
+        Assert.Equal((day, day.AddDays(30)), b.Read(db => db.Invoices.Select(i => new { i.IssueDate, i.DueDate }).AsEnumerable().Select(i => (i.IssueDate, i.DueDate)).Single()));
+        using var scopeB = b.Sp.CreateScope();
+        Assert.Equal(2050m, Assert.Single(await scopeB.ServiceProvider.GetRequiredService<IReportService>().GetAgedReceivablesAsync(day)).Total);
     }
 
     [Fact] // S5: keys holding an enum or a date are the same on save and on pull, so edits update
