@@ -81,7 +81,8 @@ public class ImportExportService(
     /// Reads a statement CSV whose header names Date, Description and Amount (Reference is
     /// optional, order is free). A positive amount is a deposit, a negative one a withdrawal. Rows
     /// already held for the account, or repeated in the file, with the same date, description,
-    /// amount and reference (none counts as empty) are skipped; unreadable rows are listed in Errors. New rows start Unreconciled.
+    /// amount and reference (none counts as empty) are skipped; unreadable rows are listed in
+    /// Errors. New rows start Unreconciled.
     /// </summary>
     internal static async Task<Result<BankImportResultDto>> ImportStatementAsync(
         IRepository<BankAccount> bankAccounts, IBankTransactionRepository transactions, IUnitOfWork unitOfWork,

@@ -69,13 +69,13 @@ public class PullApplicator : IPullApplicator
     {
         var applied = 0;
 
-        // Two-pass apply to respect FK constraints:
-        // Pass 1: DELETE in reverse order (children first, parents later)
-        // Pass 2: INSERT/UPDATE in dependency order (parents first, children later)
         // Several changes for one table and natural key in a batch: only the newest (highest
         // LedgerId) is applied, as the push keeps only the latest outbox entry per entity.
         changes = changes.GroupBy(c => (c.TableName, c.NaturalKey)).Select(g => g.MaxBy(c => c.LedgerId)!).ToList();
 
+        // Two-pass apply to respect FK constraints:
+        // Pass 1: DELETE in reverse order (children first, parents later)
+        // Pass 2: INSERT/UPDATE in dependency order (parents first, children later)
         var upserts = changes
             .Where(c => c.Operation != "Delete")
             .OrderBy(c => TableOrder.GetValueOrDefault(c.TableName, 99))

@@ -67,5 +67,4 @@ public class DesktopStartTests
         try { await test(data); }
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
     }
-
 }

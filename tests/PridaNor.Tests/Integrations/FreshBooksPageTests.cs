@@ -10,13 +10,22 @@ using PridaNor.Application;
 using PridaNor.Infrastructure;
 using PridaNor.Infrastructure.Persistence;
 using PridaNor.Infrastructure.Persistence.Seed;
+using PridaNor.Tests.Web;
 using PridaNor.Web.Components.Pages;
 
 namespace PridaNor.Tests.Integrations;
 
 /// <summary>Tests that set the local time zone run alone.</summary>
 [CollectionDefinition(nameof(LocalTimeZoneCollection), DisableParallelization = true)]
-public class LocalTimeZoneCollection;
+public class LocalTimeZoneCollection
+{
+    /// <summary>Sets the local time zone (null: the machine's own).</summary>
+    public static void Use(string? zone)
+    {
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
+    }
+}
 
 /// <summary>
 /// FreshBooksPage rendered on its own (the layout's licence check stays refused) with the real
@@ -64,8 +73,7 @@ public class FreshBooksPageTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        Environment.SetEnvironmentVariable("TZ", null);
-        TimeZoneInfo.ClearCachedData();
+        LocalTimeZoneCollection.Use(null);
         if (!_standIn.HasExited) _standIn.Kill();
         _standIn.Dispose();
         await _ctx.DisposeAsync();
@@ -73,22 +81,20 @@ public class FreshBooksPageTests : IAsyncLifetime
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-
     // Found and clicked on the renderer's thread, so no re-render comes between.
     private static void Click(IRenderedComponent<FreshBooksPage> cut, string text) =>
-        cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click()).GetAwaiter().GetResult();
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click());
 
     private string LastSnackbar() => _ctx.Services.GetRequiredService<ISnackbar>().ShownSnackbars.Last().Message;
 
     [Fact]
     public async Task Connect_with_a_code_then_sync_contacts_lists_the_customers_and_the_run()
     {
-        Environment.SetEnvironmentVariable("TZ", "Asia/Singapore"); // 8 hours ahead of the UTC the run is stored in
-        TimeZoneInfo.ClearCachedData();
+        LocalTimeZoneCollection.Use("Asia/Singapore"); // 8 hours ahead of the UTC the run is stored in
         var cut = _ctx.Render<FreshBooksPage>();
         cut.WaitForAssertion(() => Assert.Contains("Save Credentials", cut.Markup));
-        cut.InvokeAsync(() => cut.FindAll("input")[0].Change("stub-client-id")).GetAwaiter().GetResult();
-        cut.InvokeAsync(() => cut.FindAll("input")[1].Change("stub-client-secret")).GetAwaiter().GetResult();
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[0].Change("stub-client-id"));
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[1].Change("stub-client-secret"));
         Click(cut, "Save Credentials");
         Click(cut, "Get Auth URL");
         var authUrl = cut.WaitForElement("code").TextContent;
@@ -97,7 +103,7 @@ public class FreshBooksPageTests : IAsyncLifetime
         using var browser = new HttpClient();
         var page = await browser.GetStringAsync(authUrl);
         var code = Regex.Match(page, "<code id=\"code\">([^<]+)</code>").Groups[1].Value;
-        cut.InvokeAsync(() => cut.FindAll("input")[2].Change(code)).GetAwaiter().GetResult();
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[2].Change(code));
         Click(cut, "Connect");
         cut.WaitForAssertion(() => Assert.Contains("Account ID: xZ12ab", cut.Markup));
 
@@ -125,13 +131,13 @@ public class FreshBooksPageTests : IAsyncLifetime
         var cut = _ctx.Render<FreshBooksPage>();
         cut.WaitForAssertion(() => Assert.Contains("Save Credentials", cut.Markup));
 
-        cut.InvokeAsync(() => cut.FindAll("input")[0].Change("stub-client-id")).GetAwaiter().GetResult();      // typed but never saved
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[0].Change("stub-client-id"));      // typed but never saved
         Click(cut, "Get Auth URL");
         cut.WaitForAssertion(() => Assert.Equal("Save the FreshBooks client ID first.", LastSnackbar()));
 
-        cut.InvokeAsync(() => cut.FindAll("input")[1].Change("stub-client-secret")).GetAwaiter().GetResult();
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[1].Change("stub-client-secret"));
         Click(cut, "Save Credentials");
-        cut.InvokeAsync(() => cut.FindAll("input")[2].Change("not-a-code")).GetAwaiter().GetResult();
+        WebTestBase.OnRenderer(cut, () => cut.FindAll("input")[2].Change("not-a-code"));
         Click(cut, "Connect");
         cut.WaitForAssertion(() => Assert.StartsWith("FreshBooks refused the authorization code", LastSnackbar()));
 

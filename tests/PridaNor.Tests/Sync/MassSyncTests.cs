@@ -38,7 +38,7 @@ public class MassSyncTests : IAsyncLifetime
     {
         foreach (var n in _nodes) { await n.Agent.StopAsync(default); await n.Sp.DisposeAsync(); }
         if (_hub is not null) await _hub.DisposeAsync();
-        UseTimeZone(null);
+        LocalTimeZoneCollection.Use(null);
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
@@ -71,12 +71,6 @@ public class MassSyncTests : IAsyncLifetime
     {
         var nodes = await Task.WhenAll(StartNodeAsync("key-a", configure?.Invoke("key-a")), StartNodeAsync("key-b", configure?.Invoke("key-b")));
         return (nodes[0], nodes[1]);
-    }
-
-    private static void UseTimeZone(string? zone)
-    {
-        Environment.SetEnvironmentVariable("TZ", zone);
-        TimeZoneInfo.ClearCachedData();
     }
 
     /// <summary>Runs one full push/pull cycle on each node in turn.</summary>
@@ -166,7 +160,7 @@ public class MassSyncTests : IAsyncLifetime
             db.Accounts.Add(new Account { CompanyId = a.CompanyId(), Code = "4000", Name = "Sales" });
             db.Contacts.Add(new Contact { CompanyId = a.CompanyId(), Name = "Acme", ContactType = ContactType.Customer });
         });
-        UseTimeZone("Asia/Singapore"); // A, 8 hours ahead of B; the form's DateTime.Today carries A's offset to the hub
+        LocalTimeZoneCollection.Use("Asia/Singapore"); // A, 8 hours ahead of B; the form's DateTime.Today carries A's offset to the hub
         var (account, contact, day) = (a.Read(db => db.Accounts.Single().Id), a.Read(db => db.Contacts.Single().Id), new DateTime(2026, 12, 15, 0, 0, 0, DateTimeKind.Local));
         InvoiceLineDto Line(string text, decimal amount) => new(0, account, "", text, 1, amount, amount, null, 0, GstType.StandardRated);
         using var scope = await a.SignUpAsync();
@@ -181,11 +175,12 @@ public class MassSyncTests : IAsyncLifetime
             await invoices.UpdateInvoiceAsync(created.Value! with { Lines = [Line(text, amount), Line("Hosting", 300)] });
             await CycleAsync(a);
         }
-        UseTimeZone("UTC");
+        LocalTimeZoneCollection.Use("UTC");
         await b.Agent.StartAsync(default);
         await CycleAsync(b); // one pull holds both edits
         Assert.Equal(["Design v3", "Hosting"], b.Read(db => db.InvoiceLines.OrderBy(l => l.Description).Select(l => l.Description).ToList()));
-        Assert.Equal((day, day.AddDays(30)), b.Read(db => db.Invoices.Select(i => new { i.IssueDate, i.DueDate }).AsEnumerable().Select(i => (i.IssueDate, i.DueDate)).Single()));
+        var invoice = b.Read(db => db.Invoices.Single());
+        Assert.Equal((day, day.AddDays(30)), (invoice.IssueDate, invoice.DueDate));
         using var scopeB = b.Sp.CreateScope();
         Assert.Equal(2050m, Assert.Single(await scopeB.ServiceProvider.GetRequiredService<IReportService>().GetAgedReceivablesAsync(day)).Total);
     }

@@ -90,7 +90,7 @@ public abstract class WebTestBase : BunitContext, IAsyncLifetime
 
     /// <summary>Finds and acts in one step on the renderer's thread, so no re-render (a form's delayed
     /// validation, say) comes between finding an element and firing its event.</summary>
-    protected static void OnRenderer(IRenderedComponent<IComponent> cut, Action act) =>
+    internal static void OnRenderer(IRenderedComponent<IComponent> cut, Action act) =>
         cut.InvokeAsync(act).GetAwaiter().GetResult();
 
     /// <summary>Validates every form on the page now, as MudForm does after its delay.</summary>
