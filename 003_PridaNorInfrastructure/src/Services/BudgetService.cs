@@ -3,6 +3,7 @@ using PridaNor.Application.Common.Models;
 using PridaNor.Application.DTOs;
 using PridaNor.Application.Services;
 using PridaNor.Domain.Entities;
+using PridaNor.Domain.Enums;
 using PridaNor.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -63,8 +64,8 @@ public class BudgetService : IBudgetService
 
     public async Task<Result<BudgetDto>> UpdateBudgetAsync(BudgetDto dto, CancellationToken ct = default)
     {
-        // Only Amount is changed; year, account and period in the DTO are ignored, yet the DTO is
-        // echoed back unchanged.
+        // Only Amount is changed; year, account and period in the DTO are ignored, and the reply
+        // carries the stored ones.
         var entity = await _budgetRepo.GetByIdAsync(dto.Id, ct);
         if (entity is null)
             return Result<BudgetDto>.Failure("Budget entry not found.");
@@ -74,7 +75,7 @@ public class BudgetService : IBudgetService
         await _budgetRepo.UpdateAsync(entity, ct);
         await _unitOfWork.SaveChangesAsync(ct);
 
-        return Result<BudgetDto>.Success(dto);
+        return Result<BudgetDto>.Success(dto with { FiscalYearId = entity.FiscalYearId, AccountId = entity.AccountId, Period = entity.Period });
     }
 
     public async Task<IReadOnlyList<BudgetVsActualDto>> GetBudgetVsActualAsync(int fiscalYearId, CancellationToken ct = default)
@@ -88,12 +89,13 @@ public class BudgetService : IBudgetService
         var budgetTotals = await _db.Budgets
             .Include(b => b.Account)
             .Where(b => b.FiscalYearId == fiscalYearId)
-            .GroupBy(b => new { b.AccountId, AccountName = b.Account.Name, AccountCode = b.Account.Code })
+            .GroupBy(b => new { b.AccountId, AccountName = b.Account.Name, AccountCode = b.Account.Code, b.Account.AccountType })
             .Select(g => new
             {
                 g.Key.AccountId,
                 g.Key.AccountName,
                 g.Key.AccountCode,
+                g.Key.AccountType,
                 BudgetTotal = g.Sum(b => b.Amount)
             })
             .ToListAsync(ct);
@@ -119,9 +121,11 @@ public class BudgetService : IBudgetService
         {
             // Accounts with a budget but no posted lines in the year get an actual of 0; accounts
             // with postings but no budget never appear.
-            var actualAmount = actualLookup.GetValueOrDefault(b.AccountId);
-            // Positive variance means actual is below budget; actual is debit minus credit, so
-            // credit-balance accounts give a negative actual. Example: budget 1000, actual 750
+            // Actual follows the account's normal balance: debit minus credit for assets and
+            // expenses, credit minus debit for liabilities, equity and revenue.
+            var actualAmount = actualLookup.GetValueOrDefault(b.AccountId)
+                * (b.AccountType is AccountType.Asset or AccountType.Expense ? 1 : -1);
+            // Positive variance means actual is below budget. Example: budget 1000, actual 750
             // gives variance 250 and 25%.
             var variance = b.BudgetTotal - actualAmount;
             // A zero budget total reports 0% instead of dividing by zero, even when actual is

@@ -33,8 +33,9 @@ public class DatabaseBackupService : IDatabaseBackupService
         var dir = Path.GetDirectoryName(targetPath)!;
         Directory.CreateDirectory(dir);
 
+        // Opened through EF, which closes it again below unless it was already open.
         var sourceConn = (SqliteConnection)_context.Database.GetDbConnection();
-        await sourceConn.OpenAsync(ct);
+        await _context.Database.OpenConnectionAsync(ct);
 
         // The copy is opened keyed like the source (SQLite3MC backs up only between alike databases) and
         // its key is removed after the backup, so it is written as an unencrypted database. Unpooled, so
@@ -46,6 +47,7 @@ public class DatabaseBackupService : IDatabaseBackupService
         // Use SQLite Online Backup API via SqliteConnection.BackupDatabase
         sourceConn.BackupDatabase(destConn);
         using (var decrypt = destConn.CreateCommand()) { decrypt.CommandText = "PRAGMA rekey = ''"; await decrypt.ExecuteNonQueryAsync(ct); }
+        await _context.Database.CloseConnectionAsync();
 
         return targetPath;
     }
@@ -57,9 +59,20 @@ public class DatabaseBackupService : IDatabaseBackupService
 
         var dbPath = GetDatabasePath();
 
+        // The backup (a plain copy) is checked before it replaces the live file, so a damaged or
+        // non-database file is refused and the live database is kept.
+        using (var check = new SqliteConnection(DatabaseEncryption.BuildConnectionString(backupFilePath, enableEncryption: false) + ";Mode=ReadOnly;Pooling=False"))
+        {
+            await check.OpenAsync(ct);
+            using var cmd = check.CreateCommand();
+            cmd.CommandText = "PRAGMA integrity_check";
+            var integrity = await cmd.ExecuteScalarAsync(ct) as string;
+            if (integrity != "ok") throw new InvalidDataException($"The backup file is damaged: {integrity}");
+        }
+
         // The connection is closed and its pool cleared before the file is overwritten so SQLite holds
-        // no handle on the live database during the copy. The DbConnection itself is closed, since
-        // BackupAsync opens it outside EF and CloseConnectionAsync leaves such a connection open.
+        // no handle on the live database during the copy. The DbConnection itself is closed, whatever
+        // number of opens EF still counts on it (a restore leaves it open).
         await _context.Database.GetDbConnection().CloseAsync();
         SqliteConnection.ClearPool((SqliteConnection)_context.Database.GetDbConnection());
 
@@ -68,8 +81,7 @@ public class DatabaseBackupService : IDatabaseBackupService
         DatabaseEncryption.EnsureEncrypted(dbPath, DatabaseEncryption.GetPassword());
 
         await _context.Database.OpenConnectionAsync(ct);
-        // The result of the integrity check is not read here, so a damaged backup is not rejected
-        // by this step.
+        // The backup was checked before the copy; the result of this check is not read.
         await _context.Database.ExecuteSqlRawAsync("PRAGMA integrity_check", ct);
     }
 

@@ -38,9 +38,9 @@ public class FinancialPeriodService(
         // The year ends the day before the same date a year later. For example, a start of 1 Apr
         // 2024 gives an end of 31 Mar 2025.
         var endDate = startDate.AddYears(1).AddDays(-1);
-        // The name always uses startYear and startYear + 1. A start of 1 Jan 2024 is still named
-        // "FY 2024/2025" although it ends 31 Dec 2024.
-        var name = $"FY {startYear}/{startYear + 1}";
+        // A year starting in January lies in one calendar year and is named like the seeded one,
+        // "FY 2024"; any other start spans two, e.g. "FY 2024/2025".
+        var name = startMonth == 1 ? $"FY {startYear}" : $"FY {startYear}/{startYear + 1}";
 
         if (await _db.FiscalYears.AnyAsync(y => y.StartDate == startDate, ct))
             return Result<FiscalYearDto>.Failure("A fiscal year with this start date already exists.");

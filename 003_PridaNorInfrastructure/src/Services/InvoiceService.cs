@@ -328,6 +328,10 @@ public class InvoiceService : IInvoiceService
         if (invoice is null)
             return Result.Failure("Invoice not found.");
 
+        // A draft is not yet issued and a voided invoice is closed, so neither takes a payment.
+        if (invoice.Status is InvoiceStatus.Draft or InvoiceStatus.Voided)
+            return Result.Failure("Payments can only be recorded on sent invoices.");
+
         var periodCheck = await _closedPeriodChecker.EnsurePeriodOpenAsync(payment.PaymentDate, ct);
         if (periodCheck.IsFailure)
             return periodCheck;

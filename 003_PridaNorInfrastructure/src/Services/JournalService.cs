@@ -99,6 +99,12 @@ public class JournalService : IJournalService
         if (Math.Abs(totalDebit - totalCredit) > 0.001m)
             return Result<JournalEntryDto>.Failure("Debits and credits must balance.");
 
+        // The header is saved before its lines, so every line's account is checked first; an unknown
+        // one would fail the line save and leave an empty draft holding an entry number.
+        var accountIds = dto.Lines.Select(l => l.AccountId).Distinct().ToList();
+        if (await _db.Accounts.CountAsync(a => accountIds.Contains(a.Id), ct) != accountIds.Count)
+            return Result<JournalEntryDto>.Failure("A line names an account that does not exist.");
+
         var entryNumber = await _journalRepo.GenerateNextEntryNumberAsync(ct);
 
         var entity = new JournalEntry

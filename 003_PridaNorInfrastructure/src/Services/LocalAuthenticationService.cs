@@ -91,10 +91,11 @@ public class LocalAuthenticationService : IAuthenticationService
         _context.Users.Add(user);
         await _context.SaveChangesAsync();
 
-        // Link the user to the first existing company as default
-        var defaultCompany = await _context.Companies
-            .IgnoreQueryFilters()
-            .FirstOrDefaultAsync();
+        // Only the first user is linked to the first existing company (the seeded one) as default;
+        // a later user starts with no company and creates their own, so no one joins another's books.
+        var defaultCompany = isFirstUser
+            ? await _context.Companies.IgnoreQueryFilters().FirstOrDefaultAsync()
+            : null;
 
         if (defaultCompany is not null)
         {

@@ -28,6 +28,9 @@ public class BookkeepingServiceTests
         var auth = f.Get<IAuthenticationService>();
         Assert.Equal((UserEmail, "Admin"), ((await auth.GetCurrentUserAsync())!.Email, (await auth.GetCurrentUserAsync())!.Role));
         Assert.False((await auth.RegisterAsync(UserEmail, "", "9999", "Again")).IsSuccess);
+        // A later user gets no company of another's; they create their own.
+        Assert.Null((await auth.RegisterAsync("staff@example.com", "", "5678", "Staff")).Value!.CompanyId);
+        Assert.Empty(await auth.GetUserCompaniesAsync());
 
         await auth.LogoutAsync();
         Assert.Equal("Invalid email or PIN.", (await auth.LoginAsync(UserEmail, "0000")).Error);
@@ -47,6 +50,7 @@ public class BookkeepingServiceTests
         JournalEntryDto Entry(DateTime date, decimal credit) => new(0, "", date, "Sale", null, JournalEntryStatus.Draft, false, [Dr(cash, 100), Cr(sales, credit)]);
 
         Assert.Equal("Debits and credits must balance.", (await journal.CreateEntryAsync(Entry(Day(3, 10), 90))).Error);
+        Assert.False((await journal.CreateEntryAsync(Entry(Day(3, 10), 100) with { Lines = [Dr(cash, 100), Cr(99999, 100)] })).IsSuccess);
         var posted = (await journal.CreateEntryAsync(Entry(Day(3, 10), 100))).Value!;
         Assert.Equal(("JE-000001", JournalEntryStatus.Draft), (posted.EntryNumber, posted.Status));
         Assert.True((await journal.PostEntryAsync(posted.Id)).IsSuccess);
@@ -120,7 +124,8 @@ public class BookkeepingServiceTests
 
         var invoice = (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Sales))).Value!;
         Assert.Equal(("INV-000001", 100m, 9m, 109m), (invoice.InvoiceNumber, invoice.SubTotal, invoice.TaxTotal, invoice.Total));
-        Assert.Equal("INV-000002", (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Sales))).Value!.InvoiceNumber);
+        var draft = (await invoices.CreateInvoiceAsync(Dto(InvoiceType.Sales))).Value!;
+        Assert.Equal("INV-000002", draft.InvoiceNumber);
         var bill = Dto(InvoiceType.Purchase);
         bill = (await invoices.CreateInvoiceAsync(bill with { Lines = [.. bill.Lines!, new(0, sales, null, "Export", 1, 300, 300, zr.Id, 0, GstType.ZeroRated)] })).Value!;
         Assert.Equal(("BILL-000001", 400m, 9m, 409m), (bill.InvoiceNumber, bill.SubTotal, bill.TaxTotal, bill.Total)); // zero-rated: no GST
@@ -132,6 +137,11 @@ public class BookkeepingServiceTests
         Assert.Equal((InvoiceStatus.PartiallyPaid, 50m), ((await invoices.GetByIdAsync(invoice.Id))!.Status, (await invoices.GetByIdAsync(invoice.Id))!.AmountPaid));
         await invoices.RecordPaymentAsync(invoice.Id, Pay(59));
         Assert.Equal(InvoiceStatus.Paid, (await invoices.GetByIdAsync(invoice.Id))!.Status);
+        // Neither a draft nor a voided invoice takes a payment; the void stays.
+        Assert.False((await invoices.RecordPaymentAsync(draft.Id, Pay(10))).IsSuccess);
+        await invoices.VoidInvoiceAsync(draft.Id);
+        Assert.False((await invoices.RecordPaymentAsync(draft.Id, Pay(10))).IsSuccess);
+        Assert.Equal((InvoiceStatus.Voided, 0m), ((await invoices.GetByIdAsync(draft.Id))!.Status, (await invoices.GetByIdAsync(draft.Id))!.AmountPaid));
 
         // The payment pages read Invoice and its Contact off a plain GetAllAsync.
         using var scope = f.NewScope();
@@ -214,14 +224,15 @@ public class BookkeepingServiceTests
     {
         await using var f = await CreateAsync();
         var year = (await f.Get<IFinancialPeriodService>().GetCurrentFiscalYearAsync())!;
-        int rent = await f.AccountIdAsync("5200"), travel = await f.AccountIdAsync("5810"), cash = await f.AccountIdAsync("1000");
+        int rent = await f.AccountIdAsync("5200"), travel = await f.AccountIdAsync("5810"), cash = await f.AccountIdAsync("1000"), sales = await f.AccountIdAsync("4000");
         var budgets = f.Get<IBudgetService>();
-        foreach (var (account, period, amount) in new[] { (rent, 1, 600m), (rent, 2, 400m), (travel, 1, 100m) })
+        foreach (var (account, period, amount) in new[] { (rent, 1, 600m), (rent, 2, 400m), (travel, 1, 100m), (sales, 1, 2000m) })
             Assert.True((await budgets.CreateBudgetAsync(new BudgetDto(0, year.Id, account, null, period, amount))).IsSuccess);
         await f.PostEntryAsync(Day(1, 5), Dr(rent, 750), Cr(cash, 750));
+        await f.PostEntryAsync(Day(1, 5), Dr(cash, 1500), Cr(sales, 1500)); // revenue: a credit-balance account
         await f.Get<IJournalService>().CreateEntryAsync(new JournalEntryDto(0, "", Day(1, 6), null, null, JournalEntryStatus.Draft, false, [Dr(travel, 40), Cr(cash, 40)]));
 
-        Assert.Equal(new[] { ("5200", 1000m, 750m, 250m, 25m), ("5810", 100m, 0m, 100m, 100m) },
+        Assert.Equal(new[] { ("4000", 2000m, 1500m, 500m, 25m), ("5200", 1000m, 750m, 250m, 25m), ("5810", 100m, 0m, 100m, 100m) },
             (await budgets.GetBudgetVsActualAsync(year.Id)).Select(r => (r.AccountCode, r.BudgetAmount, r.ActualAmount, r.Variance, r.VariancePercent)));
     }
 

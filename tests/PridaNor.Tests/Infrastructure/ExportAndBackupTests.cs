@@ -44,7 +44,7 @@ public class ExportAndBackupTests
     }
 
     [Fact]
-    public async Task Backup_is_a_plain_copy_and_restore_brings_the_database_back_to_it()
+    public async Task Backup_is_a_plain_copy_and_restore_brings_the_database_back_to_it_but_not_to_a_damaged_file()
     {
         await using var f = await CreateAsync();
         var backups = f.Get<IDatabaseBackupService>();
@@ -60,8 +60,15 @@ public class ExportAndBackupTests
         await f.Get<IContactService>().CreateContactAsync(new ContactDto(0, "After backup", ContactType.Customer, null, null, null, null, 30, true));
         await backups.RestoreAsync(path);
 
-        using var scope = f.NewScope();
-        Assert.Empty(scope.ServiceProvider.GetRequiredService<PridaNorDbContext>().Contacts);
-        Assert.Equal(1, scope.ServiceProvider.GetRequiredService<PridaNorDbContext>().Users.Count());
+        using (var scope = f.NewScope())
+        {
+            Assert.Empty(scope.ServiceProvider.GetRequiredService<PridaNorDbContext>().Contacts);
+            Assert.Equal(1, scope.ServiceProvider.GetRequiredService<PridaNorDbContext>().Users.Count());
+        }
+
+        await File.WriteAllTextAsync(path, "not a database"); // a damaged backup is refused, the live database kept
+        await Assert.ThrowsAnyAsync<Exception>(() => backups.RestoreAsync(path));
+        using var after = f.NewScope();
+        Assert.Equal(1, after.ServiceProvider.GetRequiredService<PridaNorDbContext>().Users.Count());
     }
 }

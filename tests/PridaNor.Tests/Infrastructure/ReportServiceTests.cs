@@ -35,6 +35,7 @@ public class ReportServiceTests
             return (await invoices.CreateInvoiceAsync(new InvoiceDto(0, "", type, id, null, Day(2, 1), due, InvoiceStatus.Draft, amount, 0, amount, 0, null))).Value!.Id;
         }
         var acme = await Invoice("Acme", InvoiceType.Sales, Day(3, 1), 109);
+        await invoices.SendInvoiceAsync(acme);
         await invoices.RecordPaymentAsync(acme, new PaymentDto(0, acme, Day(3, 2), 9, PaymentMethod.Cash, null, null, null, PaymentStatus.Posted));
         await invoices.VoidInvoiceAsync(await Invoice("Voided Ltd", InvoiceType.Sales, Day(3, 1), 50));
         await Invoice("Supplier", InvoiceType.Purchase, Day(4, 10), 70);
