@@ -16,6 +16,7 @@ namespace Quaverix.SyncClient.Interceptors;
 /// Flow:
 ///   SavingChangesAsync — snapshot the change tracker BEFORE writing
 ///   SavedChangesAsync  — write outbox entries AFTER the main save succeeds
+///   (a synchronous SaveChanges runs the same two phases)
 ///
 /// The interceptor detects sync-applied writes via the IsSyncApplying flag
 /// and skips outbox capture to prevent echo loops.
@@ -130,6 +131,12 @@ public class SyncSaveChangesInterceptor : SaveChangesInterceptor
         _pendingChanges.Value = changes;
         return ValueTask.FromResult(result);
     }
+
+    public override InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
+        => SavingChangesAsync(eventData, result).AsTask().GetAwaiter().GetResult();
+
+    public override int SavedChanges(SaveChangesCompletedEventData eventData, int result)
+        => SavedChangesAsync(eventData, result).AsTask().GetAwaiter().GetResult();
 
     // ── Phase 2: Write to _SyncOutbox AFTER save succeeds ───────────────
     //

@@ -259,9 +259,8 @@ public static class NaturalKeyMap
         }
 
         // Composite parts are joined with '|', the delimiter that ResolveNaturalKeyForPullAsync
-        // splits on. A value containing '|' gives a key that cannot be split back into the right
-        // columns.
-        return string.Join("|", parts);
+        // splits on; a '|' inside a value is escaped (see JoinKey).
+        return JoinKey(parts);
     }
 
     /// <summary>
@@ -288,7 +287,33 @@ public static class NaturalKeyMap
             parts[i] = val;
         }
 
-        return string.Join("|", parts);
+        return JoinKey(parts);
+    }
+
+    /// <summary>
+    /// Joins key parts with the delimiter ('|', or ':' inside a parent's key). A delimiter or '\'
+    /// inside a part is escaped with '\', so <see cref="SplitKey"/> gives the parts back whatever
+    /// they hold: "7" and "Fee | GIRO" give "7|Fee \| GIRO".
+    /// </summary>
+    internal static string JoinKey(IEnumerable<string> parts, char delimiter = '|') =>
+        string.Join(delimiter, parts.Select(p => p.Replace("\\", "\\\\").Replace($"{delimiter}", $"\\{delimiter}")));
+
+    /// <summary>
+    /// Splits a key built by <see cref="JoinKey"/> into its parts. A '\' before anything but the
+    /// delimiter or '\' is kept as it is.
+    /// </summary>
+    internal static string[] SplitKey(string key, char delimiter = '|')
+    {
+        var parts = new List<string>();
+        var part = new System.Text.StringBuilder();
+        for (var i = 0; i < key.Length; i++)
+        {
+            if (key[i] == '\\' && i + 1 < key.Length && (key[i + 1] == delimiter || key[i + 1] == '\\')) part.Append(key[++i]);
+            else if (key[i] == delimiter) { parts.Add(part.ToString()); part.Clear(); }
+            else part.Append(key[i]);
+        }
+        parts.Add(part.ToString());
+        return [.. parts];
     }
 
     /// <summary>
@@ -343,10 +368,10 @@ public static class NaturalKeyMap
                 string.Equals(k, columns[i], StringComparison.OrdinalIgnoreCase));
             if (matchedKey == null) return null;
 
-            // Unlike BuildNaturalKey, a null value here becomes "". For FK columns the parent
-            // lookup then fails and the key comes back null. For plain columns the key keeps an
-            // empty part.
-            var val = KeyText(record[matchedKey]) ?? "";
+            // As in BuildNaturalKey, a null or empty value leaves the record with no key, so a row
+            // the local key builder skips is never pushed under a key it can't match.
+            var val = KeyText(record[matchedKey]);
+            if (string.IsNullOrEmpty(val)) return null;
             if (fkRes.TryGetValue(columns[i], out var resolution))
             {
                 // Resolve FK numeric → natural key via parent table lookup
@@ -362,7 +387,7 @@ public static class NaturalKeyMap
             }
         }
 
-        return string.Join("|", values);
+        return JoinKey(values);
     }
 
     /// <summary>
@@ -390,7 +415,7 @@ public static class NaturalKeyMap
         }
 
         // Split natural key into parts
-        var keyParts = naturalKey.Split('|');
+        var keyParts = SplitKey(naturalKey);
         // The part count must match the key columns exactly, or the columns cannot be paired with
         // their values.
         if (keyParts.Length != keyColumns.Length) return (null, null);
@@ -422,7 +447,7 @@ public static class NaturalKeyMap
             }
         }
 
-        return (string.Join("|", resolvedParts), fkValues);
+        return (JoinKey(resolvedParts), fkValues);
     }
 
     /// <summary>
@@ -460,12 +485,13 @@ public static class NaturalKeyMap
             }
             else
             {
-                parts.Add(val);
+                parts.Add(JoinKey([val], CompositeDelimiter));
             }
         }
 
         // Nested parent keys are joined with ':', not '|', so one FK column stays one '|' part in
         // the outer key. Example: EmployeeId=3 becomes "Example Co:EMP-001" inside the outer key.
+        // A ':' inside a value is escaped, as a '|' is in the outer key.
         return string.Join(CompositeDelimiter, parts);
     }
 
@@ -497,11 +523,10 @@ public static class NaturalKeyMap
         SqliteConnection conn, FkResolution resolution,
         string resolvedValue, CancellationToken ct)
     {
-        // Splits on ':' and counts parts by ComputeWidth, so a business value that itself contains
-        // ':' shifts every later part and makes the lookup miss or fail. Example: FiscalYears key
+        // Splits on unescaped ':' and counts parts by ComputeWidth. Example: FiscalYears key
         // "Example Co:FY2024" splits into 2 parts, width 2, giving Companies.Name="Example Co"
         // then Name="FY2024".
-        var allParts = resolvedValue.Split(CompositeDelimiter);
+        var allParts = SplitKey(resolvedValue, CompositeDelimiter);
         int offset = 0;
         await using var cmd = conn.CreateCommand();
 
@@ -516,7 +541,7 @@ public static class NaturalKeyMap
                 // A key with too few parts means the record cannot be matched here; return null
                 // rather than read past the end.
                 if (offset + len > allParts.Length) return null;
-                var nestedValue = string.Join(CompositeDelimiter, allParts.Skip(offset).Take(len));
+                var nestedValue = JoinKey(allParts.Skip(offset).Take(len), CompositeDelimiter);
                 offset += len;
                 var localVal = await ReverseResolveFkAsync(conn, nested, nestedValue, ct);
                 // Null or DBNull from ExecuteScalarAsync means no parent row on this node, so the

@@ -234,10 +234,10 @@ public class PullApplicator : IPullApplicator
                         filteredRecord[col] = System.Text.Json.JsonDocument.Parse(
                             System.Text.Json.JsonSerializer.Serialize(val)).RootElement.Clone();
 
-            // Shared-table handling is keyed on whether SkipFieldsOnPull lists any fields for this
-            // table, not on SharedTables; a table needs both to reach the shared-table branch in
-            // the upsert.
-            var isSharedTable = skipFields is not null && skipFields.Count > 0;
+            // Shared-table handling needs both: the table is in SharedTables and SkipFieldsOnPull
+            // lists fields for it. Any other table, skip fields or not, takes the plain
+            // last-write-wins check in the upsert.
+            var isSharedTable = skipFields is not null && skipFields.Count > 0 && SharedTables.Contains(change.TableName);
 
             // Upsert: check if row exists by natural key
             await UpsertByNaturalKeyAsync(conn, change.TableName, naturalKey, keyColumns, filteredRecord, newRowOnly, change.SourceUpdatedAt, isSharedTable, change.RecordData, change.SourceAppName, ct);
@@ -264,7 +264,7 @@ public class PullApplicator : IPullApplicator
         // Natural keys are pipe-delimited values in keyColumns order; a key whose part count
         // differs from the column count is ignored, yet the caller still counts the delete as
         // applied.
-        var keyValues = naturalKey.Split('|');
+        var keyValues = NaturalKeyMap.SplitKey(naturalKey);
         if (keyValues.Length != keyColumns.Length) return;
 
         await using var cmd = conn.CreateCommand();
@@ -285,7 +285,7 @@ public class PullApplicator : IPullApplicator
         SqliteConnection conn, string table, string naturalKey, string[] keyColumns,
         DateTime sourceUpdatedAt, CancellationToken ct)
     {
-        var keyValues = naturalKey.Split('|');
+        var keyValues = NaturalKeyMap.SplitKey(naturalKey);
         if (keyValues.Length != keyColumns.Length) return;
 
         await using var cmd = conn.CreateCommand();
@@ -313,7 +313,7 @@ public class PullApplicator : IPullApplicator
         Dictionary<string, JsonElement> record, Dictionary<string, JsonElement> newRowOnly, DateTime sourceUpdatedAt,
         bool isSharedTable, string incomingRecordJson, string? sourceAppName, CancellationToken ct)
     {
-        var keyValues = naturalKey.Split('|');
+        var keyValues = NaturalKeyMap.SplitKey(naturalKey);
         if (keyValues.Length != keyColumns.Length) return;
 
         // Check if row exists
@@ -342,10 +342,10 @@ public class PullApplicator : IPullApplicator
                     DateTime.TryParse(localUpdatedAtStr, null, DateTimeStyles.RoundtripKind, out var localUpdatedAt) &&
                     localUpdatedAt >= sourceUpdatedAt)
                 {
-                    // Only reached for tables without skip fields configured, so for a shared
+                    // Reached for every table but a shared one with skip fields, so for a shared
                     // table this branch applies only when its skip list is empty or absent; other
-                    // tables get a zero window and are skipped silently when the local row is as
-                    // new or newer.
+                    // tables, skip fields or not, get a zero window and are skipped silently when
+                    // the local row is as new or newer.
                     var detectWindow = SharedTables.Contains(table) ? ConflictWindow : TimeSpan.Zero;
                     // Example: local 10:05, incoming 10:00 gives a 5 minute gap, under the 10
                     // minute window, so a conflict row is written; the incoming change is still

@@ -72,8 +72,9 @@ public class SyncAgent : BackgroundService
     public void TriggerSyncNow()
     {
         _lastSync = DateTime.MinValue;
+        // The debounce timer and the UI can both get here at once; the signal is set either way.
         if (_syncSignal.CurrentCount == 0)
-            _syncSignal.Release();
+            try { _syncSignal.Release(); } catch (SemaphoreFullException) { }
     }
 
     private void OnOutboxChanged()
@@ -773,7 +774,8 @@ public class SyncAgent : BackgroundService
             foreach (var fieldName in fieldNames)
             {
                 // Find records that have a non-empty file path in this field
-                // and are either not yet tracked or haven't been pushed
+                // and are either not yet tracked or haven't been pushed; at most 50 files a cycle,
+                // counting only files that exist here, so rows naming missing files never crowd out the rest
                 await using var scanCmd = conn.CreateCommand();
                 scanCmd.CommandText = $"""
                     SELECT sf.Id, t.[{fieldName}], t.*
@@ -782,7 +784,6 @@ public class SyncAgent : BackgroundService
                         AND sf.LocalPath = t.[{fieldName}]
                     WHERE t.[{fieldName}] IS NOT NULL AND t.[{fieldName}] != ''
                         AND (sf.Id IS NULL OR sf.IsPushed = 0)
-                    LIMIT 50
                     """;
                 scanCmd.Parameters.AddWithValue("@table", tableName);
                 scanCmd.Parameters.AddWithValue("@field", fieldName);
@@ -793,7 +794,7 @@ public class SyncAgent : BackgroundService
                 try
                 {
                     await using var reader = await scanCmd.ExecuteReaderAsync(ct);
-                    while (await reader.ReadAsync(ct))
+                    while (filesToPush.Count < 50 && await reader.ReadAsync(ct))
                     {
                         var localPath = reader.GetString(1);
                         if (!File.Exists(localPath))
@@ -808,8 +809,15 @@ public class SyncAgent : BackgroundService
                         if (naturalKey is null)
                             continue;
 
-                        // Compute SHA-256 while the file is accessible
-                        var sha256 = await ComputeSha256Async(localPath, ct);
+                        // Compute SHA-256 while the file is accessible; a file that can't be read now
+                        // (locked, say) is left for a later cycle and the others still go
+                        string sha256;
+                        try { sha256 = await ComputeSha256Async(localPath, ct); }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                        {
+                            _logger.LogWarning(ex, "Could not read {Path}, pushing it later", localPath);
+                            continue;
+                        }
                         var fileName = Path.GetFileName(localPath);
                         filesToPush.Add((localPath, naturalKey, fileName, sha256));
                     }
@@ -910,10 +918,15 @@ public class SyncAgent : BackgroundService
                 continue;
             }
 
-            // Build local path: storage/{tableName}/{fileName}
+            // Build local path: storage/{tableName}/{fileName}, kept inside the storage folder
             var tableStorageDir = Path.Combine(storageDir, file.TableName);
-            Directory.CreateDirectory(tableStorageDir);
             var localPath = Path.Combine(tableStorageDir, file.FileName);
+            if (!Path.GetFullPath(localPath).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(storageDir)) + Path.DirectorySeparatorChar))
+            {
+                _logger.LogWarning("Skipping file {Table}/{FileName}: its path leads out of the storage folder", file.TableName, file.FileName);
+                continue;
+            }
+            Directory.CreateDirectory(tableStorageDir);
 
             // Handle name collisions (same original name, different content)
             if (File.Exists(localPath))
@@ -971,7 +984,7 @@ public class SyncAgent : BackgroundService
 
         // Keys are '|'-joined and carry parent business keys in FK parts; resolve those to local ids.
         var (localKey, _) = await NaturalKeys.NaturalKeyMap.ResolveNaturalKeyForPullAsync(tableName, naturalKey, conn, ct);
-        var naturalKeyParts = localKey?.Split('|') ?? [];
+        var naturalKeyParts = localKey is null ? [] : NaturalKeys.NaturalKeyMap.SplitKey(localKey);
         if (naturalKeyParts.Length != keyCols.Length) return;
 
         var whereClauses = string.Join(" AND ", keyCols.Select((col, i) => $"[{col}] = @k{i}"));

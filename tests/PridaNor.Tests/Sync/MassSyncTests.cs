@@ -134,7 +134,8 @@ public class MassSyncTests : IAsyncLifetime
             {
                 CompanyId = co, InvoiceNumber = "INV-1", Total = 100m,
                 Contact = new Contact { CompanyId = co, Name = "Acme", ContactType = ContactType.Customer },
-                Lines = [new InvoiceLine { Account = account, Description = "Consulting", Amount = 100m }],
+                Lines = [new InvoiceLine { Account = account, Description = "Consulting", Amount = 100m },
+                    new InvoiceLine { Account = account, Description = "Hosting | March", Amount = 20m }], // a key part holding the delimiter
             });
         });
 
@@ -143,8 +144,8 @@ public class MassSyncTests : IAsyncLifetime
         var coB = b.CompanyId();
         var invoice = b.Read(db => db.Invoices.Include(i => i.Lines).Single(i => i.InvoiceNumber == "INV-1"));
         Assert.Equal(coB, invoice.CompanyId);
-        var line = Assert.Single(invoice.Lines);
-        Assert.Equal("Consulting", line.Description);
+        Assert.Equal(["Consulting", "Hosting | March"], invoice.Lines.Select(l => l.Description).Order());
+        var line = invoice.Lines.Single(l => l.Description == "Consulting");
         Assert.Equal(b.Read(db => db.Accounts.Single(x => x.Code == "4000" && x.CompanyId == coB).Id), line.AccountId);
         Assert.Equal("Tan", b.Read(db => db.Employees.Single(e => e.EmployeeId == "EMP-1" && e.CompanyId == coB).FirstName));
     }
@@ -197,7 +198,7 @@ public class MassSyncTests : IAsyncLifetime
             db.Payments.Add(new Payment { CompanyId = a.CompanyId(), PaymentDate = new DateTime(2024, 3, 5), Reference = "R1", Amount = 10m });
         });
         await CycleAsync(a, b);
-        await a.SaveAsync(db => { db.Contacts.Single().Email = "ap@acme.sg"; db.Payments.Single().Amount = 25m; });
+        await a.SaveAsync(db => { db.Contacts.Single().Email = "ap@acme.sg"; db.Payments.Single().Amount = 25m; db.SaveChanges(); }); // a synchronous save
         await CycleAsync(a, b);
         var contact = b.Read(db => db.Contacts.Single());
         Assert.Equal(("ap@acme.sg", ContactType.Vendor), (contact.Email, contact.ContactType));
@@ -242,19 +243,25 @@ public class MassSyncTests : IAsyncLifetime
         Assert.Empty(b.Read(db => db.CompanySettings.ToList()));
     }
 
-    [Fact] // S3: on shared tables (skip fields set) the newer edit wins on both nodes
+    [Fact] // S3: on shared tables (skip fields set), and on others with skip fields, the newer edit wins on both nodes
     public async Task ConcurrentUserEdits_NewerWinsOnBothNodes()
     {
         await StartHubAsync();
-        var (a, b) = await StartNodesAsync();
-        await a.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U" }));
-        await b.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U" }));
-        await a.SaveAsync(db => db.Users.Single().FullName = "A-older");
-        await b.SaveAsync(db => db.Users.Single().FullName = "B-newer");
+        var (a, b) = await StartNodesAsync(_ => o => o.SkipFieldsOnPull["Employees"] = ["TaxIdNumber"]);
+        foreach (var n in new[] { a, b })
+        {
+            await n.SaveAsync(db => db.Users.Add(new User { Email = "u@x.sg", FullName = "U" }));
+            await n.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
+            await n.SaveAsync(db => db.Employees.Add(new Employee { CompanyId = n.CompanyId(), EmployeeId = "EMP-1", FirstName = "E" }));
+        }
+        await a.SaveAsync(db => { db.Users.Single().FullName = "A-older"; db.Employees.Single().FirstName = "A-older"; });
+        await b.SaveAsync(db => { db.Users.Single().FullName = "B-newer"; db.Employees.Single().FirstName = "B-newer"; });
         await CycleAsync(a, b, a);
 
         Assert.Equal("B-newer", a.Read(db => db.Users.Single().FullName));
         Assert.Equal("B-newer", b.Read(db => db.Users.Single().FullName));
+        Assert.Equal("B-newer", a.Read(db => db.Employees.Single().FirstName));
+        Assert.Equal("B-newer", b.Read(db => db.Employees.Single().FirstName));
     }
 
     [Fact]
@@ -279,14 +286,16 @@ public class MassSyncTests : IAsyncLifetime
         Assert.False(a.Status.Current.InitialSeedDone);
     }
 
-    [Fact] // S1: a downloaded file's path is written back to the row its FK-resolved key names
+    [Fact] // S1: a downloaded file's path is written back to the row its FK-resolved key names; rows naming
+           // files missing here, or one that can't be read, don't hold back the others
     public async Task PulledFile_PathIsRewrittenOnTheReceivingRow()
     {
         await StartHubAsync();
         var (a, b) = await StartNodesAsync(key => o => { o.FileStorageDirectory = Path.Combine(_dir, key); o.FilePathFields["HrDocuments"] = ["FilePath"]; });
         await b.SaveAsync(db => db.Companies.Add(new Company { Name = "Other Co" })); // shifts B's ids
-        var source = Path.Combine(_dir, "contract.pdf");
+        var (source, locked, gone) = (Path.Combine(_dir, "contract.pdf"), Path.Combine(_dir, "locked.pdf"), Path.Combine(_dir, "gone"));
         await File.WriteAllTextAsync(source, "signed");
+        await File.WriteAllTextAsync(locked, "busy");
         foreach (var (n, path) in new[] { (a, source), (b, (string?)null) })
         {
             await n.SaveAsync(db => db.Companies.Add(new Company { Name = "Example Co" }));
@@ -296,15 +305,18 @@ public class MassSyncTests : IAsyncLifetime
             // HrDocuments belongs to the HR app; a plain table stands in for it here.
             await n.SaveAsync(db => db.Database.ExecuteSql($"""
                 CREATE TABLE HrDocuments (Id INTEGER PRIMARY KEY, EmployeeId INTEGER, DocumentType TEXT, IssueDate TEXT, FilePath TEXT);
+                WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 50)
+                INSERT INTO HrDocuments (EmployeeId, DocumentType, IssueDate, FilePath) SELECT {emp}, 'Payslip', i, {gone} || i FROM n;
+                INSERT INTO HrDocuments (EmployeeId, DocumentType, IssueDate, FilePath) VALUES ({emp}, 'Letter', '2024-03-01', {locked});
                 INSERT INTO HrDocuments (EmployeeId, DocumentType, IssueDate, FilePath) VALUES ({emp}, 'Contract', '2024-03-05', {path});
                 """));
         }
-        await CycleAsync(a);
+        using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None)) await CycleAsync(a);
         File.Delete(source);
         await CycleAsync(b);
 
         var expected = Path.Combine(_dir, "key-b", "HrDocuments", "contract.pdf");
         Assert.Equal("signed", await File.ReadAllTextAsync(expected));
-        Assert.Equal(expected, b.Read(db => db.Database.SqlQuery<string>($"SELECT FilePath AS Value FROM HrDocuments").Single()));
+        Assert.Equal(expected, b.Read(db => db.Database.SqlQuery<string>($"SELECT FilePath AS Value FROM HrDocuments WHERE DocumentType = 'Contract'").Single()));
     }
 }

@@ -20,6 +20,9 @@ public class NaturalKeyMapTests : IDisposable
             INSERT INTO Companies VALUES (7, 'Example Co');
             INSERT INTO Invoices VALUES (11, 7, 'INV-1');
             INSERT INTO Accounts VALUES (21, 7, '4000');
+            INSERT INTO Companies VALUES (8, 'Studio: Design');
+            INSERT INTO Invoices VALUES (12, 8, 'INV-1');
+            INSERT INTO Accounts VALUES (22, 8, '4000');
             """;
         cmd.ExecuteNonQuery();
     }
@@ -49,13 +52,20 @@ public class NaturalKeyMapTests : IDisposable
         Assert.Equal("11|21|Line", localKey);
         Assert.Equal(11L, fks!["InvoiceId"]);
         Assert.Equal(21L, fks["AccountId"]);
+
+        // A company name holding the parent key's delimiter still finds its rows.
+        var colon = new Dictionary<string, object> { ["InvoiceId"] = 12, ["AccountId"] = 22, ["Description"] = "Line" };
+        var colonKey = await NaturalKeyMap.BuildNaturalKeyResolvedAsync("InvoiceLines", colon, _db);
+        Assert.Equal("12|22|Line", (await NaturalKeyMap.ResolveNaturalKeyForPullAsync("InvoiceLines", colonKey!, _db)).ResolvedKey);
     }
 
     [Fact]
-    public async Task MissingParentOrWrongPartCount_GivesNoKey()
+    public async Task MissingParentNullPartOrWrongPartCount_GivesNoKey()
     {
         var orphan = new Dictionary<string, object> { ["InvoiceId"] = 99, ["AccountId"] = 21, ["Description"] = "Line" };
         Assert.Null(await NaturalKeyMap.BuildNaturalKeyResolvedAsync("InvoiceLines", orphan, _db));
+        var unreferenced = new Dictionary<string, object> { ["CompanyId"] = 7, ["PaymentDate"] = "2024-03-05", ["Reference"] = null! };
+        Assert.Null(await NaturalKeyMap.BuildNaturalKeyResolvedAsync("Payments", unreferenced, _db)); // as BuildNaturalKey gives
 
         Assert.Null((await NaturalKeyMap.ResolveNaturalKeyForPullAsync("InvoiceLines", "Other Co:INV-1|Example Co:4000|Line", _db)).ResolvedKey);
         Assert.Null((await NaturalKeyMap.ResolveNaturalKeyForPullAsync("InvoiceLines", "Example Co:INV-1|Line", _db)).ResolvedKey);
