@@ -36,9 +36,9 @@ public partial class AccountFormPage : ComponentBase
     {
         try
         {
-            // Loaded before the edit lookup so the parent list is ready either way; it includes
-            // the account being edited, so it can be picked as its own parent.
-            _allAccounts = [.. (await AccountRepo.GetAllAsync()).OrderBy(a => a.Code)];
+            // Loaded before the edit lookup so the parent list is ready either way; it leaves out
+            // the account being edited, so it can't be picked as its own parent.
+            _allAccounts = [.. (await AccountRepo.GetAllAsync()).Where(a => a.Id != Id).OrderBy(a => a.Code)];
             if (!IsNew)
             {
                 var acc = await AccountRepo.GetByIdAsync(Id!.Value);

@@ -83,9 +83,9 @@ public class AgedPayablesPage : ComponentBase
                 // bar appear and disappear.
                 __builder3.AddComponentParameter(28, "OnClick", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, GenerateReportAsync)));
                 __builder3.AddComponentParameter(29, "FullWidth", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                // Blocks clicks while no date is chosen. GenerateReportAsync still checks for null
-                // itself.
-                __builder3.AddComponentParameter(30, "Disabled", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(!_asOfDate.HasValue));
+                // Blocks clicks while no date is chosen or a report is loading. GenerateReportAsync
+                // still checks both itself.
+                __builder3.AddComponentParameter(30, "Disabled", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(!_asOfDate.HasValue || _loading));
                 __builder3.AddAttribute(31, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     __builder4.AddMarkupContent(32, "\n            Generate\n        ");
                 }
@@ -339,9 +339,10 @@ public class AgedPayablesPage : ComponentBase
     /// </summary>
     private async Task GenerateReportAsync()
     {
-        // Guards against the button being triggered with no date, for example if the disabled
-        // state and the value briefly disagree. Returns without touching _loading or _items.
-        if (_asOfDate is null) return;
+        // Guards against the button being triggered with no date, or while a report is loading,
+        // for example if the disabled state and the value briefly disagree. Returns without
+        // touching _loading or _items.
+        if (_asOfDate is null || _loading) return;
 
         // Set before the await so the render that happens when the call first yields shows the
         // progress bar.

@@ -436,6 +436,12 @@ namespace PridaNor.Web.Components.Pages
         /// </summary>
         private async Task SaveBankAccount()
         {
+            // The dialog's fields are in no form, so their Required markers are checked here.
+            if (string.IsNullOrWhiteSpace(_bankName) || string.IsNullOrWhiteSpace(_accountNumber) || string.IsNullOrWhiteSpace(_accountName) || _linkedAccountId == 0)
+            {
+                Snackbar.Add("Bank name, account number, account name and linked chart account are required.", Severity.Warning);
+                return;
+            }
             if (_editingAccount == null)
             {
                 var bankAccount = new BankAccount

@@ -350,6 +350,10 @@ public class BankReconciliationPage : ComponentBase
         // the match handlers.
         if (!_selectedAccountId.HasValue) return;
 
+        // The selections belong to the lists being replaced (another account's, maybe), so Match
+        // Selected waits for new picks.
+        _selectedTransaction = null;
+        _selectedJournal = null;
         // Setting this before the first await makes the render that follows the click show the
         // progress bar instead of the tables.
         _loading = true;

@@ -29,6 +29,8 @@ public class BankTransactionsPage : ComponentBase
     private IReadOnlyList<BankAccountDto> _bankAccounts = Array.Empty<BankAccountDto>();
     private IReadOnlyList<BankTransactionDto> _transactions = Array.Empty<BankTransactionDto>();
     private bool _loading;
+    /// <summary>Counts the loads started, so a load can tell whether a later one has superseded it.</summary>
+    private int _loadCall;
     private int? _selectedAccountId;
     private DateTime? _startDate;
     private DateTime? _endDate;
@@ -270,19 +272,25 @@ public class BankTransactionsPage : ComponentBase
         // When called from an event callback, Blazor renders once the awaited call yields, so the
         // progress bar shows during the request and the page re-renders again when the handler
         // completes.
+        // A later load (another account, or Search) supersedes this one: only the latest call's
+        // result, or failure, is shown, and only it ends the loading state.
+        var call = ++_loadCall;
         _loading = true;
         try
         {
-            _transactions = await BankService.GetTransactionsAsync(
+            var transactions = await BankService.GetTransactionsAsync(
                 _selectedAccountId.Value, _startDate, _endDate);
+            if (call == _loadCall) _transactions = transactions;
         }
         catch (Exception ex)
         {
             Snackbar.Add($"Error loading transactions: {ex.Message}", Severity.Error);
+            // The rows shown may be another account's, so none are shown.
+            if (call == _loadCall) _transactions = Array.Empty<BankTransactionDto>();
         }
         finally
         {
-            _loading = false;
+            if (call == _loadCall) _loading = false;
         }
     }
 

@@ -97,9 +97,10 @@ public class FreshBooksPage : ComponentBase
             Snackbar.Add("Connected to FreshBooks!", Severity.Success);
             var settings = await FreshBooksService.GetSettingsAsync();
             // The settings are reloaded so IsConnected flips and the next render swaps the setup
-            // form for the connected view. If the reload fails, the old settings stay and the form
-            // remains.
+            // form for the connected view, with the history of earlier syncs. If the reload fails,
+            // the old settings stay and the form remains.
             if (settings.IsSuccess) _settings = settings.Value;
+            _history = await FreshBooksService.GetSyncHistoryAsync(HistoryCount);
         }
         else
         {

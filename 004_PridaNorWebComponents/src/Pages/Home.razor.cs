@@ -29,6 +29,7 @@ public class Home : ComponentBase
     [Inject] private IRepository<Expense> ExpenseRepo { get; set; } = null!;
     [Inject] private IRepository<Invoice> InvoiceRepo { get; set; } = null!;
     [Inject] private IRepository<Account> AccountRepo { get; set; } = null!;
+    [Inject] private ISnackbar Snackbar { get; set; } = null!;
 
     /// <summary>
     /// Starts true so the first render, which runs before OnInitializedAsync completes, shows only
@@ -325,7 +326,7 @@ public class Home : ComponentBase
 
     /// <summary>
     /// Loads every figure one repository call at a time. Any exception leaves the remaining fields
-    /// at zero or empty, and finally still ends the loading state.
+    /// at zero or empty, is reported, and finally still ends the loading state.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
@@ -360,8 +361,10 @@ public class Home : ComponentBase
             // the same date keep the order the repository returned them in.
             _recentJournals = journals.OrderByDescending(j => j.Date).Take(10).ToList();
         }
-        catch
+        catch (Exception ex)
         {
+            // The figures not loaded stay at zero, so the failure is reported rather than passed off as them.
+            Snackbar.Add($"Error loading the dashboard: {ex.Message}", Severity.Error);
         }
         finally
         {

@@ -185,6 +185,8 @@ public class InvoiceFormPage : ComponentBase
                     options.CloseComponent();
                 }
             }));
+            // Required lets an int select left at 0 (no contact picked) pass, so 0 is refused here.
+            item.AddComponentParameter(30, "Validation", new Func<int, string?>(id => id == 0 ? "Contact is required" : null));
             item.CloseComponent();
         }));
         grid.CloseComponent();
@@ -525,9 +527,6 @@ public class InvoiceFormPage : ComponentBase
             else
             {
                 _invoice.InvoiceType = _invoiceType;
-                // The invoice number is fetched per type when the page opens, before anything is
-                // saved.
-                _invoice.InvoiceNumber = await InvoiceRepo.GenerateNextInvoiceNumberAsync(_invoiceType);
                 // A new invoice starts with one line so that Save is not disabled by an empty
                 // list.
                 AddLine();
@@ -604,6 +603,9 @@ public class InvoiceFormPage : ComponentBase
 
             if (IsNew)
             {
+                // The number is taken per type at save time, so two forms opened together don't
+                // both get the same one.
+                _invoice.InvoiceNumber = await InvoiceRepo.GenerateNextInvoiceNumberAsync(_invoiceType);
                 await InvoiceRepo.AddAsync(_invoice);
             }
             else

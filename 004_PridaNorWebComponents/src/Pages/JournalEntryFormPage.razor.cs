@@ -313,6 +313,8 @@ public class JournalEntryFormPage : ComponentBase
                     options.CloseComponent();
                 }
             }));
+            // A line left without an account holds 0, which would be saved as its account.
+            cell.AddComponentParameter(7, "Validation", new Func<int, string?>(id => id == 0 ? "Account is required" : null));
             cell.CloseComponent();
         }));
         row.CloseComponent();
@@ -408,9 +410,6 @@ public class JournalEntryFormPage : ComponentBase
             }
             else
             {
-                // Generate next entry number for new entries
-                _entry.EntryNumber = await JournalRepo.GenerateNextEntryNumberAsync();
-
                 // Add two empty lines for a new entry
                 AddLine();
                 AddLine();
@@ -459,6 +458,9 @@ public class JournalEntryFormPage : ComponentBase
 
             if (IsNew)
             {
+                // Generate next entry number for new entries, at save time, so two forms opened
+                // together don't both get the same one
+                _entry.EntryNumber = await JournalRepo.GenerateNextEntryNumberAsync();
                 await JournalRepo.AddAsync(_entry);
             }
             else

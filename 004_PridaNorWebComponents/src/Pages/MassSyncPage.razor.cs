@@ -782,7 +782,7 @@ public class MassSyncPage : ComponentBase
 
     /// <summary>
     /// Reads outbox counts, last push and pull times, and recent entries from the local database.
-    /// Any failure after the file check is swallowed and leaves partially updated fields.
+    /// Any failure after the file check is reported and leaves partially updated fields.
     /// </summary>
     private async Task LoadStatusAsync()
     {
@@ -846,7 +846,7 @@ public class MassSyncPage : ComponentBase
                 _recentEntries.Add(new OutboxRow(reader.GetString(0), reader.GetString(1), reader.GetString(2), utcTime, reader.GetInt64(4) == 1));
             }
         }
-        catch { }
+        catch (Exception ex) { Snackbar.Add($"Error reading the sync status: {ex.Message}", Severity.Error); }
     }
 
     // ── CompanySetting helpers ──

@@ -85,11 +85,11 @@ public class ProfitAndLossPage : ComponentBase
         builder.CloseRegion();
 
         builder.OpenRegion(2);
-        // Generate stays disabled until both dates are set. No check is made that the start date
-        // comes before the end date.
+        // Generate stays disabled until both dates are set, and while a report is loading. No check
+        // is made that the start date comes before the end date.
         RenderButton(builder, Variant.Filled, Color.Primary,
             EventCallback.Factory.Create<MouseEventArgs>(this, GenerateReportAsync),
-            _startDate is null || _endDate is null, null, "Generate");
+            _startDate is null || _endDate is null || _loading, null, "Generate");
         builder.CloseRegion();
 
         builder.OpenRegion(3);
@@ -301,9 +301,10 @@ public class ProfitAndLossPage : ComponentBase
 
     private async Task GenerateReportAsync()
     {
-        // The Generate button is disabled when either date is null, but this guard still protects
-        // the `.Value` reads below if the handler is reached anyway.
-        if (_startDate is null || _endDate is null) return;
+        // The Generate button is disabled when either date is null or a report is loading, but this
+        // guard still protects the `.Value` reads below, and the running request, if the handler is
+        // reached anyway.
+        if (_startDate is null || _endDate is null || _loading) return;
         // The callback was created with this component as receiver, so Blazor re-renders when the
         // handler hits its first await. That render shows the progress bar. It renders again when
         // the task completes, which shows the result or an empty area.

@@ -52,7 +52,15 @@ public class AccountingPageTests : WebTestBase
         Type(cut, "Code", "1099");
         Click(cut, "Save");
         cut.WaitForAssertion(() => Assert.EndsWith("/accounts", Uri));
-        Assert.Equal("Petty Cash", (await Db.Accounts.SingleAsync(a => a.Code == "1099")).Name);
+        var saved = await Db.Accounts.SingleAsync(a => a.Code == "1099");
+        Assert.Equal("Petty Cash", saved.Name);
+
+        // Editing it, the parent list offers the other accounts but not the account itself.
+        var popovers = Render<MudBlazor.MudPopoverProvider>();
+        var edit = Render<AccountFormPage>(ps => ps.Add(p => p.Id, saved.Id));
+        edit.WaitForAssertion(() => OnRenderer(edit, () => edit.FindAll(".mud-select").Last().MouseDown()));
+        popovers.WaitForAssertion(() => Assert.Contains("1000 - ", popovers.Markup));
+        Assert.DoesNotContain("1099 - Petty Cash", popovers.Markup);
     }
 
     [Fact]
@@ -60,9 +68,9 @@ public class AccountingPageTests : WebTestBase
     {
         var cash = AccountOf(AccountType.Asset);
         var revenue = AccountOf(AccountType.Revenue);
+        var other = Render<JournalEntryFormPage>(); // a second form open at the same time
         var cut = Render<JournalEntryFormPage>();
         cut.WaitForAssertion(() => Pick(cut, "Account", cash.Id, 0));
-        Pick(cut, "Account", revenue.Id, 1);
         Type(cut, "Description", "Cash sale");
         Number<decimal>(cut, null!, "100", 0);   // line 1 debit
         Number<decimal>(cut, null!, "90", 3);    // line 2 credit
@@ -70,6 +78,11 @@ public class AccountingPageTests : WebTestBase
         Assert.True(Button(cut, "Save").HasAttribute("disabled"));
 
         Number<decimal>(cut, null!, "100", 3);
+        Validate(cut);
+        Assert.Contains("Account is required", cut.Markup); // line 2 has no account yet
+        Assert.True(Button(cut, "Save").HasAttribute("disabled"));
+
+        Pick(cut, "Account", revenue.Id, 1);
         Date(cut, "Date", null);
         Validate(cut);
         Assert.Contains("Date is required", cut.Markup);
@@ -84,5 +97,13 @@ public class AccountingPageTests : WebTestBase
 
         var list = Render<JournalEntriesPage>();
         list.WaitForAssertion(() => Assert.Contains(entry.EntryNumber, list.Markup));
+
+        // The form opened together with the first takes the next number when it saves.
+        other.WaitForAssertion(() => Pick(other, "Account", cash.Id, 0));
+        Pick(other, "Account", revenue.Id, 1);
+        Number<decimal>(other, null!, "5", 0);
+        Number<decimal>(other, null!, "5", 3);
+        Click(other, "Save");
+        other.WaitForAssertion(() => Assert.Equal(2, Fresh(db => db.JournalEntries.Select(j => j.EntryNumber).Distinct().Count())));
     }
 }

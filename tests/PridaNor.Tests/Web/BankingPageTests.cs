@@ -77,13 +77,24 @@ public class BankingPageTests : WebTestBase
         Db.AddRange(Posted("JE-AUTO", 250), Posted("JE-HAND", 999),
             new BankTransaction { BankAccountId = bank.Id, TransactionDate = Day, Description = "Client payment", Amount = 250 },
             new BankTransaction { BankAccountId = bank.Id, TransactionDate = Day, Description = "Cheque 17", Amount = 75 });
+        var savings = new BankAccount { BankName = "UOB", AccountNumber = "987-6", AccountName = "Savings", Currency = "SGD", AccountId = bank.AccountId };
+        Db.Add(savings);
         await Db.SaveChangesAsync();
 
         var cut = Render<BankReconciliationPage>();
-        cut.WaitForAssertion(() => Pick<int?>(cut, "Bank Account", bank.Id));
+        void PickPair()
+        {
+            cut.WaitForAssertion(() => Pick<int?>(cut, "Bank Account", bank.Id));
+            Click(cut, "Load Unreconciled");
+            cut.WaitForAssertion(() => OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Cheque 17")).Click()));
+            OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("JE-HAND")).Click());
+        }
+        PickPair();
+        // Picks made in one account's list don't carry over to another account's.
+        Pick<int?>(cut, "Bank Account", savings.Id);
         Click(cut, "Load Unreconciled");
-        cut.WaitForAssertion(() => OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("Cheque 17")).Click()));
-        OnRenderer(cut, () => cut.FindAll("tr").First(r => r.TextContent.Contains("JE-HAND")).Click());
+        cut.WaitForAssertion(() => Assert.True(Button(cut, "Match Selected").HasAttribute("disabled")));
+        PickPair();
         Click(cut, "Match Selected");
         cut.WaitForAssertion(() => Assert.Contains("Transaction matched successfully.", Snacks));
 

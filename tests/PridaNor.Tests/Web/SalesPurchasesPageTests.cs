@@ -62,6 +62,7 @@ public class SalesPurchasesPageTests : WebTestBase
         var sr = await Db.TaxCodes.SingleAsync(t => t.Code == "SR");
         var revenue = await Db.Accounts.Where(a => a.AccountType == AccountType.Revenue).OrderBy(a => a.Code).FirstAsync();
 
+        var other = Render<InvoiceFormPage>(ps => ps.Add(p => p.TypeStr, typeStr)); // a second form open at the same time
         var cut = Render<InvoiceFormPage>(ps => ps.Add(p => p.TypeStr, typeStr));
         cut.WaitForAssertion(() => Pick(cut, "Account", revenue.Id));
         Number<decimal>(cut, null!, "2", 0);
@@ -69,6 +70,10 @@ public class SalesPurchasesPageTests : WebTestBase
         Pick<int?>(cut, "Tax", sr.Id);
         cut.WaitForAssertion(() => Assert.Contains("<strong>Tax Total:</strong> 9.00", cut.Markup));
         Assert.Contains("<strong>Total:</strong> 109.00", cut.Markup);
+
+        Validate(cut);
+        Assert.Contains("Contact is required", cut.Markup); // the select holds 0 until one is picked
+        Assert.True(Button(cut, "Save").HasAttribute("disabled"));
 
         Pick(cut, "Contact", contact.Id);
         Date(cut, "Issue Date", null);
@@ -85,6 +90,12 @@ public class SalesPurchasesPageTests : WebTestBase
         IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> list = type == InvoiceType.Sales ? Render<SalesInvoicesPage>() : Render<PurchaseInvoicesPage>();
         list.WaitForAssertion(() => Assert.Contains(invoice.InvoiceNumber, list.Markup));
         Assert.Contains(contact.Name, list.Markup);
+
+        // The form opened together with the first takes the next number when it saves.
+        other.WaitForAssertion(() => Pick(other, "Account", revenue.Id));
+        Pick(other, "Contact", contact.Id);
+        Click(other, "Save");
+        other.WaitForAssertion(() => Assert.Equal(2, Fresh(db => db.Invoices.Select(i => i.InvoiceNumber).Distinct().Count())));
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
 using PridaNor.Application.Common.Interfaces;
+using PridaNor.Infrastructure.Persistence;
 using PridaNor.Tests.Infrastructure;
 using PridaNor.Web.Auth;
 
@@ -41,6 +42,13 @@ public abstract class WebTestBase : BunitContext, IAsyncLifetime
     protected string Uri => Get<NavigationManager>().Uri;
 
     protected IEnumerable<string> Snacks => Get<ISnackbar>().ShownSnackbars.Select(s => s.Message);
+
+    /// <summary>Reads through a context of its own, so a read never meets a page's save on the shared one.</summary>
+    protected T Fresh<T>(Func<PridaNorDbContext, T> query)
+    {
+        using var scope = Fx.NewScope();
+        return query(scope.ServiceProvider.GetRequiredService<PridaNorDbContext>());
+    }
 
     public Task InitializeAsync() => Task.CompletedTask;
 
