@@ -10,7 +10,7 @@ public record BankAccountDto(
     string AccountName,
     string BankName,
     string AccountNumber,
-    string AccountName2,
+    string BankAccountName,
     string Currency,
     decimal CurrentBalance,
     bool IsActive);

@@ -41,7 +41,7 @@ public class BankService : IBankService
             AccountId = dto.AccountId,
             BankName = dto.BankName,
             AccountNumber = dto.AccountNumber,
-            AccountName = dto.AccountName2,
+            AccountName = dto.BankAccountName,
             Currency = dto.Currency,
             CurrentBalance = dto.CurrentBalance,
             IsActive = dto.IsActive
@@ -62,9 +62,9 @@ public class BankService : IBankService
         // ledger account.
         entity.BankName = dto.BankName;
         entity.AccountNumber = dto.AccountNumber;
-        // Reads AccountName2, not AccountName, from the DTO; the returned DTO carries the stored
-        // value back in its AccountName position.
-        entity.AccountName = dto.AccountName2;
+        // Reads BankAccountName, not AccountName, from the DTO; the returned DTO carries the stored
+        // value back in that same position.
+        entity.AccountName = dto.BankAccountName;
         entity.Currency = dto.Currency;
         entity.CurrentBalance = dto.CurrentBalance;
         entity.IsActive = dto.IsActive;

@@ -65,7 +65,7 @@ public class BankReconciliationPage : ComponentBase
                         {
                             text.AddContent(22, account.BankName);
                             text.AddContent(23, " - ");
-                            text.AddContent(24, account.AccountName2);
+                            text.AddContent(24, account.BankAccountName);
                         }));
                         options.CloseComponent();
                     }

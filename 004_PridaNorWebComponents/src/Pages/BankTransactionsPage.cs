@@ -105,7 +105,7 @@ public class BankTransactionsPage : ComponentBase
                     {
                         t.AddContent(23, account.BankName);
                         t.AddContent(24, " - ");
-                        t.AddContent(25, account.AccountName2);
+                        t.AddContent(25, account.BankAccountName);
                     }));
                     items.CloseComponent();
                 }
