@@ -1,4 +1,7 @@
+using PridaNor.Application;
 using PridaNor.Desktop.Auth;
+using PridaNor.Infrastructure;
+using PridaNor.Shared.Constants;
 using PridaNor.Web.Auth;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Logging;
@@ -23,7 +26,7 @@ public static class MauiProgram
 
         var logPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "PridaNor", "app.log");
+            AppConstants.DatabaseFolder, "app.log");
         // Writes to app.log under the local application data folder.
         builder.Logging.AddProvider(new FileLoggerProvider(logPath));
         builder.Logging.SetMinimumLevel(LogLevel.Debug);
@@ -48,9 +51,8 @@ public static class MauiProgram
         // instance, so state changes raised there reach the cascading state.
         builder.Services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<LocalAuthenticationStateProvider>());
 
-        PridaNor.Application.DependencyInjection.AddApplication(builder.Services);
-        PridaNor.Infrastructure.DependencyInjection.AddInfrastructure(
-            builder.Services,
+        builder.Services.AddApplication();
+        builder.Services.AddInfrastructure(
             localDatabasePath: null,
             configuration: builder.Configuration,
             appDirectoryName: "desktop");

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using PridaNor.Application.Common.Interfaces;
+using PridaNor.Shared.Constants;
 using Quaverix.SharedSession;
 
 namespace PridaNor.Desktop.Auth;
@@ -12,7 +13,7 @@ namespace PridaNor.Desktop.Auth;
 public class SessionStore(SharedSessionReader sharedSession) : ISessionStore
 {
     private readonly string _path = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaNor", "session.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppConstants.DatabaseFolder, "session.json");
     private readonly Lock _lock = new();
     private Session _session = new();
 
