@@ -6,6 +6,7 @@ using PridaNor.Application.Services;
 using PridaNor.Infrastructure.Persistence;
 using PridaNor.Infrastructure.Persistence.Repositories;
 using PridaNor.Infrastructure.Services;
+using PridaNor.Shared.Constants;
 using Quaverix.SyncClient;
 using Quaverix.SyncClient.Interceptors;
 using Quaverix.UpdateClient;
@@ -20,25 +21,25 @@ public static class DependencyInjection
         // SQLite batteries init is required before any connection is opened.
         SQLitePCL.Batteries_V2.Init();
 
-        var connectionString = localDatabasePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaNor", "pridanor.db");
-        var directory = Path.GetDirectoryName(connectionString);
+        var databasePath = localDatabasePath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppConstants.DatabaseFolder, AppConstants.DatabaseFileName);
+        var directory = Path.GetDirectoryName(databasePath);
         if (!Directory.Exists(directory)) Directory.CreateDirectory(directory!);
 
         // Database password, shared with the SyncClient
         var dbPassword = Quaverix.UpdateClient.DatabaseEncryption.GetPassword();
 
         // Encrypt any existing plaintext database before opening
-        Quaverix.UpdateClient.DatabaseEncryption.EnsureEncrypted(connectionString, dbPassword);
+        Quaverix.UpdateClient.DatabaseEncryption.EnsureEncrypted(databasePath, dbPassword);
 
-        var encryptedConnStr = Quaverix.UpdateClient.DatabaseEncryption.BuildConnectionString(connectionString, true);
+        var encryptedConnStr = Quaverix.UpdateClient.DatabaseEncryption.BuildConnectionString(databasePath, true);
 
         // Register natural keys for sync upsert (prevents duplicates per company)
         Quaverix.SyncClient.NaturalKeys.NaturalKeyMap.Register("AcctDocuments", "CompanyId", "FileName", "CreatedAt");
 
         // Read MassSync settings from the database first, then fall back to appsettings.json,
         // then a dev default. Empty ApiKey keeps the SyncClient off for this session.
-        var hubUrlFromDb = ReadSettingFromDb(connectionString, "MassSync:HubUrl");
-        var apiKeyFromDb = ReadSettingFromDb(connectionString, "MassSync:ApiKey");
+        var hubUrlFromDb = ReadSettingFromDb(databasePath, "MassSync:HubUrl");
+        var apiKeyFromDb = ReadSettingFromDb(databasePath, "MassSync:ApiKey");
         var hubUrl = hubUrlFromDb ?? configuration?["MassSync:HubUrl"] ?? "https://localhost:5020";
         var apiKey = apiKeyFromDb ?? configuration?["MassSync:ApiKey"] ?? "";
         var syncEnabled = !string.IsNullOrEmpty(apiKey);
@@ -56,7 +57,7 @@ public static class DependencyInjection
                 options.HubUrl = hubUrl;
                 options.ApiKey = apiKey;
                 options.AppVersion = appVersion;
-                options.DatabasePath = connectionString;
+                options.DatabasePath = databasePath;
                 options.DatabasePassword = dbPassword;
                 options.SyncInterval = TimeSpan.FromMinutes(5);
                 options.HeartbeatInterval = TimeSpan.FromSeconds(60);
@@ -112,7 +113,7 @@ public static class DependencyInjection
 
         // Server addresses (FreshBooks, Wise, the update server), read like MassSync's: database, then
         // configuration, then the fixed address.
-        string? Address(string key) => ReadSettingFromDb(connectionString, key) ?? configuration?[key];
+        string? Address(string key) => ReadSettingFromDb(databasePath, key) ?? configuration?[key];
         var freshBooksApiUrl = Address("FreshBooks:ApiUrl") ?? "https://api.freshbooks.com";
         services.AddKeyedSingleton("FreshBooks:AuthUrl", Address("FreshBooks:AuthUrl") ?? "https://auth.freshbooks.com");
         var wiseApiUrl = Address("Wise:ApiUrl");

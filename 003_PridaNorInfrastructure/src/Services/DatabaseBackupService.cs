@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using PridaNor.Application.Common.Interfaces;
 using PridaNor.Infrastructure.Persistence;
+using PridaNor.Shared.Constants;
 using Quaverix.UpdateClient;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +14,7 @@ public class DatabaseBackupService : IDatabaseBackupService
 {
     private static readonly string BackupDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "PridaNor", "backups");
+        AppConstants.DatabaseFolder, "backups");
 
     private readonly PridaNorDbContext _context;
 
