@@ -103,7 +103,7 @@ public class BudgetService : IBudgetService
         // Actual amounts from posted journal entries within the fiscal year date range
         var actuals = await _db.JournalEntryLines
             .Include(l => l.JournalEntry)
-            .Where(l => (int)l.JournalEntry.Status == 1
+            .Where(l => l.JournalEntry.Status == JournalEntryStatus.Posted
                      && l.JournalEntry.Date >= fiscalYear.StartDate
                      && l.JournalEntry.Date <= fiscalYear.EndDate)
             .GroupBy(l => l.AccountId)
@@ -117,7 +117,7 @@ public class BudgetService : IBudgetService
         // Keys are unique because the query groups by AccountId.
         var actualLookup = actuals.ToDictionary(a => a.AccountId, a => a.Total);
 
-        var result = budgetTotals.Select(b =>
+        return budgetTotals.Select(b =>
         {
             // Accounts with a budget but no posted lines in the year get an actual of 0; accounts
             // with postings but no budget never appear.
@@ -144,7 +144,5 @@ public class BudgetService : IBudgetService
         })
         .OrderBy(b => b.AccountCode)
         .ToList();
-
-        return result;
     }
 }

@@ -3,7 +3,7 @@ using PridaNor.Infrastructure.Persistence;
 using Quaverix.AppBridge;
 using Quaverix.AppBridge.Payloads;
 using Microsoft.EntityFrameworkCore;
-using global::Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging;
 
 namespace PridaNor.Infrastructure.Services;
 

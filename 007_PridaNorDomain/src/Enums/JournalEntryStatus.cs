@@ -1,8 +1,5 @@
 namespace PridaNor.Domain.Enums;
 
-/// <summary>
-/// Posted must stay 1: budget actuals compare the stored number.
-/// </summary>
 public enum JournalEntryStatus
 {
     Draft = 0,

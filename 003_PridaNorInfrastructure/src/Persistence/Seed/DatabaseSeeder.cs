@@ -1,5 +1,6 @@
 using PridaNor.Domain.Entities;
 using PridaNor.Domain.Enums;
+using PridaNor.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -70,8 +71,8 @@ public static class DatabaseSeeder
                     // Some older databases get the initial migration marked as applied but may
                     // lack this table. Adding it here lets later code find it. IF NOT EXISTS makes
                     // the step a no-op when the table is already there.
-                    using var ieCmd = conn.CreateCommand();
-                    ieCmd.CommandText = """
+                    using var integrationEventsCmd = conn.CreateCommand();
+                    integrationEventsCmd.CommandText = """
                         CREATE TABLE IF NOT EXISTS "_IntegrationEvents" (
                             "Id" INTEGER NOT NULL CONSTRAINT "PK__IntegrationEvents" PRIMARY KEY AUTOINCREMENT,
                             "CompanyId" INTEGER NOT NULL,
@@ -89,7 +90,7 @@ public static class DatabaseSeeder
                         CREATE INDEX IF NOT EXISTS "IX__IntegrationEvents_TargetApp_Status"
                             ON "_IntegrationEvents" ("TargetApp", "Status");
                         """;
-                    await ieCmd.ExecuteNonQueryAsync();
+                    await integrationEventsCmd.ExecuteNonQueryAsync();
                 }
             }
             finally
@@ -125,10 +126,10 @@ public static class DatabaseSeeder
             {
                 new() { Key = "GstRegistered", Value = "false", CompanyId = company.Id },
                 new() { Key = "GstFilingFrequency", Value = "Quarterly", CompanyId = company.Id },
-                new() { Key = "BaseCurrency", Value = "SGD", CompanyId = company.Id },
+                new() { Key = "BaseCurrency", Value = AccountingConstants.DefaultCurrency, CompanyId = company.Id },
                 new() { Key = "Gst:RegistrationNumber", Value = "", CompanyId = company.Id },
                 new() { Key = "Accounting:FiscalYearStartMonth", Value = "1", CompanyId = company.Id },
-                new() { Key = "Accounting:BaseCurrency", Value = "SGD", CompanyId = company.Id }
+                new() { Key = "Accounting:BaseCurrency", Value = AccountingConstants.DefaultCurrency, CompanyId = company.Id }
             };
             context.CompanySettings.AddRange(settings);
         }
@@ -147,14 +148,14 @@ public static class DatabaseSeeder
             // in tax. BL is seeded with IsActive set to false, so it exists but starts inactive.
             var taxCodes = new List<TaxCode>
             {
-                new() { Code = "SR", Name = "Standard Rated (9%)", Rate = 0.09m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, CompanyId = company.Id },
+                new() { Code = "SR", Name = "Standard Rated (9%)", Rate = GstConstants.CurrentGstRate, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, CompanyId = company.Id },
                 new() { Code = "ZR", Name = "Zero Rated (0%)", Rate = 0m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.ZeroRated, CompanyId = company.Id },
                 new() { Code = "ES", Name = "Exempt Supply", Rate = 0m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.Exempt, CompanyId = company.Id },
                 new() { Code = "OS", Name = "Out of Scope", Rate = 0m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.OutOfScope, CompanyId = company.Id },
-                new() { Code = "TX", Name = "Taxable Purchases (9%)", Rate = 0.09m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, CompanyId = company.Id },
-                new() { Code = "BL", Name = "Blocked Input Tax", Rate = 0.09m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, IsActive = false, CompanyId = company.Id },
+                new() { Code = "TX", Name = "Taxable Purchases (9%)", Rate = GstConstants.CurrentGstRate, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, CompanyId = company.Id },
+                new() { Code = "BL", Name = "Blocked Input Tax", Rate = GstConstants.CurrentGstRate, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.StandardRated, IsActive = false, CompanyId = company.Id },
                 new() { Code = "OP", Name = "Out-of-Scope Purchases", Rate = 0m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.OutOfScope, CompanyId = company.Id },
-                new() { Code = "NR", Name = "Non-Resident (9%)", Rate = 0.09m, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.NonResident, CompanyId = company.Id }
+                new() { Code = "NR", Name = "Non-Resident (9%)", Rate = GstConstants.CurrentGstRate, TaxType = Domain.Enums.TaxType.Both, GstType = GstType.NonResident, CompanyId = company.Id }
             };
             context.TaxCodes.AddRange(taxCodes);
         }
