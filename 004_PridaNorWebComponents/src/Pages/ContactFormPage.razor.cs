@@ -272,9 +272,9 @@ public class ContactFormPage : ComponentBase
                 _contact = contact;
             }
             else if (!string.IsNullOrEmpty(TypeQuery) &&
-                     Enum.TryParse<ContactType>(TypeQuery, out var qType))
+                     Enum.TryParse<ContactType>(TypeQuery, out var contactType))
             {
-                _contact.ContactType = qType;
+                _contact.ContactType = contactType;
             }
         }
         finally

@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 
-using EntityInvoiceType = PridaNor.Domain.Enums.InvoiceType;
-
 namespace PridaNor.Web.Components.Pages;
 
 /// <summary>
@@ -48,15 +46,15 @@ public class InvoiceFormPage : ComponentBase
     private List<Contact> _contacts = [];
     private List<TaxCode> _taxCodes = [];
 
-    private EntityInvoiceType _invoiceType;
+    private InvoiceType _invoiceType;
 
     private string PageTitle =>
         IsNew
-            ? (_invoiceType == EntityInvoiceType.Sales ? "New Sales Invoice" : "New Purchase Bill")
+            ? (_invoiceType == InvoiceType.Sales ? "New Sales Invoice" : "New Purchase Bill")
             : "Edit Invoice";
 
     private string CancelHref =>
-        _invoiceType == EntityInvoiceType.Sales ? "/invoices/sales" : "/invoices/purchases";
+        _invoiceType == InvoiceType.Sales ? "/invoices/sales" : "/invoices/purchases";
 
     /// <summary>
     /// Totals sum the stored Amount and TaxAmount of each line and don't recompute them. A loaded
@@ -486,7 +484,7 @@ public class InvoiceFormPage : ComponentBase
         {
             // If TypeStr is empty or doesn't parse, _invoiceType keeps the enum's default value.
             // That value then drives the title, the numbering and the cancel target.
-            if (!string.IsNullOrEmpty(TypeStr) && Enum.TryParse<EntityInvoiceType>(TypeStr, out var parsedType))
+            if (!string.IsNullOrEmpty(TypeStr) && Enum.TryParse<InvoiceType>(TypeStr, out var parsedType))
             {
                 _invoiceType = parsedType;
             }

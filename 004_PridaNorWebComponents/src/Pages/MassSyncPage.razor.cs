@@ -822,10 +822,10 @@ public class MassSyncPage : ComponentBase
             // as Unspecified, which ToLocalTime treats as UTC. A value ending in "Z" parses as
             // Local and is not shifted again. If parsing fails, the raw stored text is shown
             // unchanged.
-            if (_lastPush is not null && DateTime.TryParse(_lastPush, out var lp))
-                _lastPush = lp.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
-            if (_lastPull is not null && DateTime.TryParse(_lastPull, out var lpl))
-                _lastPull = lpl.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
+            if (_lastPush is not null && DateTime.TryParse(_lastPush, out var pushedAt))
+                _lastPush = pushedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
+            if (_lastPull is not null && DateTime.TryParse(_lastPull, out var pulledAt))
+                _lastPull = pulledAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
 
             // The list is cleared before reading. If a read fails partway, the table shows only
             // the rows read up to that point.
@@ -837,13 +837,13 @@ public class MassSyncPage : ComponentBase
             await using var reader = await recentCmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
-                var utcTime = reader.GetString(3);
-                if (DateTime.TryParse(utcTime, out var ut))
-                    utcTime = ut.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
+                var updatedAt = reader.GetString(3);
+                if (DateTime.TryParse(updatedAt, out var parsed))
+                    updatedAt = parsed.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
                 // IsPushed is read as a 64-bit integer and only the value 1 counts as pushed. Any
                 // other value shows as Pending, matching the "IsPushed = 0/1" counts above only
                 // for 0 and 1.
-                _recentEntries.Add(new OutboxRow(reader.GetString(0), reader.GetString(1), reader.GetString(2), utcTime, reader.GetInt64(4) == 1));
+                _recentEntries.Add(new OutboxRow(reader.GetString(0), reader.GetString(1), reader.GetString(2), updatedAt, reader.GetInt64(4) == 1));
             }
         }
         catch (Exception ex) { Snackbar.Add($"Error reading the sync status: {ex.Message}", Severity.Error); }
