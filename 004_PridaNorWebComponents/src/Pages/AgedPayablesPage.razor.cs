@@ -258,7 +258,7 @@ public class AgedPayablesPage : ComponentBase
                     // Column totals are recomputed from _items on every render, so they always
                     // match the rows shown. An empty list sums to zero, though the no-records
                     // message is what displays in that case.
-                    __builder3.AddContent(128, System.Linq.Enumerable.Sum(_items, i => i.Current).ToString("N2"));
+                    __builder3.AddContent(128, _items.Sum(i => i.Current).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));
@@ -268,7 +268,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder2.AddComponentParameter(131, "Style", "text-align:right");
                 __builder2.AddAttribute(132, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenElement(133, "strong");
-                    __builder3.AddContent(134, System.Linq.Enumerable.Sum(_items, i => i.Days1To30).ToString("N2"));
+                    __builder3.AddContent(134, _items.Sum(i => i.Days1To30).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));
@@ -278,7 +278,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder2.AddComponentParameter(137, "Style", "text-align:right");
                 __builder2.AddAttribute(138, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenElement(139, "strong");
-                    __builder3.AddContent(140, System.Linq.Enumerable.Sum(_items, i => i.Days31To60).ToString("N2"));
+                    __builder3.AddContent(140, _items.Sum(i => i.Days31To60).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));
@@ -288,7 +288,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder2.AddComponentParameter(143, "Style", "text-align:right");
                 __builder2.AddAttribute(144, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenElement(145, "strong");
-                    __builder3.AddContent(146, System.Linq.Enumerable.Sum(_items, i => i.Days61To90).ToString("N2"));
+                    __builder3.AddContent(146, _items.Sum(i => i.Days61To90).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));
@@ -298,7 +298,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder2.AddComponentParameter(149, "Style", "text-align:right");
                 __builder2.AddAttribute(150, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.OpenElement(151, "strong");
-                    __builder3.AddContent(152, System.Linq.Enumerable.Sum(_items, i => i.Over90Days).ToString("N2"));
+                    __builder3.AddContent(152, _items.Sum(i => i.Over90Days).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));
@@ -310,7 +310,7 @@ public class AgedPayablesPage : ComponentBase
                     __builder3.OpenElement(157, "strong");
                     // The grand total sums each row's Total, not the five bucket totals. It equals
                     // their sum only if every row's Total equals its own buckets added together.
-                    __builder3.AddContent(158, System.Linq.Enumerable.Sum(_items, i => i.Total).ToString("N2"));
+                    __builder3.AddContent(158, _items.Sum(i => i.Total).ToString("N2"));
                     __builder3.CloseElement();
                 }
                 ));

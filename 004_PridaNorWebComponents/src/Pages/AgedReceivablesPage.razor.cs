@@ -45,7 +45,7 @@ namespace PridaNor.Web.Components.Pages
                     item.AddComponentParameter(16, "DateFormat", "dd/MM/yyyy");
                     item.AddComponentParameter(17, "Date", _asOfDate);
                     item.AddComponentParameter(18, "DateChanged",
-                        EventCallback.Factory.Create<DateTime?>(this, (Action<DateTime?>)(value => _asOfDate = value)));
+                        EventCallback.Factory.Create<DateTime?>(this, value => _asOfDate = value));
                     item.CloseComponent();
                 }));
                 grid.CloseComponent();

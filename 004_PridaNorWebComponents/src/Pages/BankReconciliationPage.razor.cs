@@ -182,9 +182,7 @@ public class BankReconciliationPage : ComponentBase
                     paper.CloseComponent();
 
                     paper.OpenComponent<MudTable<BankTransactionDto>>(90);
-                    // The cast gives the Items parameter the sequence type the table expects for
-                    // its value.
-                    paper.AddComponentParameter(91, "Items", (IEnumerable<BankTransactionDto>)_unreconciledTransactions);
+                    paper.AddComponentParameter(91, "Items", _unreconciledTransactions);
                     paper.AddComponentParameter(92, "Dense", true);
                     paper.AddComponentParameter(93, "Hover", true);
                     paper.AddComponentParameter(94, "SelectedItem", _selectedTransaction);
@@ -268,7 +266,7 @@ public class BankReconciliationPage : ComponentBase
                     paper.CloseComponent();
 
                     paper.OpenComponent<MudTable<JournalEntry>>(151);
-                    paper.AddComponentParameter(152, "Items", (IEnumerable<JournalEntry>)_journalEntries);
+                    paper.AddComponentParameter(152, "Items", _journalEntries);
                     paper.AddComponentParameter(153, "Dense", true);
                     paper.AddComponentParameter(154, "Hover", true);
                     paper.AddComponentParameter(155, "SelectedItem", _selectedJournal);

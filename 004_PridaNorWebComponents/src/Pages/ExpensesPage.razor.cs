@@ -204,9 +204,9 @@ public class ExpensesPage : ComponentBase
                     // non-matching type fails when parameters are assigned.
                     cell.AddComponentParameter(89, "Color", (Color?)Color.Info);
                     cell.AddComponentParameter(90, "Size", (Size?)Size.Small);
-                    // Boxed so AddContent renders the enum through ToString, showing the member
-                    // name that the search also matches.
-                    cell.AddComponentParameter(91, "ChildContent", (RenderFragment)(chip => chip.AddContent(92, (object)expense.PaymentMethod)));
+                    // AddContent renders the enum through ToString, showing the member name that
+                    // the search also matches.
+                    cell.AddComponentParameter(91, "ChildContent", (RenderFragment)(chip => chip.AddContent(92, expense.PaymentMethod)));
                     cell.CloseComponent();
                 }));
                 row.CloseComponent();

@@ -54,8 +54,7 @@ public class FreshBooksPage : ComponentBase
             // otherwise.
             if (_settings?.IsConnected == true)
             {
-                var history = await FreshBooksService.GetSyncHistoryAsync(HistoryCount);
-                _history = history;
+                _history = await FreshBooksService.GetSyncHistoryAsync(HistoryCount);
             }
         }
         finally
@@ -168,8 +167,7 @@ public class FreshBooksPage : ComponentBase
 
         // History is reloaded after both success and failure, since a failed run is still logged
         // and should appear in the table.
-        var history = await FreshBooksService.GetSyncHistoryAsync(HistoryCount);
-        _history = history;
+        _history = await FreshBooksService.GetSyncHistoryAsync(HistoryCount);
         // Every sync button is disabled while _syncing is true, so only one pull runs at a time.
         // _syncingType picks which button shows "Syncing...".
         _syncing = false;
