@@ -28,10 +28,10 @@ namespace PridaNor.Web.Components.Pages
     [global::Microsoft.AspNetCore.Components.RouteAttribute("/banking/accounts")]
     public class BankAccountsPage : global::Microsoft.AspNetCore.Components.ComponentBase
     {
-        private const string AddIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>";
-        private const string EditIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3 17.25V21h3.75L17.81 9.94l-3.75-3.75L3 17.25zM20.71 7.04c.39-.39.39-1.02 0-1.41l-2.34-2.34c-.39-.39-1.02-.39-1.41 0l-1.83 1.83 3.75 3.75 1.83-1.83z\"/>";
-        private const string ListIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3 13h2v-2H3v2zm0 4h2v-2H3v2zm0-8h2V7H3v2zm4 4h14v-2H7v2zm0 4h14v-2H7v2zM7 7v2h14V7H7z\"/>";
-        private const string BankIcon = "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><rect height=\"7\" width=\"3\" x=\"4\" y=\"10\"/><rect height=\"7\" width=\"3\" x=\"10.5\" y=\"10\"/><rect height=\"3\" width=\"20\" x=\"2\" y=\"19\"/><rect height=\"7\" width=\"3\" x=\"17\" y=\"10\"/><polygon points=\"12,1 2,6 2,8 22,8 22,6\"/></g></g>";
+        private const string AddIcon = Icons.Material.Filled.Add;
+        private const string EditIcon = Icons.Material.Filled.Edit;
+        private const string ListIcon = Icons.Material.Filled.List;
+        private const string BankIcon = Icons.Material.Filled.AccountBalance;
 
         /// <summary>
         /// Two-way bound to the dialog's Visible parameter. OpenAddDialog and OpenEditDialog set it

@@ -10,7 +10,7 @@ namespace PridaNor.Web.Components.Pages;
 [Route("/tax/gst")]
 public class GstFilingPage : ComponentBase
 {
-    private const string SendIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M2.01 21L23 12 2.01 3 2 10l15 2-15 2z\"/>";
+    private const string SendIcon = Icons.Material.Filled.Send;
 
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
     [Inject] private ITaxService TaxService { get; set; } = null!;

@@ -18,7 +18,7 @@ public class ProfitAndLossPage : ComponentBase
     /// <summary>
     /// This is raw SVG path markup that MudButton uses as its start icon.
     /// </summary>
-    private const string DownloadIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 9h-4V3H9v6H5l7 7 7-7zM5 18v2h14v-2H5z\"/>";
+    private const string DownloadIcon = Icons.Material.Filled.FileDownload;
 
     private bool _loading;
     private ProfitAndLossDto? _report;

@@ -35,7 +35,7 @@ public class PurchaseInvoicesPage : ComponentBase
             {
                 // Binds the search box to _searchString; each committed value re-renders the page,
                 // and that re-render re-evaluates FilteredInvoices.
-                __builder3.OpenComponent<MudBlazor.MudTextField<string>>(14); __builder3.AddComponentParameter(15, "Placeholder", "Search bills..."); __builder3.AddComponentParameter(16, "Adornment", MudBlazor.Adornment.Start); __builder3.AddComponentParameter(17, "AdornmentIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.5 14h-.79l-.28-.27C15.41 12.59 16 11.11 16 9.5 16 5.91 13.09 3 9.5 3S3 5.91 3 9.5 5.91 16 9.5 16c1.61 0 3.09-.59 4.23-1.57l.27.28v.79l5 4.99L20.49 19l-4.99-5zm-6 0C7.01 14 5 11.99 5 9.5S7.01 5 9.5 5 14 7.01 14 9.5 11.99 14 9.5 14z\"/>"); __builder3.AddComponentParameter(18, "Size", MudBlazor.Size.Medium); __builder3.AddComponentParameter(19, "Immediate", true); __builder3.AddComponentParameter(20, "Class", "mt-0"); __builder3.AddComponentParameter(21, "Value", _searchString); __builder3.AddComponentParameter(22, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _searchString = __value, _searchString))); __builder3.CloseComponent();
+                __builder3.OpenComponent<MudBlazor.MudTextField<string>>(14); __builder3.AddComponentParameter(15, "Placeholder", "Search bills..."); __builder3.AddComponentParameter(16, "Adornment", MudBlazor.Adornment.Start); __builder3.AddComponentParameter(17, "AdornmentIcon", Icons.Material.Filled.Search); __builder3.AddComponentParameter(18, "Size", MudBlazor.Size.Medium); __builder3.AddComponentParameter(19, "Immediate", true); __builder3.AddComponentParameter(20, "Class", "mt-0"); __builder3.AddComponentParameter(21, "Value", _searchString); __builder3.AddComponentParameter(22, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _searchString = __value, _searchString))); __builder3.CloseComponent();
             }
             ));
             __builder2.CloseComponent();
@@ -50,7 +50,7 @@ public class PurchaseInvoicesPage : ComponentBase
                 __builder3.OpenComponent<MudBlazor.MudButton>(30);
                 __builder3.AddComponentParameter(31, "Variant", MudBlazor.Variant.Filled);
                 __builder3.AddComponentParameter(32, "Color", MudBlazor.Color.Primary);
-                __builder3.AddComponentParameter(33, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                __builder3.AddComponentParameter(33, "StartIcon", Icons.Material.Filled.Add);
                 // The trailing segment selects the invoice type for the new-bill form; it has to
                 // match the route the form expects.
                 __builder3.AddComponentParameter(34, "Href", "/invoices/new/Purchase");
@@ -221,7 +221,7 @@ public class PurchaseInvoicesPage : ComponentBase
                 __builder2.AddAttribute(116, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
                 {
                     __builder3.OpenComponent<MudBlazor.MudIconButton>(117);
-                    __builder3.AddComponentParameter(118, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 4.5C7 4.5 2.73 7.61 1 12c1.73 4.39 6 7.5 11 7.5s9.27-3.11 11-7.5c-1.73-4.39-6-7.5-11-7.5zM12 17c-2.76 0-5-2.24-5-5s2.24-5 5-5 5 2.24 5 5-2.24 5-5 5zm0-8c-1.66 0-3 1.34-3 3s1.34 3 3 3 3-1.34 3-3-1.34-3-3-3z\"/>");
+                    __builder3.AddComponentParameter(118, "Icon", Icons.Material.Filled.Visibility);
                     __builder3.AddComponentParameter(119, "Size", MudBlazor.Size.Small);
                     __builder3.AddComponentParameter(120, "Color", MudBlazor.Color.Primary);
                     // The view link targets the bill by its Id, not by its invoice number, so

@@ -66,7 +66,7 @@ __builder.AddAttribute(8, "ChildContent", (global::Microsoft.AspNetCore.Componen
 __builder3.OpenComponent<global::MudBlazor.MudTextField<string>>(15);
 __builder3.AddComponentParameter(16, "Placeholder", "Search invoices...");
 __builder3.AddComponentParameter(17, "Adornment", (global::MudBlazor.Adornment)(global::MudBlazor.Adornment.Start));
-__builder3.AddComponentParameter(18, "AdornmentIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.5 14h-.79l-.28-.27C15.41 12.59 16 11.11 16 9.5 16 5.91 13.09 3 9.5 3S3 5.91 3 9.5 5.91 16 9.5 16c1.61 0 3.09-.59 4.23-1.57l.27.28v.79l5 4.99L20.49 19l-4.99-5zm-6 0C7.01 14 5 11.99 5 9.5S7.01 5 9.5 5 14 7.01 14 9.5 11.99 14 9.5 14z\"/>");
+__builder3.AddComponentParameter(18, "AdornmentIcon", Icons.Material.Filled.Search);
 __builder3.AddComponentParameter(19, "Size", (global::MudBlazor.Size)(global::MudBlazor.Size.Medium));
 // Immediate makes the field push every keystroke through ValueChanged, instead of waiting for
 // blur, so the list refilters as the user types.
@@ -102,7 +102,7 @@ __builder3.CloseComponent();
 __builder3.OpenComponent<global::MudBlazor.MudButton>(31);
 __builder3.AddComponentParameter(32, "Variant", (global::MudBlazor.Variant)(global::MudBlazor.Variant.Filled));
 __builder3.AddComponentParameter(33, "Color", (global::MudBlazor.Color)(global::MudBlazor.Color.Primary));
-__builder3.AddComponentParameter(34, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+__builder3.AddComponentParameter(34, "StartIcon", Icons.Material.Filled.Add);
 // The literal segment "Sales" in this path must match whatever route the new-invoice page expects
 // for the invoice type.
 __builder3.AddComponentParameter(35, "Href", "/invoices/new/Sales");
@@ -443,7 +443,7 @@ __builder2.AddAttribute(123, "ChildContent", (global::Microsoft.AspNetCore.Compo
 #nullable restore
 #line (59,14)-(60,15) "SalesInvoicesPage.razor"
 __builder3.OpenComponent<global::MudBlazor.MudIconButton>(124);
-__builder3.AddComponentParameter(125, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 4.5C7 4.5 2.73 7.61 1 12c1.73 4.39 6 7.5 11 7.5s9.27-3.11 11-7.5c-1.73-4.39-6-7.5-11-7.5zM12 17c-2.76 0-5-2.24-5-5s2.24-5 5-5 5 2.24 5 5-2.24 5-5 5zm0-8c-1.66 0-3 1.34-3 3s1.34 3 3 3 3-1.34 3-3-1.34-3-3-3z\"/>");
+__builder3.AddComponentParameter(125, "Icon", Icons.Material.Filled.Visibility);
 __builder3.AddComponentParameter(126, "Size", (global::MudBlazor.Size)(global::MudBlazor.Size.Small));
 __builder3.AddComponentParameter(127, "Color", (global::MudBlazor.Color)(global::MudBlazor.Color.Primary));
 // Links by invoice Id, not by InvoiceNumber, so the detail page is addressed by the entity key.
