@@ -109,8 +109,8 @@ public class BankReconciliationPage : ComponentBase
                 item.AddComponentParameter(50, "FullWidth", true);
                 item.AddAttribute(51, "ChildContent", (RenderFragment)(content =>
                 {
-                    // The spinner and the "Auto-Match" label never render together. The return at
-                    // 117 keeps the label out while _matching is true.
+                    // The spinner and the "Auto-Match" label never render together. The return
+                    // below keeps the label out while _matching is true.
                     if (_matching)
                     {
                         content.OpenComponent<MudProgressCircular>(52);
@@ -187,7 +187,7 @@ public class BankReconciliationPage : ComponentBase
                     paper.AddComponentParameter(93, "Hover", true);
                     paper.AddComponentParameter(94, "SelectedItem", _selectedTransaction);
                     // The row the user clicks is kept here. Together with _selectedJournal, it
-                    // enables the Match Selected button at 305.
+                    // enables the Match Selected button.
                     paper.AddComponentParameter(95, "SelectedItemChanged", EventCallback.Factory.Create<BankTransactionDto>(this, t => _selectedTransaction = t));
                     paper.AddAttribute(96, "HeaderContent", (RenderFragment)(header =>
                     {
@@ -416,7 +416,7 @@ public class BankReconciliationPage : ComponentBase
         }
         catch (Exception ex)
         {
-            // Exceptions from the reload at 355 are caught inside LoadDataAsync, so this catch
+            // Exceptions from the reload are caught inside LoadDataAsync, so this catch
             // handles errors from the reconcile call itself.
             Snackbar.Add($"Error matching: {ex.Message}", Severity.Error);
         }
@@ -427,7 +427,7 @@ public class BankReconciliationPage : ComponentBase
         // This mirrors the disabled state of the Auto-Match button.
         if (!_selectedAccountId.HasValue) return;
 
-        // The flag stays true through the reload at 379, so the button keeps its spinner until the
+        // The flag stays true through the reload, so the button keeps its spinner until the
         // refreshed lists are in place, not just until the service replies.
         _matching = true;
         try

@@ -1,8 +1,3 @@
-/*
- * ============================================================================
- * RESPONSIBILITY: Trial Balance Report Page
- * COMPLIANCE: Trial balance report - debits vs credits
- */
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using PridaNor.Application.DTOs;
