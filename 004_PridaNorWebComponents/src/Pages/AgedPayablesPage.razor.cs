@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using PridaNor.Application.DTOs;
 using PridaNor.Application.Services;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -60,7 +61,7 @@ public class AgedPayablesPage : ComponentBase
                 __builder3.AddComponentParameter(15, "Variant", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
                 // This format only controls how the picker displays and parses text. The value
                 // handed to the report service is the DateTime itself.
-                __builder3.AddComponentParameter(16, "DateFormat", "dd/MM/yyyy");
+                __builder3.AddComponentParameter(16, "DateFormat", AccountingConstants.DateFormat);
                 __builder3.AddComponentParameter(17, "Date", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<global::System.DateTime>>(_asOfDate));
                 // Two-way binding: every change from the picker, including clearing it to null, is
                 // written straight back to _asOfDate.

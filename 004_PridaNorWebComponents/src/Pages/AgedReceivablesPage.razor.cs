@@ -6,6 +6,7 @@ using PridaNor.Application.DTOs;
 using PridaNor.Application.Services;
 using System.Linq;
 using System.Threading.Tasks;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages
 {
@@ -42,7 +43,7 @@ namespace PridaNor.Web.Components.Pages
                     item.OpenComponent<MudDatePicker>(13);
                     item.AddComponentParameter(14, "Label", "As of Date");
                     item.AddComponentParameter(15, "Variant", Variant.Outlined);
-                    item.AddComponentParameter(16, "DateFormat", "dd/MM/yyyy");
+                    item.AddComponentParameter(16, "DateFormat", AccountingConstants.DateFormat);
                     item.AddComponentParameter(17, "Date", _asOfDate);
                     item.AddComponentParameter(18, "DateChanged",
                         EventCallback.Factory.Create<DateTime?>(this, value => _asOfDate = value));

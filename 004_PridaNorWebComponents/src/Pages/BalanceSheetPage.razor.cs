@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -78,7 +79,7 @@ public class BalanceSheetPage : ComponentBase
             item.OpenComponent<MudDatePicker>(0);
             item.AddComponentParameter(1, "Label", "As of Date");
             item.AddComponentParameter(2, "Variant", Variant.Outlined);
-            item.AddComponentParameter(3, "DateFormat", "dd/MM/yyyy");
+            item.AddComponentParameter(3, "DateFormat", AccountingConstants.DateFormat);
             item.AddComponentParameter(4, "Date", _asOfDate);
             item.AddComponentParameter(5, "DateChanged",
                 EventCallback.Factory.Create<DateTime?>(this, value => _asOfDate = value));
@@ -120,7 +121,7 @@ public class BalanceSheetPage : ComponentBase
             text.AddContent(0, "As of: ");
             // This uses the same dd/MM/yyyy pattern as the date picker, so the heading matches
             // what was entered.
-            text.AddContent(1, report.AsOfDate.ToString("dd/MM/yyyy"));
+            text.AddContent(1, report.AsOfDate.ToString(AccountingConstants.DateFormat));
         }));
         builder.CloseComponent();
 

@@ -20,6 +20,7 @@ namespace PridaNor.Web.Components.Pages
     using PridaNor.Domain.Enums;
     using PridaNor.Application.Common.Interfaces;
     using PridaNor.Web.Components;
+    using PridaNor.Shared.Constants;
     #line hidden
     /// <summary>
     /// The page is reached at this route. Transaction links built in BuildRow point to a separate
@@ -63,7 +64,7 @@ namespace PridaNor.Web.Components.Pages
         /// The default must match one of the currency select items (SGD, USD, EUR, GBP), or the
         /// select opens with a value it has no item for. OpenAddDialog resets it to the same value.
         /// </summary>
-        private string _currency = "SGD";
+        private string _currency = AccountingConstants.DefaultCurrency;
 
         #pragma warning disable 1998
         /// <summary>
@@ -409,7 +410,7 @@ namespace PridaNor.Web.Components.Pages
             _accountName = "";
             // Preselects the first active asset account. With none loaded the id becomes 0.
             _linkedAccountId = _chartAccounts.FirstOrDefault()?.Id ?? 0;
-            _currency = "SGD";
+            _currency = AccountingConstants.DefaultCurrency;
             _showDialog = true;
         }
 

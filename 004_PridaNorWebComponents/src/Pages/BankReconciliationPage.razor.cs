@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -210,7 +211,7 @@ public class BankReconciliationPage : ComponentBase
                         row.AddComponentParameter(111, "DataLabel", "Date");
                         // The format string fixes a day, month, year order whatever the culture's
                         // usual pattern. The "/" is still the current culture's date separator.
-                        row.AddAttribute(112, "ChildContent", (RenderFragment)(text => text.AddContent(113, context.TransactionDate.ToString("dd/MM/yyyy"))));
+                        row.AddAttribute(112, "ChildContent", (RenderFragment)(text => text.AddContent(113, context.TransactionDate.ToString(AccountingConstants.DateFormat))));
                         row.CloseComponent();
 
                         row.OpenComponent<MudTd>(115);
@@ -296,7 +297,7 @@ public class BankReconciliationPage : ComponentBase
 
                         row.OpenComponent<MudTd>(175);
                         row.AddComponentParameter(176, "DataLabel", "Date");
-                        row.AddAttribute(177, "ChildContent", (RenderFragment)(text => text.AddContent(178, context.Date.ToString("dd/MM/yyyy"))));
+                        row.AddAttribute(177, "ChildContent", (RenderFragment)(text => text.AddContent(178, context.Date.ToString(AccountingConstants.DateFormat))));
                         row.CloseComponent();
 
                         row.OpenComponent<MudTd>(180);

@@ -4,6 +4,7 @@ using MudBlazor;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -122,7 +123,7 @@ public class BankTransactionsPage : ComponentBase
             b.OpenComponent<MudDatePicker>(31);
             b.AddComponentParameter(32, "Label", "Start Date");
             b.AddComponentParameter(33, "Variant", Variant.Outlined);
-            b.AddComponentParameter(34, "DateFormat", "dd/MM/yyyy");
+            b.AddComponentParameter(34, "DateFormat", AccountingConstants.DateFormat);
             b.AddComponentParameter(35, "Clearable", true);
             b.AddComponentParameter(36, "Date", _startDate);
             // Only stores the new date; the list is not refreshed until Search is pressed.
@@ -139,7 +140,7 @@ public class BankTransactionsPage : ComponentBase
             b.OpenComponent<MudDatePicker>(43);
             b.AddComponentParameter(44, "Label", "End Date");
             b.AddComponentParameter(45, "Variant", Variant.Outlined);
-            b.AddComponentParameter(46, "DateFormat", "dd/MM/yyyy");
+            b.AddComponentParameter(46, "DateFormat", AccountingConstants.DateFormat);
             b.AddComponentParameter(47, "Clearable", true);
             b.AddComponentParameter(48, "Date", _endDate);
             // As with the start date, no range check is done here between start and end before
@@ -195,7 +196,7 @@ public class BankTransactionsPage : ComponentBase
     {
         // The "/" in the format is the culture's date separator, so 5 March 2024 renders as
         // 05/03/2024 only where that separator is a slash.
-        AddTextCell(builder, 100, "Date", null, context.TransactionDate.ToString("dd/MM/yyyy"));
+        AddTextCell(builder, 100, "Date", null, context.TransactionDate.ToString(AccountingConstants.DateFormat));
         AddTextCell(builder, 105, "Description", null, context.Description);
         AddTextCell(builder, 110, "Reference", null, context.Reference);
         // N2 uses the current culture's grouping and two decimals, e.g. 1234.5 becomes 1,234.50

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using System;
 using System.Threading.Tasks;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages
 {
@@ -68,7 +69,7 @@ namespace PridaNor.Web.Components.Pages
                     item.OpenComponent<MudDatePicker>(13);
                     item.AddComponentParameter(14, "Label", "Start Date");
                     item.AddComponentParameter(15, "Variant", Variant.Outlined);
-                    item.AddComponentParameter(16, "DateFormat", "dd/MM/yyyy");
+                    item.AddComponentParameter(16, "DateFormat", AccountingConstants.DateFormat);
                     item.AddComponentParameter(17, "Date", _startDate);
                     // The callback writes the picked value straight into the field. Creating it
                     // with this as the receiver makes the component re-render after a change,
@@ -88,7 +89,7 @@ namespace PridaNor.Web.Components.Pages
                     item.OpenComponent<MudDatePicker>(24);
                     item.AddComponentParameter(25, "Label", "End Date");
                     item.AddComponentParameter(26, "Variant", Variant.Outlined);
-                    item.AddComponentParameter(27, "DateFormat", "dd/MM/yyyy");
+                    item.AddComponentParameter(27, "DateFormat", AccountingConstants.DateFormat);
                     item.AddComponentParameter(28, "Date", _endDate);
                     // Works the same way as the start picker. Clearing this date sets _endDate to
                     // null and disables Generate.
@@ -155,9 +156,9 @@ namespace PridaNor.Web.Components.Pages
                         // Shows the period dates as returned by the service, not the picker
                         // values. This way the heading matches the data even if the pickers are
                         // changed after generating.
-                        period.AddContent(57, _report.StartDate.ToString("dd/MM/yyyy"));
+                        period.AddContent(57, _report.StartDate.ToString(AccountingConstants.DateFormat));
                         period.AddContent(58, " to ");
-                        period.AddContent(59, _report.EndDate.ToString("dd/MM/yyyy"));
+                        period.AddContent(59, _report.EndDate.ToString(AccountingConstants.DateFormat));
                     }));
                     paper.CloseComponent();
                     paper.AddMarkupContent(60, "\n        ");

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -43,7 +44,7 @@ public class ContactFormPage : ComponentBase
     private Contact _contact = new()
     {
         IsActive = true,
-        PaymentTermsDays = 30,
+        PaymentTermsDays = AccountingConstants.DefaultPaymentTermsDays,
     };
 
     private bool IsNew => Id is null;

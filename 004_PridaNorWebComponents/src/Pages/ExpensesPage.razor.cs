@@ -3,6 +3,7 @@ using PridaNor.Domain.Entities;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -173,7 +174,7 @@ public class ExpensesPage : ComponentBase
                 row.AddComponentParameter(69, "DataLabel", "Date");
                 // Fixed day/month/year pattern; other parts of the date format still follow the
                 // current culture, e.g. the separator.
-                row.AddComponentParameter(70, "ChildContent", (RenderFragment)(cell => cell.AddContent(71, expense.Date.ToString("dd/MM/yyyy"))));
+                row.AddComponentParameter(70, "ChildContent", (RenderFragment)(cell => cell.AddContent(71, expense.Date.ToString(AccountingConstants.DateFormat))));
                 row.CloseComponent();
 
                 row.OpenComponent<MudTd>(72);

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -337,7 +338,7 @@ public class FreshBooksPage : ComponentBase
             AddCell(b, 0, cell => cell.AddContent(0, log.SyncType));
             // Times are stored in UTC and shown in local time, day first with a 24-hour clock,
             // e.g. 05/03/2025 14:30.
-            AddCell(b, 1, cell => cell.AddContent(0, log.SyncStartedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm")));
+            AddCell(b, 1, cell => cell.AddContent(0, log.SyncStartedAt.ToLocalTime().ToString(AccountingConstants.DateTimeFormat)));
             AddCell(b, 2, cell => cell.AddContent(0, log.RecordsProcessed));
             AddCell(b, 3, cell => cell.AddContent(0, log.RecordsCreated));
             AddCell(b, 4, cell =>

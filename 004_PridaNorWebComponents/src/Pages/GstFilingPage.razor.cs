@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -94,7 +95,7 @@ public class GstFilingPage : ComponentBase
             item.OpenComponent<MudDatePicker>(0);
             item.AddComponentParameter(1, "Label", label);
             item.AddComponentParameter(2, "Variant", Variant.Outlined);
-            item.AddComponentParameter(3, "DateFormat", "dd/MM/yyyy");
+            item.AddComponentParameter(3, "DateFormat", AccountingConstants.DateFormat);
             item.AddComponentParameter(4, "Date", date);
             item.AddComponentParameter(5, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, setDate));
             item.CloseComponent();
@@ -131,7 +132,7 @@ public class GstFilingPage : ComponentBase
             if (gstReturn.FiledDate.HasValue)
             {
                 status.AddContent(2, " | Filed: ");
-                status.AddContent(3, gstReturn.FiledDate.Value.ToString("dd/MM/yyyy"));
+                status.AddContent(3, gstReturn.FiledDate.Value.ToString(AccountingConstants.DateFormat));
             }
         }));
         builder.CloseComponent();

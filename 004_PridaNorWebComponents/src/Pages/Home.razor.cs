@@ -4,6 +4,7 @@ using PridaNor.Domain.Enums;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -137,7 +138,7 @@ public class Home : ComponentBase
                 {
                     AddCell(row, 0, "Entry #", cell => cell.AddContent(0, entry.EntryNumber));
                     // Fixed day/month/year layout, independent of the current culture.
-                    AddCell(row, 1, "Date", Text(entry.Date.ToString("dd/MM/yyyy")));
+                    AddCell(row, 1, "Date", Text(entry.Date.ToString(AccountingConstants.DateFormat)));
                     AddCell(row, 2, "Description", cell => cell.AddContent(0, entry.Description));
                     AddCell(row, 3, "Status", cell =>
                     {

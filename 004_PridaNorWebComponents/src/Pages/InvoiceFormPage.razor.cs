@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -39,7 +40,7 @@ public class InvoiceFormPage : ComponentBase
 
     private Invoice _invoice = new();
     private DateTime? _issueDate = DateTime.Today;
-    private DateTime? _dueDate = DateTime.Today.AddDays(30);
+    private DateTime? _dueDate = DateTime.Today.AddDays(AccountingConstants.DefaultPaymentTermsDays);
     private List<InvoiceLine> _lines = [];
 
     private List<Account> _accounts = [];
@@ -198,7 +199,7 @@ public class InvoiceFormPage : ComponentBase
             item.AddComponentParameter(36, "Label", "Issue Date");
             item.AddComponentParameter(37, "Required", true);
             item.AddComponentParameter(38, "RequiredError", "Issue date is required");
-            item.AddComponentParameter(39, "DateFormat", "dd/MM/yyyy");
+            item.AddComponentParameter(39, "DateFormat", AccountingConstants.DateFormat);
             item.AddComponentParameter(40, "Date", _issueDate);
             item.AddComponentParameter(41, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value => _issueDate = value));
             item.CloseComponent();
@@ -214,7 +215,7 @@ public class InvoiceFormPage : ComponentBase
             item.AddComponentParameter(48, "Label", "Due Date");
             item.AddComponentParameter(49, "Required", true);
             item.AddComponentParameter(50, "RequiredError", "Due date is required");
-            item.AddComponentParameter(51, "DateFormat", "dd/MM/yyyy");
+            item.AddComponentParameter(51, "DateFormat", AccountingConstants.DateFormat);
             item.AddComponentParameter(52, "Date", _dueDate);
             item.AddComponentParameter(53, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, value => _dueDate = value));
             item.CloseComponent();
@@ -590,7 +591,7 @@ public class InvoiceFormPage : ComponentBase
             // A cleared date falls back to the same defaults the fields start with: today, and
             // today plus 30 days.
             _invoice.IssueDate = _issueDate ?? DateTime.Today;
-            _invoice.DueDate = _dueDate ?? DateTime.Today.AddDays(30);
+            _invoice.DueDate = _dueDate ?? DateTime.Today.AddDays(AccountingConstants.DefaultPaymentTermsDays);
             _invoice.SubTotal = SubTotal;
             _invoice.TaxTotal = TaxTotal;
             _invoice.Total = Total;

@@ -3,6 +3,7 @@ using PridaNor.Domain.Entities;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -199,7 +200,7 @@ public class IrasFormsPage : ComponentBase
             RenderCell(row, 2, "Net GST", "text-align:right", cell => cell.AddContent(0, context.NetGst.ToString("N2")));
             // A return with no filing date shows "-"; the date is written day first, for example
             // 05/03/2024.
-            RenderCell(row, 3, "Filed Date", null, cell => cell.AddContent(0, context.FiledDate?.ToString("dd/MM/yyyy") ?? "-"));
+            RenderCell(row, 3, "Filed Date", null, cell => cell.AddContent(0, context.FiledDate?.ToString(AccountingConstants.DateFormat) ?? "-"));
         }));
         builder.AddComponentParameter(18, "NoRecordsContent", (RenderFragment)(empty =>
         {

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -88,7 +89,7 @@ public class JournalEntryFormPage : ComponentBase
                 item.AddComponentParameter(1, "Label", "Date");
                 item.AddComponentParameter(2, "Required", true);
                 item.AddComponentParameter(3, "RequiredError", "Date is required");
-                item.AddComponentParameter(4, "DateFormat", "dd/MM/yyyy");
+                item.AddComponentParameter(4, "DateFormat", AccountingConstants.DateFormat);
                 // The picker shows dates as day/month/year. This only affects how the date is
                 // displayed and typed, not the DateTime value that is stored.
                 item.AddComponentParameter(5, "Date", _entryDate);

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
 using System.Linq;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -83,7 +84,7 @@ public class PaymentsMadePage : ComponentBase
     {
         // The date is printed day-first with a fixed pattern. Amount uses N2 and the current
         // culture, so 1234.5 shows as "1,234.50" under en-US.
-        AddCell(builder, 0, "Date", b => b.AddContent(0, context.PaymentDate.ToString("dd/MM/yyyy")));
+        AddCell(builder, 0, "Date", b => b.AddContent(0, context.PaymentDate.ToString(AccountingConstants.DateFormat)));
         AddCell(builder, 1, "Invoice #", b => b.AddContent(0, context.Invoice?.InvoiceNumber ?? "—"));
         AddCell(builder, 2, "Contact", b => b.AddContent(0, context.Invoice?.Contact?.Name ?? "—"));
         AddCell(builder, 3, "Amount", b => b.AddContent(0, context.Amount.ToString("N2")), "text-align:right");

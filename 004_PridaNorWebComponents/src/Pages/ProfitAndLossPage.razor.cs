@@ -4,17 +4,13 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
 [Route("/reports/pnl")]
 public class ProfitAndLossPage : ComponentBase
 {
-    /// <summary>
-    /// This is a custom format string, so the separators and day-first order stay fixed under any
-    /// culture.
-    /// </summary>
-    private const string DateFormat = "dd/MM/yyyy";
     /// <summary>
     /// This is raw SVG path markup that MudButton uses as its start icon.
     /// </summary>
@@ -111,7 +107,7 @@ public class ProfitAndLossPage : ComponentBase
             item.OpenComponent<MudDatePicker>(4);
             item.AddComponentParameter(5, "Label", label);
             item.AddComponentParameter(6, "Variant", Variant.Outlined);
-            item.AddComponentParameter(7, "DateFormat", DateFormat);
+            item.AddComponentParameter(7, "DateFormat", AccountingConstants.DateFormat);
             item.AddComponentParameter(8, "Date", date);
             // Because the callback targets this component, picking a date re-renders the page.
             // That re-evaluates the Generate button's disabled state.
@@ -162,9 +158,9 @@ public class ProfitAndLossPage : ComponentBase
             period.AddContent(4, "Period: ");
             // The period uses the same format as the date pickers, so the dates shown match what
             // was entered. For example, 1 March 2024 shows as 01/03/2024.
-            period.AddContent(5, report.StartDate.ToString(DateFormat));
+            period.AddContent(5, report.StartDate.ToString(AccountingConstants.DateFormat));
             period.AddContent(6, " to ");
-            period.AddContent(7, report.EndDate.ToString(DateFormat));
+            period.AddContent(7, report.EndDate.ToString(AccountingConstants.DateFormat));
         }));
         builder.CloseComponent();
 

@@ -2,6 +2,7 @@ using PridaNor.Application.Common.Interfaces;
 using PridaNor.Domain.Enums;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -171,7 +172,7 @@ public class PurchaseInvoicesPage : ComponentBase
                 {
                     // Dates use a fixed day/month/year pattern, independent of the browser's
                     // locale ordering.
-                    __builder3.AddContent(92, context.IssueDate.ToString("dd/MM/yyyy"));
+                    __builder3.AddContent(92, context.IssueDate.ToString(AccountingConstants.DateFormat));
                 }
                 ));
                 __builder2.CloseComponent();
@@ -180,7 +181,7 @@ public class PurchaseInvoicesPage : ComponentBase
                 __builder2.AddComponentParameter(95, "DataLabel", "Due Date");
                 __builder2.AddAttribute(96, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
                 {
-                    __builder3.AddContent(97, context.DueDate.ToString("dd/MM/yyyy"));
+                    __builder3.AddContent(97, context.DueDate.ToString(AccountingConstants.DateFormat));
                 }
                 ));
                 __builder2.CloseComponent();

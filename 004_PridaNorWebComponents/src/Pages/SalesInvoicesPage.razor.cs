@@ -20,6 +20,7 @@ namespace PridaNor.Web.Components.Pages
     using PridaNor.Application.Common.Interfaces;
     using PridaNor.Domain.Entities;
     using PridaNor.Domain.Enums;
+    using PridaNor.Shared.Constants;
 
 #line default
 #line hidden
@@ -328,7 +329,7 @@ __builder2.AddAttribute(98, "ChildContent", (global::Microsoft.AspNetCore.Compon
                     __builder3.AddContent(99, 
 #nullable restore
 #line (51,74)-(51,118) "SalesInvoicesPage.razor"
-context.IssueDate.ToString("dd/MM/yyyy")
+context.IssueDate.ToString(AccountingConstants.DateFormat)
 
 #line default
 #line hidden
@@ -351,7 +352,7 @@ __builder2.AddAttribute(103, "ChildContent", (global::Microsoft.AspNetCore.Compo
                     __builder3.AddContent(104, 
 #nullable restore
 #line (52,73)-(52,116) "SalesInvoicesPage.razor"
-context.DueDate.ToString("dd/MM/yyyy")
+context.DueDate.ToString(AccountingConstants.DateFormat)
 
 #line default
 #line hidden

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using PridaNor.Application.DTOs;
 using PridaNor.Application.Services;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Web.Components.Pages;
 
@@ -52,7 +53,7 @@ public class TrialBalancePage : ComponentBase
                 __builder3.OpenComponent<MudBlazor.MudDatePicker>(13);
                 __builder3.AddComponentParameter(14, "Label", (object)"Start Date");
                 __builder3.AddComponentParameter(15, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                __builder3.AddComponentParameter(16, "DateFormat", (object)"dd/MM/yyyy");
+                __builder3.AddComponentParameter(16, "DateFormat", AccountingConstants.DateFormat);
                 __builder3.AddComponentParameter(17, "Date", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(_startDate));
                 // Two-way binding writes the picked value straight into _startDate. Changing a
                 // date does not regenerate the report; it only takes effect on the next Generate
@@ -70,7 +71,7 @@ public class TrialBalancePage : ComponentBase
                 __builder3.OpenComponent<MudBlazor.MudDatePicker>(24);
                 __builder3.AddComponentParameter(25, "Label", (object)"End Date");
                 __builder3.AddComponentParameter(26, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                __builder3.AddComponentParameter(27, "DateFormat", (object)"dd/MM/yyyy");
+                __builder3.AddComponentParameter(27, "DateFormat", AccountingConstants.DateFormat);
                 __builder3.AddComponentParameter(28, "Date", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(_endDate));
                 __builder3.AddComponentParameter(29, "DateChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<DateTime?>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<DateTime?>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback((object)this, __value => _endDate = __value, _endDate))));
                 __builder3.CloseComponent();
@@ -128,9 +129,9 @@ public class TrialBalancePage : ComponentBase
                         // Report dates come from the returned DTO, not from the pickers. The
                         // header therefore reflects the period the service actually used, even if
                         // the pickers have changed since.
-                        __builder3.AddContent(57, _report.StartDate.ToString("dd/MM/yyyy"));
+                        __builder3.AddContent(57, _report.StartDate.ToString(AccountingConstants.DateFormat));
                         __builder3.AddContent(58, " to ");
-                        __builder3.AddContent(59, _report.EndDate.ToString("dd/MM/yyyy"));
+                        __builder3.AddContent(59, _report.EndDate.ToString(AccountingConstants.DateFormat));
                     }
                     ));
                     __builder2.CloseComponent();
