@@ -11,7 +11,7 @@ public static class AccountingConstants
     public const string DateFormat = "dd/MM/yyyy";
     public const string DateTimeFormat = "dd/MM/yyyy HH:mm";
     /// <summary>
-    /// These prefixes must match the digits returned by AccountCodeGenerator.GetPrefixForType.
+    /// AccountCodeGenerator.GetPrefixForType returns these prefixes.
     /// </summary>
     public const string AssetCodePrefix = "1";
     public const string LiabilityCodePrefix = "2";

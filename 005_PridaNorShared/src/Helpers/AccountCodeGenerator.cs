@@ -1,4 +1,5 @@
 using PridaNor.Domain.Enums;
+using PridaNor.Shared.Constants;
 
 namespace PridaNor.Shared.Helpers;
 
@@ -10,11 +11,11 @@ public static class AccountCodeGenerator
 {
     public static string GetPrefixForType(AccountType type) => type switch
     {
-        AccountType.Asset => "1",
-        AccountType.Liability => "2",
-        AccountType.Equity => "3",
-        AccountType.Income => "4",
-        AccountType.Expense => "5",
+        AccountType.Asset => AccountingConstants.AssetCodePrefix,
+        AccountType.Liability => AccountingConstants.LiabilityCodePrefix,
+        AccountType.Equity => AccountingConstants.EquityCodePrefix,
+        AccountType.Income => AccountingConstants.RevenueCodePrefix,
+        AccountType.Expense => AccountingConstants.ExpenseCodePrefix,
         _ => "9"
     };
 
