@@ -191,7 +191,7 @@ public static class NaturalKeyMap
     }
 
     // ═══════════════════════════════════════════════════════
-    // Natural key configuration (original API)
+    // Natural key configuration
     // ═══════════════════════════════════════════════════════
 
     /// <summary>

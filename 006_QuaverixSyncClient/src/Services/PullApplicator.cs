@@ -243,7 +243,7 @@ public class PullApplicator : IPullApplicator
             await UpsertByNaturalKeyAsync(conn, change.TableName, naturalKey, keyColumns, filteredRecord, newRowOnly, change.SourceUpdatedAt, isSharedTable, change.RecordData, change.SourceAppName, ct);
             return 1;
         }
-        catch (SqliteException fkEx) when (fkEx.SqliteErrorCode == 19) // SQLITE_CONSTRAINT
+        catch (SqliteException fkEx) when (fkEx.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             _logger.LogDebug("FK constraint for {Table} key={Key}, deferring to retry pass",
                 change.TableName, change.NaturalKey);
@@ -422,17 +422,17 @@ public class PullApplicator : IPullApplicator
             for (var i = 0; i < keyColumns.Length; i++) record[keyColumns[i]] = JsonSerializer.SerializeToElement(keyValues[i]);
             foreach (var (col, val) in newRowOnly) record[col] = val;
             var columns = record.Keys.ToList();
-            await using var updateCmd = conn.CreateCommand();
+            await using var insertCmd = conn.CreateCommand();
 
             var colNames = string.Join(", ", columns.Select(c => $"\"{c.Replace("\"", "\"\"")}\""));
             var paramNames = string.Join(", ", columns.Select((_, i) => $"@p{i}"));
 
-            updateCmd.CommandText = $"INSERT INTO \"{table}\" ({colNames}) VALUES ({paramNames})";
+            insertCmd.CommandText = $"INSERT INTO \"{table}\" ({colNames}) VALUES ({paramNames})";
 
             for (var i = 0; i < columns.Count; i++)
-                updateCmd.Parameters.AddWithValue($"@p{i}", GetSqlValue(record[columns[i]]));
+                insertCmd.Parameters.AddWithValue($"@p{i}", GetSqlValue(record[columns[i]]));
 
-            await updateCmd.ExecuteNonQueryAsync(ct);
+            await insertCmd.ExecuteNonQueryAsync(ct);
         }
     }
 

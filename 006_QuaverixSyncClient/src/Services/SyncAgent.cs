@@ -539,8 +539,6 @@ public class SyncAgent : BackgroundService
         {
             ct.ThrowIfCancellationRequested();
 
-            var keyCols = NaturalKeyMap.GetKeyColumns(table)!;
-
             var changes = new List<PushChangeDto>();
             await using (var conn = new SqliteConnection(_options.BuildConnectionString()))
             {
@@ -668,20 +666,20 @@ public class SyncAgent : BackgroundService
                 var id = deadReader.GetInt64(0);
                 deadIds.Add(id);
 
-                await using var insertDl = conn.CreateCommand();
-                insertDl.CommandText = """
+                await using var insertDeadLetterCmd = conn.CreateCommand();
+                insertDeadLetterCmd.CommandText = """
                     INSERT INTO _SyncDeadLetter (TableName, NaturalKey, Operation, RecordData, UpdatedAt, FailedAt, RetryCount, FailureReason)
                     VALUES (@table, @key, @op, @data, @updatedAt, @failedAt, @retryCount, @reason)
                     """;
-                insertDl.Parameters.AddWithValue("@table", deadReader.GetString(1));
-                insertDl.Parameters.AddWithValue("@key", deadReader.GetString(2));
-                insertDl.Parameters.AddWithValue("@op", deadReader.GetString(3));
-                insertDl.Parameters.AddWithValue("@data", deadReader.GetString(4));
-                insertDl.Parameters.AddWithValue("@updatedAt", deadReader.GetString(5));
-                insertDl.Parameters.AddWithValue("@failedAt", failedAt);
-                insertDl.Parameters.AddWithValue("@retryCount", deadReader.GetInt64(6));
-                insertDl.Parameters.AddWithValue("@reason", $"Exceeded {MaxRetryCount} push retries -- hub unreachable or rejecting");
-                await insertDl.ExecuteNonQueryAsync(ct);
+                insertDeadLetterCmd.Parameters.AddWithValue("@table", deadReader.GetString(1));
+                insertDeadLetterCmd.Parameters.AddWithValue("@key", deadReader.GetString(2));
+                insertDeadLetterCmd.Parameters.AddWithValue("@op", deadReader.GetString(3));
+                insertDeadLetterCmd.Parameters.AddWithValue("@data", deadReader.GetString(4));
+                insertDeadLetterCmd.Parameters.AddWithValue("@updatedAt", deadReader.GetString(5));
+                insertDeadLetterCmd.Parameters.AddWithValue("@failedAt", failedAt);
+                insertDeadLetterCmd.Parameters.AddWithValue("@retryCount", deadReader.GetInt64(6));
+                insertDeadLetterCmd.Parameters.AddWithValue("@reason", $"Exceeded {MaxRetryCount} push retries -- hub unreachable or rejecting");
+                await insertDeadLetterCmd.ExecuteNonQueryAsync(ct);
             }
         }
 
